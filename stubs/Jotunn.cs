@@ -1,28 +1,119 @@
-// Stand-in of Jotunn (the modding library): managers, configs and entities that src/ calls.
+// Stand-in of Jotunn (the modding library): managers, configs and entities that src/ calls,
+// with plain working behaviour (prefabs are registered with ZNetScene and ObjectDB, RPC packages
+// are handed to the handlers, rendered icons are blank sprites).
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
+using Jotunn.Configs;
+using Jotunn.Entities;
 
 namespace Jotunn.Managers
 {
-    public class PrefabManager { }
-    public class ItemManager { }
-    public class PieceManager { }
-    public class NetworkManager { }
-    public class RenderManager { }
-    public class GUIManager { }
+    public class PrefabManager
+    {
+        public static PrefabManager Instance { get; } = new PrefabManager();
+        public static event Action OnVanillaPrefabsAvailable;
+        /// <summary>Raised by the host once the game's prefabs exist.</summary>
+        public static void RaiseVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable?.Invoke();
+        public GameObject GetPrefab(string name) => ZNetScene.instance ? ZNetScene.instance.GetPrefab(name) : null;
+        public GameObject CreateClonedPrefab(string name, GameObject source)
+        {
+            if (!source) return null;
+            var copy = UnityEngine.Object.Instantiate(source); copy.name = name; copy.IsTemplate = true; return copy;
+        }
+        public void AddPrefab(GameObject prefab) { prefab.IsTemplate = true; ZNetScene.instance?.AddPrefab(prefab); }
+    }
+    public class ItemManager
+    {
+        public static ItemManager Instance { get; } = new ItemManager();
+        public bool AddItem(CustomItem item)
+        {
+            if (!item.ItemPrefab || ObjectDB.instance == null) return false;
+            PrefabManager.Instance.AddPrefab(item.ItemPrefab);
+            if (!ObjectDB.instance.m_items.Contains(item.ItemPrefab)) ObjectDB.instance.m_items.Add(item.ItemPrefab);
+            var shared = item.ItemDrop.m_itemData.m_shared;
+            if (item.Config != null) { if (item.Config.Name != null) shared.m_name = item.Config.Name; if (item.Config.Description != null) shared.m_description = item.Config.Description; }
+            return true;
+        }
+    }
+    public class PieceManager
+    {
+        public static PieceManager Instance { get; } = new PieceManager();
+        public bool AddPiece(CustomPiece piece)
+        {
+            if (!piece.PiecePrefab) return false;
+            PrefabManager.Instance.AddPrefab(piece.PiecePrefab);
+            var hammer = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(piece.Config?.PieceTable == "_HammerPieceTable" ? "Hammer" : "Hammer") : null;
+            var table = hammer ? hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces : null;
+            if (table && !table.m_pieces.Contains(piece.PiecePrefab)) table.m_pieces.Add(piece.PiecePrefab);
+            return true;
+        }
+    }
+    public class NetworkManager
+    {
+        public static NetworkManager Instance { get; } = new NetworkManager();
+        public readonly Dictionary<string, CustomRPC> Rpcs = new Dictionary<string, CustomRPC>();
+        public CustomRPC AddRPC(string name, CustomRPC.CoroutineHandler server, CustomRPC.CoroutineHandler client) => Rpcs[name] = new CustomRPC(name, server, client);
+    }
+    public class RenderManager
+    {
+        public static RenderManager Instance { get; } = new RenderManager();
+        public Sprite Render(GameObject target) => Sprite.Create(new Texture2D(64, 64) { name = target ? target.name : "icon" }, new Rect(0, 0, 64, 64), new Vector2(.5f, .5f));
+    }
+    public static class GUIManager { public static bool InputBlocked; public static void BlockInput(bool block) { InputBlocked = block; } }
+    public class SkillManager
+    {
+        public static SkillManager Instance { get; } = new SkillManager();
+        private readonly Dictionary<Skills.SkillType, SkillConfig> skills = new Dictionary<Skills.SkillType, SkillConfig>();
+        public Skills.SkillType AddSkill(SkillConfig config) { var id = (Skills.SkillType)Math.Abs(config.Identifier.GetStableHashCode()); skills[id] = config; return id; }
+        public SkillConfig GetSkill(Skills.SkillType id) => skills.TryGetValue(id, out var c) ? c : null;
+    }
 }
 namespace Jotunn.Configs
 {
-    public class ItemConfig { }
-    public class PieceConfig { }
-    public class RequirementConfig { }
+    public class RequirementConfig
+    {
+        public string Item; public int Amount, AmountPerLevel; public bool Recover;
+        public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false) { Item = item; Amount = amount; AmountPerLevel = amountPerLevel; Recover = recover; }
+    }
+    public class ItemConfig { public string Name, Description, CraftingStation; public int MinStationLevel; public RequirementConfig[] Requirements = new RequirementConfig[0]; }
+    public class PieceConfig { public string Name, Description, PieceTable, Category; public Piece.PieceUsage[] Usage = new Piece.PieceUsage[0]; public RequirementConfig[] Requirements = new RequirementConfig[0]; }
+    public class SkillConfig { public string Identifier, Name, Description; public float IncreaseStep; }
+    public static class PieceTables { public const string Hammer = "_HammerPieceTable"; }
+    public static class PieceUsages { public const Piece.PieceUsage Misc = Piece.PieceUsage.Misc, Storage = Piece.PieceUsage.Storage, Furniture = Piece.PieceUsage.Furniture; }
 }
 namespace Jotunn.Entities
 {
-    public class CustomItem { }
-    public class CustomPiece { }
-    public class CustomRPC { }
+    public class CustomItem
+    {
+        public GameObject ItemPrefab; public ItemDrop ItemDrop; public ItemConfig Config;
+        public CustomItem(GameObject prefab, bool fixReference) { ItemPrefab = prefab; ItemDrop = prefab ? prefab.GetComponent<ItemDrop>() : null; }
+        public CustomItem(GameObject prefab, bool fixReference, ItemConfig config) : this(prefab, fixReference) { Config = config; }
+    }
+    public class CustomPiece
+    {
+        public GameObject PiecePrefab; public Piece Piece; public PieceConfig Config;
+        public CustomPiece(string name, string baseName, PieceConfig config)
+        {
+            Config = config; PiecePrefab = Managers.PrefabManager.Instance.CreateClonedPrefab(name, Managers.PrefabManager.Instance.GetPrefab(baseName));
+            Piece = PiecePrefab ? PiecePrefab.GetComponent<Piece>() : null;
+            if (Piece && config != null) { Piece.m_name = config.Name ?? Piece.m_name; foreach (var u in config.Usage) Piece.m_usage |= u; }
+        }
+    }
+    public class CustomRPC
+    {
+        public delegate IEnumerator CoroutineHandler(long sender, ZPackage package);
+        public string Name; private readonly CoroutineHandler server, client;
+        public CustomRPC(string name, CoroutineHandler server, CoroutineHandler client) { Name = name; this.server = server; this.client = client; }
+        /// <summary>In the one-machine host the local peer is both server and client: a package sent to the server runs the server handler.</summary>
+        public void SendPackage(long target, ZPackage package)
+        {
+            var copy = new ZPackage(package.GetArray());
+            var handler = ZNet.instance && ZNet.instance.IsServer() && target == ZNet.GetUID() ? server : client;
+            var run = handler?.Invoke(ZNet.GetUID(), copy); while (run != null && run.MoveNext()) { }
+        }
+    }
 }
 namespace Jotunn.Utils { public static class AssetUtils { } }
 namespace Jotunn.Extensions { public static class Extensions { } }

@@ -29,6 +29,7 @@ namespace UnityEngine
         public static Vector2 zero => new Vector2(0, 0);
         public static Vector2 one => new Vector2(1, 1);
         public float magnitude => MathF.Sqrt(x * x + y * y);
+        public float sqrMagnitude => x * x + y * y;
         public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
         public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
         public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
@@ -136,12 +137,16 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>An affine matrix kept as three column vectors and a translation.</summary>
     public struct Matrix4x4
     {
-        public Vector3 T, S; public Quaternion R;
+        public Vector3 X, Y, Z, T;
         public static Matrix4x4 identity => TRS(Vector3.zero, Quaternion.identity, Vector3.one);
-        public static Matrix4x4 TRS(Vector3 t, Quaternion r, Vector3 s) => new Matrix4x4 { T = t, R = r, S = s };
-        public Vector3 MultiplyPoint3x4(Vector3 p) => T + R * Vector3.Scale(S, p);
+        public static Matrix4x4 TRS(Vector3 t, Quaternion r, Vector3 s) => new Matrix4x4 { X = r * Vector3.right * s.x, Y = r * Vector3.up * s.y, Z = r * Vector3.forward * s.z, T = t };
+        public Vector3 MultiplyVector(Vector3 v) => X * v.x + Y * v.y + Z * v.z;
+        public Vector3 MultiplyPoint3x4(Vector3 p) => T + MultiplyVector(p);
+        public Vector3 MultiplyPoint(Vector3 p) => MultiplyPoint3x4(p);
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new Matrix4x4 { X = a.MultiplyVector(b.X), Y = a.MultiplyVector(b.Y), Z = a.MultiplyVector(b.Z), T = a.MultiplyPoint3x4(b.T) };
     }
 
     public struct Color
@@ -156,7 +161,7 @@ namespace UnityEngine
         public static Color yellow => new Color(1, 0.92f, 0.016f, 1);
         public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1);
     }
-    public struct Color32 { public byte r, g, b, a; public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; } }
+    public struct Color32 { public byte r, g, b, a; public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; } public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f); public static implicit operator Color32(Color c) => new Color32((byte)Math.Round(Math.Clamp(c.r, 0, 1) * 255), (byte)Math.Round(Math.Clamp(c.g, 0, 1) * 255), (byte)Math.Round(Math.Clamp(c.b, 0, 1) * 255), (byte)Math.Round(Math.Clamp(c.a, 0, 1) * 255)); }
 
     public struct Rect
     {
@@ -179,6 +184,7 @@ namespace UnityEngine
         public Vector3 max => center + extents;
         public void Encapsulate(Bounds b) { var lo = Vector3.Min(min, b.min); var hi = Vector3.Max(max, b.max); center = (lo + hi) * 0.5f; size = hi - lo; }
         public void Encapsulate(Vector3 p) => Encapsulate(new Bounds(p, Vector3.zero));
+        public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
         public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
     }
 
@@ -246,6 +252,10 @@ namespace UnityEngine
         public static bool GetMouseButton(int b) => false;
         public static bool GetMouseButtonDown(int b) => false;
         public static float GetAxis(string n) => 0;
+        /// <summary>Named game buttons ("Use", "Jump", ...) held or pressed this frame, set by the host.</summary>
+        public static readonly HashSet<string> ButtonsHeld = new HashSet<string>(), ButtonsDown = new HashSet<string>();
+        public static bool GetButtonDown(string n) => ButtonsDown.Contains(n);
+        public static bool GetButton(string n) => ButtonsHeld.Contains(n) || ButtonsDown.Contains(n);
     }
 
     public static class Cursor { public static CursorLockMode lockState; public static bool visible; }
@@ -424,6 +434,8 @@ namespace UnityEngine
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
+        public Matrix4x4 localToWorldMatrix => new Matrix4x4 { X = TransformVector(Vector3.right), Y = TransformVector(Vector3.up), Z = TransformVector(Vector3.forward), T = position };
+        public Matrix4x4 worldToLocalMatrix => new Matrix4x4 { X = InverseTransformVector(Vector3.right), Y = InverseTransformVector(Vector3.up), Z = InverseTransformVector(Vector3.forward), T = InverseTransformPoint(Vector3.zero) };
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
@@ -505,6 +517,7 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => GetComponentsInChildren<T>(false).FirstOrDefault();
         public T GetComponentInChildren<T>(bool inactive) => GetComponentsInChildren<T>(inactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+        public void GetComponentsInChildren<T>(List<T> into) { into.Clear(); into.AddRange(GetComponentsInChildren<T>(false)); }
         public T[] GetComponentsInChildren<T>(bool inactive)
         {
             var list = new List<T>();
@@ -599,13 +612,19 @@ namespace UnityEngine
     // ---------------- rendering-side placeholders (no renderer) ----------------
 
     public class ScriptableObject : Object { public static T CreateInstance<T>() where T : ScriptableObject, new() => new T(); }
-    public class Shader : Object { public static Shader Find(string n) => new Shader { name = n }; }
+    public class Shader : Object { public static Shader Find(string n) => new Shader { name = n }; public bool isSupported => true; }
+    public class RectTransform : Transform { public Vector2 sizeDelta { get; set; } public Vector2 anchoredPosition { get; set; } public Vector2 anchorMin { get; set; } public Vector2 anchorMax { get; set; } public Vector2 pivot { get; set; } }
+    public class Canvas : Behaviour { public static Material GetDefaultCanvasMaterial() => new Material(Shader.Find("UI/Default")); }
+    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public class AnimatorControllerParameter { public string name; public AnimatorControllerParameterType type; }
     public class Texture : Object { public int width { get; protected set; } public int height { get; protected set; } public FilterMode filterMode { get; set; } public TextureWrapMode wrapMode { get; set; } }
     public class Texture2D : Texture
     {
         private Color[] pixels;
         public Texture2D(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
         public Texture2D(int w, int h, TextureFormat f, bool mip) : this(w, h) { }
+        public Texture2D(int w, int h, TextureFormat f, bool mip, bool linear) : this(w, h) { }
+        public void SetPixels32(Color32[] c) => pixels = Array.ConvertAll(c, p => (Color)p);
         public static Texture2D whiteTexture => new Texture2D(4, 4);
         public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
         public Color GetPixel(int x, int y) => pixels[y * width + x];
@@ -631,13 +650,17 @@ namespace UnityEngine
         public static RenderTexture active;
         public RenderTexture(int w, int h, int depth) { width = w; height = h; }
         public RenderTexture(int w, int h, int depth, RenderTextureFormat f) : this(w, h, depth) { }
-        public bool Create() => true;
+        public bool Create() { created = true; return true; }
+        private bool created; public bool IsCreated() => created;
         public void Release() { }
     }
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
+        public Vector2[] vertices => new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1), new Vector2(1, 0) };
+        public Vector2[] uv => vertices;
+        public ushort[] triangles => new ushort[] { 0, 1, 2, 2, 3, 0 };
         public static Sprite Create(Texture2D t, Rect r, Vector2 pivot) => new Sprite { texture = t, rect = r, name = t?.name };
         public static Sprite Create(Texture2D t, Rect r, Vector2 pivot, float ppu) => Create(t, r, pivot);
     }
@@ -656,6 +679,9 @@ namespace UnityEngine
         public void SetFloat(string n, float f) => props[n] = f;
         public bool HasProperty(string n) => true;
         public void EnableKeyword(string k) { }
+        public void DisableKeyword(string k) { }
+        public void SetTextureOffset(string n, Vector2 v) => props[n + "_ST_offset"] = v;
+        public void SetTextureScale(string n, Vector2 v) => props[n + "_ST_scale"] = v;
         public bool SetPass(int p) => true;
     }
     public class Mesh : Object
@@ -666,6 +692,7 @@ namespace UnityEngine
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Bounds bounds { get; set; }
         public void RecalculateNormals() { }
+        public void RecalculateTangents() { }
         public void RecalculateBounds()
         {
             if (vertices.Length == 0) { bounds = default; return; }
@@ -692,7 +719,7 @@ namespace UnityEngine
         }
     }
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
+    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } public Transform[] bones { get; set; } = new Transform[0]; public Transform rootBone { get; set; } }
     public class MeshFilter : Component { public Mesh sharedMesh { get; set; } public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
     public class Camera : Behaviour
     {
@@ -709,6 +736,7 @@ namespace UnityEngine
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public float speed { get; set; } = 1;
+        public AnimatorControllerParameter[] parameters { get; set; } = new AnimatorControllerParameter[0];
         public void SetTrigger(string n) => values[n] = true;
         public void SetTrigger(int id) => values[id.ToString()] = true;
         public void SetBool(string n, bool v) => values[n] = v;
@@ -728,6 +756,7 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
+        public Vector3 linearVelocity { get => velocity; set => velocity = value; }
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
@@ -831,16 +860,18 @@ namespace UnityEngine
 
     public class GUIStyle
     {
+        public TextClipping clipping;
         public TextAnchor alignment; public FontStyle fontStyle; public int fontSize; public bool wordWrap, richText;
         public GUIStyleState normal = new GUIStyleState();
         public RectOffset padding = new RectOffset(), margin = new RectOffset();
         public GUIStyle() { }
         public GUIStyle(GUIStyle other) { if (other != null) { alignment = other.alignment; fontStyle = other.fontStyle; fontSize = other.fontSize; wordWrap = other.wordWrap; richText = other.richText; } }
     }
+    public enum TextClipping { Overflow, Clip }
     public class GUIStyleState { public Color textColor; public Texture2D background; }
     public class RectOffset { public int left, right, top, bottom; public RectOffset() { } public RectOffset(int l, int r, int t, int b) { left = l; right = r; top = t; bottom = b; } }
     public class GUISkin { public GUIStyle label = new GUIStyle(), button = new GUIStyle(), box = new GUIStyle(), window = new GUIStyle(), textField = new GUIStyle(), toggle = new GUIStyle(); public GUIStyle horizontalSlider = new GUIStyle(), horizontalSliderThumb = new GUIStyle(); }
-    public class GUIContent { public string text; public GUIContent(string t) { text = t; } }
+    public class GUIContent { public string text, tooltip; public GUIContent(string t) { text = t; } public GUIContent(string t, string tip) { text = t; tooltip = tip; } }
     public enum EventType { Repaint, Layout, KeyDown, MouseDown, Used }
     public class Event { public static Event current = new Event(); public EventType type = EventType.Repaint; public KeyCode keyCode; public void Use() { type = EventType.Used; } }
 
@@ -864,6 +895,8 @@ namespace UnityEngine
         public static void Box(Rect r, string text, GUIStyle s) => Box(r, text);
         public static bool Button(Rect r, string text) { Drawn.Add("[" + text + "]"); return enabled && Clicks.Remove(text); }
         public static bool Button(Rect r, string text, GUIStyle s) => Button(r, text);
+        public static bool Toggle(Rect r, bool value, string text, GUIStyle s) => Toggle(r, value, text);
+        public static bool Button(Rect r, GUIContent c) => Button(r, c.text);
         public static bool Toggle(Rect r, bool value, string text) { Drawn.Add((value ? "[x] " : "[ ] ") + text); return enabled && Clicks.Remove(text) ? !value : value; }
         public static string TextField(Rect r, string text) => TextField(r, text, 256);
         public static string TextField(Rect r, string text, int max) { Drawn.Add("<" + text + ">"); return Typed.Count > 0 ? TakeTyped(text) : text; }
@@ -888,6 +921,7 @@ namespace UnityEngine
     public static class GUILayout
     {
         public static void Label(string text, params GUILayoutOption[] o) => GUI.Drawn.Add(text);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] o) => GUI.Drawn.Add(text);
         public static bool Button(string text, params GUILayoutOption[] o) => GUI.Button(default, text);
     }
     public class GUILayoutOption { }
@@ -935,7 +969,7 @@ namespace UnityEngine
             foreach (var c in MonoBehaviour.Routines.ToList()) Step(c);
             MonoBehaviour.Routines.RemoveAll(c => c.Done);
             foreach (var m in live) if (m) m.CallMessage("LateUpdate");
-            Input.Down.Clear();
+            Input.Down.Clear(); Input.ButtonsDown.Clear();
         }
         /// <summary>Runs one OnGUI pass and returns the text it drew.</summary>
         public static List<string> Gui()
@@ -955,7 +989,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.UI
 {
-    public class Graphic : Behaviour { public Color color { get; set; } = Color.white; public bool raycastTarget { get; set; } }
+    public class Graphic : Behaviour { public Color color { get; set; } = Color.white; public bool raycastTarget { get; set; } public RectTransform rectTransform => GetComponent<RectTransform>() ?? gameObject.AddComponent<RectTransform>(); }
     public class Image : Graphic { public Sprite sprite { get; set; } }
     public class RawImage : Graphic { public Texture texture { get; set; } public Rect uvRect { get; set; } }
     public class Text : Graphic { public string text { get; set; } }
