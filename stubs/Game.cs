@@ -587,7 +587,6 @@ public class InventoryGui : MonoBehaviour
     public static bool IsVisible() => instance && instance.m_currentContainer;
     public void Show(Container container) { m_currentContainer = container; if (container) container.SetInUse(true); }
     public void Hide() { if (m_currentContainer) m_currentContainer.SetInUse(false); m_currentContainer = null; }
-    public Container Current => m_currentContainer;
 }
 public class Hud : MonoBehaviour { public static Hud instance; private GameObject m_mountPanel; private void Awake() { instance = this; } private void UpdateMount(Player player, float dt) { } }
 public class EnemyHud : MonoBehaviour
@@ -603,7 +602,6 @@ public class EnemyHud : MonoBehaviour
             { var gui = new GameObject("hud"); var name = gui.AddComponent<TMPro.TextMeshProUGUI>(); name.text = c.GetHoverName(); m_huds[c] = new HudData { m_character = c, m_gui = gui, m_name = name }; }
     }
     private void LateUpdate() { UpdateHuds(Player.m_localPlayer, null, Time.deltaTime); }
-    public IEnumerable<string> Lines() { foreach (var h in m_huds.Values) if (h.m_name) yield return h.m_name.text + (h.m_name.transform.childCount > 0 ? " [" + h.m_name.transform.GetChild(0).name + "]" : ""); }
 }
 public class ZSyncAnimation : MonoBehaviour { private readonly Dictionary<string, bool> bools = new Dictionary<string, bool>(); public void SetBool(string name, bool v) { bools[name] = v; } public void SetTrigger(string name) { } public bool GetBool(string name) => bools.TryGetValue(name, out var v) && v; }
 public class ZSFX : MonoBehaviour { private float volume = 1; public void SetVolumeModifier(float v) { volume = v; } public float GetVolumeModifier() => volume; }
@@ -689,12 +687,10 @@ public class ZNetScene : MonoBehaviour
     public GameObject FindInstance(ZDOID id) { var z = ZDOMan.instance.GetZDO(id); var v = FindInstance(z); return v ? v.gameObject : null; }
     internal void Track(ZNetView view) { instances[view.GetZDO()] = view; }
     internal void Forget(ZNetView view) { if (view.GetZDO() != null) instances.Remove(view.GetZDO()); }
-    public IEnumerable<ZNetView> Instances => instances.Values;
     private void CreateObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
     {
         foreach (var z in currentNearObjects) if (FindInstance(z) == null && GetPrefab(z.GetPrefab()) is GameObject p) { ZNetView.Pending = z; UnityEngine.Object.Instantiate(p, z.GetPosition(), z.GetRotation()); ZNetView.Pending = null; }
     }
-    public void CreateNear(List<ZDO> near) => CreateObjects(near, new List<ZDO>());
 }
 public class ZDOMan
 {
@@ -708,7 +704,6 @@ public class ZDOMan
     public void ForceSendZDO(long peer, ZDOID id) { }
     public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
     { int hash = prefab.GetStableHashCode(); foreach (var z in m_objectsByID.Values) if (z.GetPrefab() == hash) zdos.Add(z); index = m_objectsByID.Count; return true; }
-    public IEnumerable<ZDO> All => m_objectsByID.Values;
 }
 public class ZRoutedRpc { }
 public static class ZInput

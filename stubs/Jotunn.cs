@@ -44,7 +44,7 @@ namespace Jotunn.Managers
         {
             if (!piece.PiecePrefab) return false;
             PrefabManager.Instance.AddPrefab(piece.PiecePrefab);
-            var hammer = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(piece.Config?.PieceTable == "_HammerPieceTable" ? "Hammer" : "Hammer") : null;
+            var hammer = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab("Hammer") : null;
             var table = hammer ? hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces : null;
             if (table && !table.m_pieces.Contains(piece.PiecePrefab)) table.m_pieces.Add(piece.PiecePrefab);
             return true;
