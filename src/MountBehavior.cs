@@ -26,7 +26,7 @@ using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
 
 namespace RenbeNor {
-internal sealed class MountFit {
+internal sealed class MountFit : IDisposable {
   internal Transform Frame, Seat, Interaction;
   Transform bone, body;
   GameObject gearModel, bagsModel;
@@ -166,7 +166,7 @@ internal sealed class MountFit {
   /// Seat is destroyed along with its parent Frame. Interaction hangs from the body, so it is
   /// destroyed separately.
   /// </summary>
-  internal void Dispose() { if(Frame) { Frame.gameObject.SetActive(false); UnityEngine.Object.Destroy(Frame.gameObject); } if(Interaction) UnityEngine.Object.Destroy(Interaction.gameObject); }
+  public void Dispose() { if(Frame) { Frame.gameObject.SetActive(false); UnityEngine.Object.Destroy(Frame.gameObject); } if(Interaction) UnityEngine.Object.Destroy(Interaction.gameObject); }
   internal bool HasBone { get { return bone && bone.gameObject.activeInHierarchy && Frame && Seat; } }
   /// <summary>
   /// Returns 0 below the minimum height, for NaN and for infinity, and 0.35 at the minimum, rising

@@ -142,6 +142,17 @@ namespace RenbeNor {
     }
 
     /// <summary>
+    /// A plain box of the given size under parent at position, in wood or, when false, leather.
+    /// It has no collider, so it never blocks the mount or rider.
+    /// </summary>
+    internal static void Block(Transform parent, Vector3 position, Vector3 size, bool wooden) {
+      var block = GameObject.CreatePrimitive(PrimitiveType.Cube); block.name = "Block";
+      UnityEngine.Object.Destroy(block.GetComponent<Collider>()); block.layer = parent.gameObject.layer;
+      block.transform.SetParent(parent, false); block.transform.localPosition = position;
+      block.transform.localScale = size; block.GetComponent<MeshRenderer>().sharedMaterial = wooden ? wood : leather;
+    }
+
+    /// <summary>
     /// Builds a visual under parent, on the parent's layer: tack art where supported, else the
     /// captured riding mesh, else simple blocks. centered is used only on the tack-art path.
     /// </summary>

@@ -259,10 +259,10 @@ internal sealed class MountedControls : MonoBehaviour
             Resolve();
             if (visible)
             {
-                bool bags = !mount.Native && mount.Data.GetString("KT.Bags.v1", "") == "Dordetor_Saddlebags";
+                bool fitted = !mount.Native && mount.Data.GetString("KT.Bags.v1", "") == "Dordetor_Saddlebags";
                 caption = (first ? $"{primary.Value}  Primary     " : "")
                     + (second ? $"{secondary.Value}  Secondary     " : "")
-                    + (bags ? $"{cargo.Value}  Bags" : "");
+                    + (fitted ? $"{cargo.Value}  Bags" : "");
             }
         }
         if (!inputAllowed) return;

@@ -51,24 +51,31 @@ public class Plugin : BaseUnityPlugin
         DirectoryPath = Path.Combine(Paths.ConfigPath, "RenbeNor");
         Directory.CreateDirectory(DirectoryPath);
         HasCompanions = Chainloader.PluginInfos.ContainsKey(Companions);
-        var companion = HasCompanions ? Chainloader.PluginInfos[Companions].Instance?.GetType().Assembly : null;
         harmony = new Harmony(Guid);
-        foreach (var type in new[] { typeof(TamingHover), typeof(ConsumeUpdate), typeof(ConsumeFilter), typeof(ConsumeFed), typeof(TamingUpdate), typeof(SetTamed),
-            typeof(SkillArchive.Load), typeof(SkillArchive.Save), typeof(CreatureSetup), typeof(MountBehavior.Controller) })
+        foreach (var type in new[] { typeof(Hover), typeof(ConsumeUpdate), typeof(ConsumeFilter), typeof(FeedCallback), typeof(TamingTick), typeof(TamedChange),
+            typeof(SkillArchive.Load), typeof(SkillArchive.Save), typeof(CreatureSetup) })
             harmony.PatchAll(type);
         SkillProvider.Register(!HasCompanions);
         BiologyRuntime.Install(harmony); BirthTransactions.Install(); CargoRecovery.Install(); FeedingTrough.Install();
-        MagicRiding.Install(harmony); MigrationPreview.Install(); MountCargo.Install(harmony); MountCargo.Register();
-        MountAccess.Bind(harmony); if (companion != null) MountBook.Bind(harmony, companion);
+        MagicRiding.Install(harmony); MigrationPreview.Install(); MountCargo.Install(harmony);
         MountRuntime.Install(harmony); MountedControls.Install(this, harmony); OffspringProviders.Install();
         PackReview.Install(); PassiveAnimals.Install(harmony); Reproduction.Install(harmony); RideFooting.Install(harmony);
-        RideMobility.Bind(companion?.GetType("Dordetor.Companions.RideBridge")); RideMobility.Install(harmony); RideView.Install(harmony);
-        new Terminal.ConsoleCommand("kt_policy_prepare", "kt_policy_prepare Species... - write a policy migration review bundle", a =>
-            a.Context.AddString(PolicyMigration.Prepare(SpeciesFile, a.Args.Skip(1).ToArray())));
+        RideMobility.Install(harmony); RideView.Install(harmony);
+        new Terminal.ConsoleCommand("kt_policy_prepare", "kt_policy_prepare LegacyFile Bundle Species... - write a review bundle of legacy taming timers", a =>
+            Answer(a, () => PolicyMigration.Prepare(Local(a, 1), SpeciesFile, Local(a, 2), a.Args.Skip(3).ToArray())));
         new Terminal.ConsoleCommand("kt_policy_commit", "kt_policy_commit Bundle [rollback] - swap the reviewed species file in or back", a =>
-            a.Context.AddString(PolicyMigration.Commit(SpeciesFile, a.Length > 1 ? a[1] : "", a.Length > 2 && a[2] == "rollback")));
+            Answer(a, () => PolicyMigration.Commit(SpeciesFile, Local(a, 1), a.Length > 2 && a[2] == "rollback")));
         PrefabManager.OnVanillaPrefabsAvailable += LoadSpecies;
         Log.LogInfo("RenbeNor loaded.");
+    }
+
+    /// <summary>A file named by a command argument, under the plug-in's folder.</summary>
+    private static string Local(Terminal.ConsoleEventArgs a, int i) => Path.Combine(DirectoryPath, a.Length > i ? a[i] : "");
+
+    private static void Answer(Terminal.ConsoleEventArgs a, Func<string> run)
+    {
+        try { a.Context.AddString(run()); }
+        catch (Exception e) { a.Context.AddString(e.GetBaseException().Message); }
     }
 
     /// <summary>Reads the species YAML once the prefabs exist, writing the defaults when it is absent.</summary>
@@ -97,4 +104,10 @@ public class Plugin : BaseUnityPlugin
         BirthTransactions.Clear(); CargoRecovery.Clear(); CreatureSetup.Clear(); MountCargo.Clear(); MountRuntime.Clear();
         MountSettings.Clear(); Reproduction.Clear(); SexHud.Clear(); SkillProvider.ClearWorld(); SpeciesRegistry.Clear();
     }
+}
+
+/// <summary>Applies the [HarmonyPatch] class given, and only that class.</summary>
+internal static class HarmonyTypes
+{
+    internal static void PatchAll(this Harmony harmony, Type type) => harmony.CreateClassProcessor(type).Patch();
 }

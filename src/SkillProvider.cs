@@ -82,6 +82,16 @@ namespace RenbeNor
                     Plugin.Log.LogWarning("KT owns fallback XP. This KC build has no external fallback-level adapter.");
             }
         }
+        /// <summary>
+        /// Binds a public static method with exactly these parameter types; false when it is
+        /// missing or its signature does not fit T.
+        /// </summary>
+        private static bool Bind<T>(Type type, string name, Type[] parameters, out T method) where T : Delegate
+        {
+            var info = type.GetMethod(name, BindingFlags.Public | BindingFlags.Static, null, parameters, null);
+            method = info == null ? null : Delegate.CreateDelegate(typeof(T), info, false) as T;
+            return method != null;
+        }
         internal static float Level(Player p)
         {
             if (!p || Id == 0) return 0;

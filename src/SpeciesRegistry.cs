@@ -8,7 +8,6 @@
  * tab-separated catalogs.
  */
 using BepInEx;
-using SharedUtils;
 using System;
 using System.Collections.Generic;
 using System.IO;

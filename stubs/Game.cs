@@ -53,7 +53,8 @@ public static class ZDOVars
         s_user = H("user"), s_inUse = H("InUse"), s_items = H("items"), s_creator = H("creator"), s_stamina = H("stamina"),
         s_haveSaddleHash = H("HaveSaddle"), s_spawnTime = H("spawntime"), s_lovePoints = H("lovePoints"), s_pregnant = H("pregnant"),
         s_growStart = H("GrowStart"), s_addedDefaultItems = H("addedDefaultItems"), s_creatorName = H("creatorName"), s_seed = H("seed"),
-        s_inBed = H("inBed"), s_offset = H("offset"), s_sex = H("sex");
+        s_inBed = H("inBed"), s_offset = H("offset"), s_sex = H("sex"), s_playerID = H("playerID"), s_haveTargetHash = H("haveTarget"),
+        s_tamedName = H("TamedName"), s_itemData = H("itemData");
     private static int H(string s) => s.GetStableHashCode();
 }
 
@@ -219,8 +220,10 @@ public class Character : MonoBehaviour, Hoverable
     protected virtual void OnDeath() { GetComponent<Tameable>()?.OnDeath(); }
     public void RPC_SetTamed(long sender, bool tamed) { if (IsTamed() == tamed) return; SetTamed(tamed); }
 }
+public class EffectList { public GameObject[] Create(Vector3 position, Quaternion rotation) => new GameObject[0]; }
 public class Humanoid : Character
 {
+    public EffectList m_consumeItemEffects = new EffectList();
     public GameObject[] m_defaultItems = new GameObject[0], m_randomWeapon = new GameObject[0], m_randomShield = new GameObject[0];
     protected Inventory m_inventory; protected ItemDrop.ItemData m_currentWeapon; protected float m_lastAttack = -1000;
     public override void Awake() { base.Awake(); m_inventory = new Inventory("Inventory", 8, 4); }
@@ -237,7 +240,7 @@ public class Player : Humanoid
     public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
     public static Player m_localPlayer;
     private static readonly List<Player> players = new List<Player>();
-    public long PlayerID = 1;
+    public long PlayerID = 1; public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     private Vector3 m_detachOffset; private GameObject m_hovering; private RaycastHit[] m_raycastHoverHits = new RaycastHit[64];
     private ZSyncAnimation m_zanim; private string m_attachAnimation = ""; private IDoodadController m_doodadController; private Transform m_attachPoint;
     private Skills m_skills; private PieceTable m_buildPieces; public float m_maxCarryWeight = 300;
@@ -251,6 +254,7 @@ public class Player : Humanoid
     public GameObject GetHoverObject() => m_hovering;
     public void SetHoverObject(GameObject go) { m_hovering = go; }
     public Skills GetSkills() => m_skills;
+    public void RaiseSkill(Skills.SkillType skill, float value = 1) { if (m_skills) m_skills.RaiseSkill(skill, value); }
     public float GetSkillFactor(Skills.SkillType skill) => m_skills ? m_skills.GetSkillFactor(skill) : 0;
     public override float GetSkillLevel(Skills.SkillType skill) => m_skills ? m_skills.GetSkillLevel(skill) : 0;
     public float GetMaxCarryWeight() => m_maxCarryWeight;
@@ -289,8 +293,8 @@ public class PlayerController : MonoBehaviour { private bool TakeInput(bool look
 public class BaseAI : MonoBehaviour
 {
     public bool m_randomFly;
-    protected Tameable m_tamable; protected Character m_character; protected ZNetView m_nview;
-    public virtual void Awake() { m_tamable = GetComponent<Tameable>(); m_character = GetComponent<Character>(); m_nview = GetComponent<ZNetView>(); }
+    protected Tameable m_tamable; protected Character m_character; protected ZNetView m_nview; protected ZSyncAnimation m_animator;
+    public virtual void Awake() { m_tamable = GetComponent<Tameable>(); m_character = GetComponent<Character>(); m_nview = GetComponent<ZNetView>(); m_animator = GetComponent<ZSyncAnimation>(); }
     public bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
         var d = point - transform.position; d.y = 0;
@@ -304,6 +308,15 @@ public class BaseAI : MonoBehaviour
     public bool IsEnemy(Character other) => other && other != m_character && !other.IsTamed() && !other.IsPlayer();
     public bool CanSeeTarget(Character target) => target;
     public virtual Character GetTargetCreature() => null;
+    /// <summary>The game's AI step runs from the physics step; the base part only asks whether this peer drives the creature.</summary>
+    public void FixedUpdate() => UpdateAI(Time.fixedDeltaTime);
+    public virtual bool UpdateAI(float dt) => m_nview && m_nview.IsValid() && m_nview.IsOwner();
+    public TimeSpan GetTimeSinceSpawned()
+    {
+        var z = m_nview ? m_nview.GetZDO() : null; if (z == null) return TimeSpan.Zero;
+        long t = z.GetLong(ZDOVars.s_spawnTime, 0); if (t == 0) { t = ZNet.instance.GetTime().Ticks; z.Set(ZDOVars.s_spawnTime, t); }
+        return ZNet.instance.GetTime() - new DateTime(t);
+    }
 }
 public class MonsterAI : BaseAI
 {
@@ -319,8 +332,11 @@ public class MonsterAI : BaseAI
         if (!m_consumeTarget) return false;
         if (MoveTo(dt, m_consumeTarget.transform.position, m_consumeRange, false))
         {
+            m_consumeTarget.GetComponent<ZNetView>()?.Destroy();
             m_onConsumedItem?.Invoke(m_consumeTarget);
-            m_consumeTarget.GetComponent<ZNetView>()?.Destroy(); m_consumeTarget = null;
+            if (humanoid) humanoid.m_consumeItemEffects.Create(transform.position, Quaternion.identity);
+            m_animator?.SetTrigger("consume");
+            m_consumeTarget = null;
         }
         return true;
     }
@@ -331,7 +347,13 @@ public class MonsterAI : BaseAI
         return best;
     }
     public bool CanConsume(ItemDrop.ItemData item) { foreach (var i in m_consumeItems) if (i && i.m_itemData.m_shared.m_name == item.m_shared.m_name) return true; return false; }
-    public void UpdateAI(float dt) { UpdateTarget(m_character as Humanoid, dt, out _, out _); if (!UpdateConsumeItem(m_character as Humanoid, dt)) SelectBestAttack(m_character as Humanoid, dt); }
+    public override bool UpdateAI(float dt)
+    {
+        if (!base.UpdateAI(dt)) return false;
+        UpdateTarget(m_character as Humanoid, dt, out _, out _);
+        if (!UpdateConsumeItem(m_character as Humanoid, dt)) SelectBestAttack(m_character as Humanoid, dt);
+        return true;
+    }
     public ItemDrop.ItemData SelectBestAttack(Humanoid humanoid, float dt) => humanoid ? humanoid.GetCurrentWeapon() : null;
     public bool DoAttack(Character target, bool isFriend) { m_timeSinceAttacking = 0; return m_character is Humanoid h && h.StartAttack(target, false); }
     public void UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget) { canHearTarget = canSeeTarget = false; }
@@ -443,7 +465,7 @@ public class EggGrow : MonoBehaviour
 }
 public class Container : MonoBehaviour, Interactable, Hoverable
 {
-    public string m_name = "Chest"; public int m_width = 3, m_height = 2; public GameObject m_open, m_closed; public bool m_autoDestroyEmpty;
+    public string m_name = "Chest"; public int m_width = 3, m_height = 2; public GameObject m_open, m_closed; public bool m_autoDestroyEmpty, m_checkGuardStone;
     protected Inventory m_inventory; protected ZNetView m_nview; protected bool m_inUse;
     private void Awake() { m_nview = GetComponentInParent<ZNetView>(); m_inventory = new Inventory(m_name, m_width, m_height); m_inventory.m_onChanged += Save; Load(); }
     public Inventory GetInventory() { if (m_inventory == null) Awake(); return m_inventory; }
@@ -492,6 +514,7 @@ public class ItemDrop : MonoBehaviour, Hoverable
     {
         public enum ItemType { None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7, Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24 }
         public enum AiTarget { Enemy, FriendHurt, Friend }
+        public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[0] : null;
         public class SharedData
         {
             public string m_name = "", m_description = ""; public ItemType m_itemType = ItemType.Material; public int m_maxStackSize = 1, m_maxQuality = 1;
@@ -615,7 +638,7 @@ public class Piece : MonoBehaviour
     public Sprite m_icon; public string m_name = ""; public bool m_enabled = true; public PieceCategory m_category; public PieceUsage m_usage; public CraftingStation m_craftingStation;
     public enum PieceUsage { None = 0, Misc = 1, Storage = 2, Furniture = 4 }
 }
-public class PieceTable : MonoBehaviour { public List<GameObject> m_pieces = new List<GameObject>(); }
+public class PieceTable : MonoBehaviour { public List<GameObject> m_pieces = new List<GameObject>(); public List<Piece> m_availablePieces => m_pieces.ConvertAll(p => p.GetComponent<Piece>()); }
 public class CharacterDrop : MonoBehaviour { public class Drop { public GameObject m_prefab; public int m_amountMin = 1, m_amountMax = 1; public float m_chance = 1; } public List<Drop> m_drops = new List<Drop>(); }
 public class CraftingStation : MonoBehaviour { public string m_name = ""; }
 public class Recipe : ScriptableObject { }

@@ -22,6 +22,11 @@ namespace Jotunn.Managers
             if (!source) return null;
             var copy = UnityEngine.Object.Instantiate(source); copy.name = name; copy.IsTemplate = true; return copy;
         }
+        public GameObject CreateEmptyPrefab(string name, bool addMesh = true)
+        {
+            var prefab = addMesh ? GameObject.CreatePrimitive(PrimitiveType.Cube) : new GameObject(name);
+            prefab.name = name; prefab.IsTemplate = true; prefab.AddComponent<ZNetView>(); return prefab;
+        }
         public void AddPrefab(GameObject prefab) { prefab.IsTemplate = true; ZNetScene.instance?.AddPrefab(prefab); }
     }
     public class ItemManager

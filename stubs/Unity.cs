@@ -83,6 +83,7 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Vector3 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y, z);
         public override string ToString() => $"({x:0.00}, {y:0.00}, {z:0.00})";
+        public string ToString(string format) => $"({x.ToString(format)}, {y.ToString(format)}, {z.ToString(format)})";
     }
 
     public struct Vector4 { public float x, y, z, w; public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; } }
@@ -860,11 +861,12 @@ namespace UnityEngine
 
     public class GUIStyle
     {
+        public GUIStyle() { }
+        public static implicit operator GUIStyle(string name) => new GUIStyle();
         public TextClipping clipping;
         public TextAnchor alignment; public FontStyle fontStyle; public int fontSize; public bool wordWrap, richText;
         public GUIStyleState normal = new GUIStyleState();
         public RectOffset padding = new RectOffset(), margin = new RectOffset();
-        public GUIStyle() { }
         public GUIStyle(GUIStyle other) { if (other != null) { alignment = other.alignment; fontStyle = other.fontStyle; fontSize = other.fontSize; wordWrap = other.wordWrap; richText = other.richText; } }
     }
     public enum TextClipping { Overflow, Clip }
@@ -891,6 +893,7 @@ namespace UnityEngine
         public static void Label(Rect r, string text) => Drawn.Add(text);
         public static void Label(Rect r, string text, GUIStyle s) => Drawn.Add(text);
         public static void Label(Rect r, Texture t) { }
+        public static void Label(Rect r, GUIContent c) => Drawn.Add(c.text);
         public static void Box(Rect r, string text) { if (!string.IsNullOrEmpty(text)) Drawn.Add(text); }
         public static void Box(Rect r, string text, GUIStyle s) => Box(r, text);
         public static bool Button(Rect r, string text) { Drawn.Add("[" + text + "]"); return enabled && Clicks.Remove(text); }
