@@ -1,11 +1,12 @@
 /*
  * The brain that PassiveAnimals puts in place of an enabled passive species' AnimalAI. It is a
- * MonsterAI, so the species' diet, taming and riding code treats it like any tame's brain, but its
- * step runs only the base AI (tick) and its meals; PassiveAnimals' patches keep MonsterAI's target,
- * attack and weapon code from ever running for it. RideHandling also steps a ridden brain through
- * tick when it takes over from the vanilla AI.
+ * MonsterAI, so the species' diet, taming and riding code treats it like any tame's brain, while
+ * PassiveAnimals' patches keep MonsterAI's target, attack and weapon code from running for it.
+ * tick runs only the base AI's step; RideHandling steps a ridden brain through it when it takes
+ * over from the vanilla AI.
  */
 using System;
+using System.Reflection.Emit;
 using HarmonyLib;
 
 namespace RenbeNor
@@ -13,14 +14,16 @@ namespace RenbeNor
     internal sealed class PassiveBrain : MonsterAI
     {
         /// <summary>BaseAI.UpdateAI called without the virtual dispatch, so no subclass's combat step runs.</summary>
-        internal static readonly Func<MonsterAI, float, bool> tick = AccessTools.MethodDelegate<Func<MonsterAI, float, bool>>(
-            AccessTools.DeclaredMethod(typeof(BaseAI), nameof(BaseAI.UpdateAI)), null, false);
+        internal static readonly Func<BaseAI, float, bool> tick = Base();
 
-        public override bool UpdateAI(float dt)
+        private static Func<BaseAI, float, bool> Base()
         {
-            if (!tick(this, dt)) return false;
-            UpdateConsumeItem(m_character as Humanoid, dt);
-            return true;
+            var method = new DynamicMethod("PassiveTick", typeof(bool), new[] { typeof(BaseAI), typeof(float) }, typeof(PassiveBrain), true);
+            ILGenerator il = method.GetILGenerator();
+            il.Emit(OpCodes.Ldarg_0); il.Emit(OpCodes.Ldarg_1);
+            il.Emit(OpCodes.Call, AccessTools.DeclaredMethod(typeof(BaseAI), nameof(BaseAI.UpdateAI)));
+            il.Emit(OpCodes.Ret);
+            return (Func<BaseAI, float, bool>)method.CreateDelegate(typeof(Func<BaseAI, float, bool>));
         }
     }
 }

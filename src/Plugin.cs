@@ -82,7 +82,7 @@ public class Plugin : BaseUnityPlugin
     private void LoadSpecies()
     {
         if (!File.Exists(SpeciesFile))
-            WriteFile(SpeciesFile, Standalone.ExpandSpecies("", ZNetScene.instance.GetPrefabNames(), Standalone.CanAdd));
+            WriteFile(SpeciesFile, Standalone.ExpandSpecies("schemaVersion: 1\nspecies: {}\n", ZNetScene.instance.GetPrefabNames(), Standalone.CanAdd));
         SpeciesRegistry.Resolve(File.ReadAllText(SpeciesFile), true);
         if (ZNet.instance && ZNet.instance.IsServer()) MountSettings.LoadHost();
         PackReview.FirstCatalog();

@@ -24,7 +24,7 @@ namespace RenbeNor
     {
         internal const string BesId = "balrond.astafaraios.BalrondExtraSkills";
         internal const int BesSkill = 15008;
-        internal const int DordetorSkill = 532355178;
+        internal const int DordetorSkill = 417915434;
         /// <summary>
         /// Zero means no skill was adopted, and Level then returns 0 for every player.
         /// </summary>

@@ -67,6 +67,8 @@ public class ZDO
     private readonly Dictionary<int, object> values = new Dictionary<int, object>();
     private T Get<T>(int key, T fallback) => values.TryGetValue(key, out var v) && v is T t ? t : fallback;
     private void Put(int key, object v) { values[key] = v; DataRevision++; }
+    /// <summary>The stored value under a key name, for the host's printout.</summary>
+    public object Raw(string key) => values.TryGetValue(key.GetStableHashCode(), out var v) ? v : null;
     public ZDO(ZDOID id) { m_uid = id; }
     public int GetInt(int key, int d = 0) => Get(key, d);
     public int GetInt(string key, int d = 0) => GetInt(key.GetStableHashCode(), d);
@@ -322,7 +324,7 @@ public class MonsterAI : BaseAI
 {
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>(); public float m_consumeSearchInterval = 10, m_consumeSearchRange = 5, m_consumeRange = 2, m_minAttackInterval;
     public bool m_fleeIfNotAlerted; public Action<ItemDrop> m_onConsumedItem;
-    private ItemDrop m_consumeTarget; private float m_timeSinceAttacking; private float m_consumeSearchTimer; private Character m_targetCreature;
+    private ItemDrop m_consumeTarget; private float m_timeSinceAttacking; private float m_consumeSearchTimer; private Character m_targetCreature; private StaticTarget m_targetStatic;
     public override Character GetTargetCreature() => m_targetCreature;
     public bool UpdateConsumeItem(Humanoid humanoid, float dt)
     {
@@ -552,7 +554,7 @@ public class Inventory
     private readonly List<ItemDrop.ItemData> items = new List<ItemDrop.ItemData>(); private readonly int width, height; public string m_name;
     public Action m_onChanged;
     public Inventory(string name, int w, int h) { m_name = name; width = w; height = h; }
-    private void Changed() => m_onChanged?.Invoke();
+    private void Changed(bool sendChanged = true, bool updateWeight = true) => m_onChanged?.Invoke();
     public int GetWidth() => width; public int GetHeight() => height;
     public List<ItemDrop.ItemData> GetAllItems() => items;
     public int NrOfItems() => items.Count;
@@ -600,9 +602,10 @@ public class Attack
 {
     public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
     public AttackType m_attackType; public bool m_bowDraw; public string m_attackAnimation = ""; public int m_attackChainLevels; public int m_attackRandomAnimations; public float m_attackStamina = 10;
+    private Humanoid m_character;
     private float GetAttackStamina() => m_attackStamina;
 }
-public class GameCamera : MonoBehaviour { public static GameCamera instance; private void Awake() { instance = this; } private Vector3 GetOffsetedEyePos() => Player.m_localPlayer ? Player.m_localPlayer.transform.position + Vector3.up * 1.6f : Vector3.zero; private void UpdateCameraShake(float dt) { } }
+public class GameCamera : MonoBehaviour { public static GameCamera instance; private Vector3 m_currentBaseOffset; private bool m_freeFly; private void Awake() { instance = this; } private Vector3 GetOffsetedEyePos() => Player.m_localPlayer ? Player.m_localPlayer.transform.position + Vector3.up * 1.6f : Vector3.zero; private void UpdateCameraShake(float dt) { } }
 public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance; private Container m_currentContainer;

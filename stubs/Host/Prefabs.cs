@@ -1,0 +1,78 @@
+// Host program: the game's prefabs that the plug-in looks up or works on, as plain objects with
+// the game's components (stand-ins, no art). Not the game's data.
+using System.Collections.Generic;
+using UnityEngine;
+
+internal static class Prefabs
+{
+    internal static void Make()
+    {
+        foreach (var food in new[] { "RawMeat", "NeckTail", "DeerMeat", "Raspberry", "Blueberries", "Mushroom", "Carrot", "Turnip", "Dandelion",
+            "Thistle", "Acorn", "Barley", "Cloudberry", "FishRaw", "CookedMeat", "NeckTailGrilled", "Honey", "BeechSeeds",
+            "CookedDeerMeat", "CookedWolfMeat", "CookedAsksvinMeat", "CookedMooseMeat", "FishCooked", "Sausages", "LoxMeat", "RoyalJelly" })
+            Item(food, ItemDrop.ItemData.ItemType.Consumable, 50);
+        foreach (var material in new[] { "LeatherScraps", "Wood", "DeerHide", "Resin", "BronzeNails", "Coal", "CopperOre", "IronOre", "SilverOre" })
+            Item(material, ItemDrop.ItemData.ItemType.Material, 50);
+        var saddle = Item("SaddleLox", ItemDrop.ItemData.ItemType.Utility, 1);
+        var cube = new GameObject("Cube"); cube.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "saddle" }; cube.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+        cube.transform.SetParent(Child(saddle, "attach"), false);
+        Item("ChickenEgg", ItemDrop.ItemData.ItemType.Material, 20).AddComponent<EggGrow>();
+        var hammer = Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1);
+        var table = Add(new GameObject("_HammerPieceTable")).AddComponent<PieceTable>();
+        hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
+        var chest = Piece("piece_chest_wood", "$piece_chest_wood", table);
+        chest.AddComponent<Container>().m_name = "$piece_chest_wood";
+        Piece("piece_workbench", "$piece_workbench", table).AddComponent<CraftingStation>().m_name = "$piece_workbench";
+
+        Creature("Boar", true, "RawMeat"); Creature("Wolf", true, "RawMeat"); Creature("Lox", true, "Cloudberry");
+        Creature("Neck", false, "NeckTail"); Creature("Greydwarf", false, "Resin");
+        var deer = Add(new GameObject("Deer"));
+        deer.AddComponent<ZNetView>(); deer.AddComponent<Character>(); deer.AddComponent<ZSyncAnimation>(); deer.AddComponent<CapsuleCollider>();
+        deer.AddComponent<AnimalAI>();
+
+        var player = Add(new GameObject("Player"));
+        player.AddComponent<ZNetView>(); player.AddComponent<Player>(); player.AddComponent<CapsuleCollider>();
+    }
+
+    private static GameObject Add(GameObject prefab)
+    {
+        prefab.IsTemplate = true;
+        ZNetScene.instance.AddPrefab(prefab);
+        return prefab;
+    }
+
+    private static Transform Child(GameObject parent, string name)
+    {
+        var child = new GameObject(name).transform; child.SetParent(parent.transform, false); return child;
+    }
+
+    private static GameObject Item(string name, ItemDrop.ItemData.ItemType type, int stack)
+    {
+        var prefab = Add(new GameObject(name));
+        prefab.AddComponent<ZNetView>();
+        var shared = prefab.AddComponent<ItemDrop>().m_itemData.m_shared;
+        shared.m_name = "$item_" + name.ToLower(); shared.m_itemType = type; shared.m_maxStackSize = stack;
+        prefab.GetComponent<ItemDrop>().m_itemData.m_dropPrefab = prefab;
+        ObjectDB.instance.m_items.Add(prefab);
+        return prefab;
+    }
+
+    private static GameObject Piece(string name, string label, PieceTable table)
+    {
+        var prefab = Add(new GameObject(name));
+        prefab.AddComponent<ZNetView>(); prefab.AddComponent<Piece>().m_name = label; prefab.AddComponent<BoxCollider>();
+        table.m_pieces.Add(prefab);
+        return prefab;
+    }
+
+    /// <summary>A fighting creature: a Humanoid with a MonsterAI that eats one food; tameable ones also breed.</summary>
+    private static void Creature(string name, bool tameable, string food)
+    {
+        var prefab = Add(new GameObject(name));
+        prefab.AddComponent<ZNetView>(); prefab.AddComponent<ZSyncAnimation>(); prefab.AddComponent<CapsuleCollider>(); prefab.AddComponent<Rigidbody>();
+        prefab.AddComponent<Humanoid>().m_name = "$enemy_" + name.ToLower();
+        prefab.AddComponent<MonsterAI>().m_consumeItems = new List<ItemDrop> { ObjectDB.instance.GetItemPrefab(food).GetComponent<ItemDrop>() };
+        if (!tameable) return;
+        prefab.AddComponent<Tameable>(); prefab.AddComponent<Procreation>();
+    }
+}

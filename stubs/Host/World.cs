@@ -1,0 +1,121 @@
+// Host program (stand-in of the game and its loader): makes a world with the game's prefabs,
+// loads the plug-in as BepInEx does, runs frames and takes typed lines. Not the real game.
+using BepInEx;
+using BepInEx.Bootstrap;
+using Jotunn.Managers;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
+public static class World
+{
+    public static Terminal Console;
+    public static Player Player;
+    private static readonly Dictionary<string, GameObject> named = new Dictionary<string, GameObject>();
+    private static int spawned;
+
+    /// <summary>Starts once per process: the world, the loader, then the game's prefabs event.</summary>
+    public static void Start(string root = null)
+    {
+        if (Console) return;
+        Paths.BepInExRootPath = root ?? Path.Combine(Path.GetTempPath(), "host-bepinex-" + Environment.ProcessId);
+        new ZDOMan();
+        var world = new GameObject("_World");
+        world.AddComponent<ZNet>(); world.AddComponent<ZNetScene>(); world.AddComponent<ObjectDB>(); world.AddComponent<ZoneSystem>();
+        world.AddComponent<GameCamera>(); world.AddComponent<Hud>(); world.AddComponent<EnemyHud>(); world.AddComponent<InventoryGui>();
+        Console = world.AddComponent<Terminal>();
+        new Terminal.ConsoleCommand("help", "List the console commands", a =>
+        { foreach (var c in Terminal.commands.Values) a.Context.AddString(c.Command + " - " + c.Description); });
+        Prefabs.Make();
+        Load(typeof(RenbeNor.Plugin).Assembly);
+        PrefabManager.RaiseVanillaPrefabsAvailable();
+        Player = Spawn("Player", Vector3.zero).GetComponent<Player>();
+        Player.m_localPlayer = Player;
+        Frames(0.2f);
+    }
+
+    /// <summary>The loader's part: every BepInPlugin class in the assembly is added to a manager object and listed.</summary>
+    private static void Load(Assembly assembly)
+    {
+        var manager = new GameObject("BepInEx_Manager");
+        foreach (var type in assembly.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
+        {
+            var meta = type.GetCustomAttribute<BepInPlugin>();
+            var plugin = (BaseUnityPlugin)manager.AddComponent(type);
+            Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Instance = plugin, Metadata = meta };
+        }
+    }
+
+    public static GameObject Spawn(string prefab, Vector3 at, bool tamed = false)
+    {
+        var template = ZNetScene.instance.GetPrefab(prefab) ?? throw new ArgumentException("No prefab " + prefab);
+        var made = UnityEngine.Object.Instantiate(template, at, Quaternion.identity);
+        if (tamed && made.GetComponent<Character>() is Character c) c.SetTamed(true);
+        string name = prefab + "#" + ++spawned;
+        named[name] = made;
+        return made;
+    }
+
+    public static GameObject Find(string name) => named.TryGetValue(name, out var g) && g ? g : null;
+    public static string NameOf(GameObject g) => named.FirstOrDefault(p => p.Value == g).Key;
+
+    /// <summary>Runs frames of 0.05 s for the given seconds; the world's clock runs with them.</summary>
+    public static void Frames(float seconds)
+    {
+        for (float t = 0; t < seconds; t += 0.05f)
+        {
+            ZNet.instance.TimeSeconds += 0.05;
+            HostLoop.Frame(0.05f);
+        }
+    }
+
+    /// <summary>Runs one typed line: a host verb, else a console command.</summary>
+    public static void Run(string line)
+    {
+        var a = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (a.Length == 0 || a[0].StartsWith("#")) return;
+        try
+        {
+            switch (a[0])
+            {
+                case "spawn":
+                    var at = Player.transform.position + new Vector3(a.Length > 3 ? float.Parse(a[a.Length - 2]) : 2, 0, a.Length > 3 ? float.Parse(a[a.Length - 1]) : 0);
+                    var g = Spawn(a[1], at, a.Contains("tamed"));
+                    Say(NameOf(g) + " at " + at); break;
+                case "give":
+                    var item = ObjectDB.instance.GetItemPrefab(a[1]).GetComponent<ItemDrop>().m_itemData.Clone();
+                    item.m_dropPrefab = ObjectDB.instance.GetItemPrefab(a[1]); item.m_stack = a.Length > 2 ? int.Parse(a[2]) : 1;
+                    Say(Player.GetInventory().AddItem(item) ? "Given " + item.m_stack + " " + a[1] : "Inventory full"); break;
+                case "aim": Player.SetHoverObject(Find(a[1])); Say("Aiming at " + a[1]); break;
+                case "interact": Say("Interact: " + Player.Interact(Player.GetHoverObject(), false, a.Contains("alt"))); break;
+                case "use":
+                    var held = Player.GetInventory().GetAllItems().Find(i => i.m_dropPrefab && i.m_dropPrefab.name == a[1]);
+                    Say("Use: " + (held != null && (Hovered<Interactable>()?.UseItem(Player, held) ?? false))); break;
+                case "press": Input.Down.Add((KeyCode)Enum.Parse(typeof(KeyCode), a[1], true)); Input.Held.Add((KeyCode)Enum.Parse(typeof(KeyCode), a[1], true)); Frames(0.05f); Input.Held.Clear(); break;
+                case "click": GUI.Clicks.Add(string.Join(" ", a.Skip(1))); Frames(0.05f); break;
+                case "move": (a.Length > 3 ? Find(a[3]).transform : Player.transform).position = new Vector3(float.Parse(a[1]), 0, float.Parse(a[2])); break;
+                case "wait": Frames(float.Parse(a[1])); break;
+                case "show": Show(); break;
+                case "zdo": foreach (var key in a.Skip(2)) Say(key + " = " + Find(a[1]).GetComponent<ZNetView>().GetZDO().Raw(key)); break;
+                default: Console.TryRunCommand(line); break;
+            }
+        }
+        catch (Exception e) { Say("Host: " + e.GetBaseException().Message); }
+    }
+
+    private static T Hovered<T>() where T : class => Player.GetHoverObject()?.GetComponentInParent<T>();
+
+    /// <summary>What the screen shows: hover text, the GUI drawn in the last frame, and centre messages.</summary>
+    private static void Show()
+    {
+        Say("Hover: " + (Hovered<Hoverable>()?.GetHoverText() ?? "(nothing)"));
+        foreach (var text in HostLoop.Gui()) Say("GUI: " + text);
+        foreach (var text in MessageHud.Shown) Say("Message: " + text);
+        MessageHud.Shown.Clear();
+    }
+
+    private static void Say(string text) => System.Console.WriteLine(text);
+}

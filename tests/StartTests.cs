@@ -1,0 +1,19 @@
+using RenbeNor;
+using Xunit;
+
+/// <summary>Every test that needs the running plug-in shares one host world, started the way the loader starts it.</summary>
+[CollectionDefinition("world")]
+public class WorldCollection { }
+
+[Collection("world")]
+public class StartTests
+{
+    [Fact]
+    public void TheLoaderStartsThePluginAndItBecomesReady()
+    {
+        World.Start();
+        Assert.True(Plugin.Ready);
+        Assert.True(SpeciesRegistry.Count > 0);
+        Assert.Contains("kt_riding", Terminal.commands.Keys);
+    }
+}
