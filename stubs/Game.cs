@@ -183,7 +183,7 @@ public class Character : MonoBehaviour, Hoverable
     public virtual void Start() { }
     public virtual void OnDestroy() { all.Remove(this); }
     private ZDO Z => m_nview ? m_nview.GetZDO() : null;
-    public virtual string GetHoverText() => "";
+    public virtual string GetHoverText() { var tame = GetComponent<Tameable>(); return tame ? tame.GetHoverText() : ""; }
     public virtual string GetHoverName() => m_name;
     public virtual bool IsTamed() => Z != null ? Z.GetBool(ZDOVars.s_tamed) : m_tamed;
     public void SetTamed(bool tamed) { m_tamed = tamed; Z?.Set(ZDOVars.s_tamed, tamed); }
@@ -371,6 +371,7 @@ public class Tameable : MonoBehaviour, Interactable
     {
         m_character = GetComponent<Character>(); m_monsterAI = GetComponent<MonsterAI>(); m_nview = GetComponent<ZNetView>();
         if (m_monsterAI) m_monsterAI.m_onConsumedItem = OnConsumedItem;
+        InvokeRepeating(nameof(TamingUpdate), 3f, 3f);
     }
     private ZDO Z => m_nview ? m_nview.GetZDO() : null;
     public bool IsTamed() => m_character && m_character.IsTamed();
@@ -681,7 +682,7 @@ public class Terminal : MonoBehaviour
     }
 }
 public class MessageHud : MonoBehaviour { public enum MessageType { TopLeft = 1, Center = 2 } public static readonly List<string> Shown = new List<string>(); public static void Show(string msg) { Shown.Add(msg); Console.WriteLine("[message] " + msg); } }
-public class Localization { public static Localization instance = new Localization(); public string Localize(string text) => (text ?? "").TrimStart('$'); }
+public class Localization { public static Localization instance = new Localization(); public string Localize(string text) => (text ?? "").Replace("$", ""); }
 public class ZNetPeer { public long m_uid; public Socket m_socket = new Socket(); public bool IsReady() => true; public class Socket { public string GetHostName() => "localhost"; } }
 public class ZNet : MonoBehaviour
 {

@@ -15,7 +15,7 @@ public static class World
     public static Terminal Console;
     public static Player Player;
     private static readonly Dictionary<string, GameObject> named = new Dictionary<string, GameObject>();
-    private static int spawned;
+    private static readonly Dictionary<string, int> counts = new Dictionary<string, int>();
 
     /// <summary>Starts once per process: the world, the loader, then the game's prefabs event.</summary>
     public static void Start(string root = null)
@@ -54,9 +54,16 @@ public static class World
         var template = ZNetScene.instance.GetPrefab(prefab) ?? throw new ArgumentException("No prefab " + prefab);
         var made = UnityEngine.Object.Instantiate(template, at, Quaternion.identity);
         if (tamed && made.GetComponent<Character>() is Character c) c.SetTamed(true);
-        string name = prefab + "#" + ++spawned;
-        named[name] = made;
+        Name(prefab, made);
         return made;
+    }
+
+    /// <summary>Names an object Prefab#n, counting per prefab, so lines can refer to it.</summary>
+    private static string Name(string prefab, GameObject made)
+    {
+        counts[prefab] = counts.TryGetValue(prefab, out int n) ? n + 1 : 1;
+        named[prefab + "#" + counts[prefab]] = made;
+        return prefab + "#" + counts[prefab];
     }
 
     public static GameObject Find(string name) => named.TryGetValue(name, out var g) && g ? g : null;
@@ -89,6 +96,10 @@ public static class World
                     var item = ObjectDB.instance.GetItemPrefab(a[1]).GetComponent<ItemDrop>().m_itemData.Clone();
                     item.m_dropPrefab = ObjectDB.instance.GetItemPrefab(a[1]); item.m_stack = a.Length > 2 ? int.Parse(a[2]) : 1;
                     Say(Player.GetInventory().AddItem(item) ? "Given " + item.m_stack + " " + a[1] : "Inventory full"); break;
+                case "drop":
+                    var prefab = ObjectDB.instance.GetItemPrefab(a[1]);
+                    var dropped = ItemDrop.DropItem(prefab.GetComponent<ItemDrop>().m_itemData.Clone(), a.Length > 2 ? int.Parse(a[2]) : 1, Player.transform.position + Player.transform.forward, Quaternion.identity);
+                    Say("Dropped " + Name(a[1], dropped.gameObject)); break;
                 case "aim": Player.SetHoverObject(Find(a[1])); Say("Aiming at " + a[1]); break;
                 case "interact": Say("Interact: " + Player.Interact(Player.GetHoverObject(), false, a.Contains("alt"))); break;
                 case "use":
