@@ -1,0 +1,56 @@
+using System;
+using RenbeNor;
+using UnityEngine;
+using Xunit;
+
+[Collection("world")]
+public class TamingTests
+{
+    private static GameObject NeckAt(float x)
+    {
+        World.Start();
+        World.Run($"move {x} 0");
+        return World.Spawn("Neck", new Vector3(x + 3, 0, 0));
+    }
+
+    private static ZDO Data(GameObject g) => g.GetComponent<ZNetView>().GetZDO();
+
+    [Fact]
+    public void AWildNeckEatsItsDietUntilTamedAndThenShowsItsUpkeepFood()
+    {
+        var neck = NeckAt(100);
+        ZDOID done = ZDOID.None;
+        TamingApi.TameCompleted += id => done = id;
+        Assert.StartsWith("Taming food: item_fishraw", Localization.instance.Localize(neck.GetComponent<Character>().GetHoverText().Split('\n')[1]));
+        World.Run("drop FishRaw"); World.Run("drop FishRaw");
+        World.Frames(980);
+        Assert.True(neck.GetComponent<Character>().IsTamed());
+        Assert.Equal(Data(neck).m_uid, done);
+        Assert.StartsWith("Food: ", neck.GetComponent<Character>().GetHoverText().Split('\n')[1]);
+        Assert.True(TamingApi.TryGetDiet("Neck".GetStableHashCode(), true, out var upkeep));
+        Assert.Contains("FishRaw", upkeep);
+    }
+
+    [Fact]
+    public void AWildCreatureLeavesFoodOutsideItsDiet()
+    {
+        var neck = NeckAt(200);
+        World.Run("drop CookedMeat");
+        World.Frames(30);
+        Assert.Equal(-1f, Data(neck).GetFloat(ZDOVars.s_tameTimeLeft, -1f));
+        Assert.Contains(ItemDrop.s_instances, i => i.m_itemData.m_shared.m_name == "$item_cookedmeat");
+    }
+
+    [Theory]
+    [InlineData("schemaVersion: 1\nspecies:\n  Neck:\n    groups: [nosuchgroup]\n")]
+    [InlineData("schemaVersion: 1\nspecies:\n  Neck:\n    taming: {policy: enable, wildFoods: [NoSuchFood]}\n")]
+    [InlineData("schemaVersion: 1\nspecies:\n  Neck:\n    taming: {policy: enable, wildFoods: [FishRaw], durationSeconds: -5}\n")]
+    public void ABadSpeciesDocumentIsRejectedWholeAndTheRegistryStays(string yaml)
+    {
+        World.Start();
+        int before = SpeciesRegistry.Count;
+        Assert.ThrowsAny<Exception>(() => SpeciesRegistry.Resolve(yaml, true));
+        Assert.Equal(before, SpeciesRegistry.Count);
+        Assert.True(SpeciesRegistry.TryGet("Neck".GetStableHashCode(), out _));
+    }
+}
