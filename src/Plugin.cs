@@ -51,6 +51,7 @@ public class Plugin : BaseUnityPlugin
         DirectoryPath = Path.Combine(Paths.ConfigPath, "RenbeNor");
         Directory.CreateDirectory(DirectoryPath);
         HasCompanions = Chainloader.PluginInfos.ContainsKey(Companions);
+        Standalone.Taming = Standalone.Riding = !HasCompanions;
         harmony = new Harmony(Guid);
         foreach (var type in new[] { typeof(Hover), typeof(ConsumeUpdate), typeof(ConsumeFilter), typeof(FeedCallback), typeof(TamingTick), typeof(TamedChange),
             typeof(SkillArchive.Load), typeof(SkillArchive.Save), typeof(CreatureSetup) })

@@ -25,10 +25,10 @@ internal static class Prefabs
         Piece("piece_workbench", "$piece_workbench", table).AddComponent<CraftingStation>().m_name = "$piece_workbench";
 
         Creature("Boar", true, "RawMeat"); Creature("Wolf", true, "RawMeat"); Creature("Lox", true, "Cloudberry");
-        Creature("Neck", false, "NeckTail"); Creature("Greydwarf", false, "Resin");
+        Creature("Neck", false, "NeckTail"); Body(Creature("Greydwarf", false, "Resin"), "Spine2", 1);
         var deer = Add(new GameObject("Deer"));
         deer.AddComponent<ZNetView>(); deer.AddComponent<Character>(); deer.AddComponent<ZSyncAnimation>(); deer.AddComponent<CapsuleCollider>();
-        deer.AddComponent<AnimalAI>();
+        deer.AddComponent<AnimalAI>(); Body(deer, "Spine1", 2);
 
         var player = Add(new GameObject("Player"));
         player.AddComponent<ZNetView>(); player.AddComponent<Player>(); player.AddComponent<CapsuleCollider>();
@@ -66,13 +66,21 @@ internal static class Prefabs
     }
 
     /// <summary>A fighting creature: a Humanoid with a MonsterAI that eats one food; tameable ones also breed.</summary>
-    private static void Creature(string name, bool tameable, string food)
+    private static GameObject Creature(string name, bool tameable, string food)
     {
         var prefab = Add(new GameObject(name));
         prefab.AddComponent<ZNetView>(); prefab.AddComponent<ZSyncAnimation>(); prefab.AddComponent<CapsuleCollider>(); prefab.AddComponent<Rigidbody>();
         prefab.AddComponent<Humanoid>().m_name = "$enemy_" + name.ToLower();
         prefab.AddComponent<MonsterAI>().m_consumeItems = new List<ItemDrop> { ObjectDB.instance.GetItemPrefab(food).GetComponent<ItemDrop>() };
-        if (!tameable) return;
-        prefab.AddComponent<Tameable>(); prefab.AddComponent<Procreation>();
+        if (tameable) { prefab.AddComponent<Tameable>(); prefab.AddComponent<Procreation>(); }
+        return prefab;
+    }
+
+    /// <summary>A skinned body: one spine bone at 1.2 m (upright bodies 1.5 m) in a capsule along the given axis.</summary>
+    private static void Body(GameObject prefab, string spine, int axis)
+    {
+        var capsule = prefab.GetComponent<CapsuleCollider>(); capsule.center = new Vector3(0, 1, 0); capsule.direction = axis;
+        var bone = Child(Child(prefab, "Armature").gameObject, spine); bone.localPosition = new Vector3(0, axis == 1 ? 1.5f : 1.2f, 0);
+        var skin = Child(prefab, "Body").gameObject.AddComponent<SkinnedMeshRenderer>(); skin.bones = new[] { bone }; skin.sharedMesh = new Mesh { name = "body" };
     }
 }
