@@ -775,12 +775,32 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public abstract float Reach { get; }
-        public Bounds bounds => new Bounds(transform.position, Vector3.one * Reach * 2);
-        public Vector3 ClosestPoint(Vector3 p) { var d = p - transform.position; return d.magnitude <= Reach ? p : transform.position + d.normalized * Reach; }
+        /// <summary>The collider's middle in the world: its transform moved by its own center.</summary>
+        public virtual Vector3 Middle => transform.position;
+        public Bounds bounds => new Bounds(Middle, Vector3.one * Reach * 2);
+        public Vector3 ClosestPoint(Vector3 p) { var d = p - Middle; return d.magnitude <= Reach ? p : Middle + d.normalized * Reach; }
     }
-    public class CapsuleCollider : Collider { public Vector3 center { get; set; } public float radius { get; set; } = 0.5f; public float height { get; set; } = 2; public int direction { get; set; } = 1; public override float Reach => Math.Max(radius, height / 2) * Math.Max(transform.lossyScale.x, transform.lossyScale.y); }
-    public class SphereCollider : Collider { public Vector3 center { get; set; } public float radius { get; set; } = 0.5f; public override float Reach => radius * transform.lossyScale.x; }
-    public class BoxCollider : Collider { public Vector3 center { get; set; } public Vector3 size { get; set; } = Vector3.one; public override float Reach => Vector3.Scale(size, transform.lossyScale).magnitude / 2; }
+    public class CapsuleCollider : Collider { public Vector3 center { get; set; } public override Vector3 Middle => transform.TransformPoint(center); public float radius { get; set; } = 0.5f; public float height { get; set; } = 2; public int direction { get; set; } = 1; public override float Reach => Math.Max(radius, height / 2) * Math.Max(transform.lossyScale.x, transform.lossyScale.y); }
+    public class SphereCollider : Collider { public Vector3 center { get; set; } public override Vector3 Middle => transform.TransformPoint(center); public float radius { get; set; } = 0.5f; public override float Reach => radius * transform.lossyScale.x; }
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; } public Vector3 size { get; set; } = Vector3.one; public override Vector3 Middle => transform.TransformPoint(center); public override float Reach => Vector3.Scale(size, transform.lossyScale).magnitude / 2;
+        /// <summary>Where a ray from o along unit d first enters the box, in its own space; null if it misses within max.</summary>
+        public float? Entry(Vector3 o, Vector3 d, float max)
+        {
+            Vector3 a = transform.InverseTransformPoint(o) - center, v = transform.InverseTransformVector(d * max);
+            float near = 0, far = 1;
+            for (int i = 0; i < 3; i++)
+            {
+                float from = i == 0 ? a.x : i == 1 ? a.y : a.z, step = i == 0 ? v.x : i == 1 ? v.y : v.z, half = (i == 0 ? size.x : i == 1 ? size.y : size.z) / 2;
+                if (Math.Abs(step) < 1e-8f) { if (Math.Abs(from) > half) return null; continue; }
+                float t1 = (-half - from) / step, t2 = (half - from) / step;
+                near = Math.Max(near, Math.Min(t1, t2)); far = Math.Min(far, Math.Max(t1, t2));
+                if (near > far) return null;
+            }
+            return near * max;
+        }
+    }
     public class MeshCollider : Collider { public Mesh sharedMesh { get; set; } public bool convex { get; set; } public override float Reach => 1; }
 
     public struct RaycastHit
@@ -810,7 +830,7 @@ namespace UnityEngine
         public static int OverlapSphereNonAlloc(Vector3 p, float r, Collider[] results, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             int n = 0;
-            foreach (var c in Colliders(mask, q)) { if (n >= results.Length) break; if ((c.transform.position - p).magnitude <= r + c.Reach) results[n++] = c; }
+            foreach (var c in Colliders(mask, q)) { if (n >= results.Length) break; if ((c.Middle - p).magnitude <= r + c.Reach) results[n++] = c; }
             return n;
         }
         public static Collider[] OverlapSphere(Vector3 p, float r, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { var a = new Collider[1024]; int n = OverlapSphereNonAlloc(p, r, a, mask, q); return a.Take(n).ToArray(); }
@@ -818,7 +838,7 @@ namespace UnityEngine
         public static int OverlapCapsuleNonAlloc(Vector3 a, Vector3 b, float r, Collider[] results, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             int n = 0;
-            foreach (var c in Colliders(mask, q)) { if (n >= results.Length) break; if (SegmentDistance(a, b, c.transform.position) <= r + c.Reach) results[n++] = c; }
+            foreach (var c in Colliders(mask, q)) { if (n >= results.Length) break; if (SegmentDistance(a, b, c.Middle) <= r + c.Reach) results[n++] = c; }
             return n;
         }
         public static bool CheckCapsule(Vector3 a, Vector3 b, float r, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
@@ -831,11 +851,16 @@ namespace UnityEngine
             var hits = new List<RaycastHit>(); d = d.normalized;
             foreach (var c in Colliders(mask, q))
             {
-                var rel = c.transform.position - o; float t = Vector3.Dot(rel, d);
+                if (c is BoxCollider box)
+                {
+                    if (box.Entry(o, d, max) is float at) hits.Add(new RaycastHit { collider = c, distance = at, point = o + d * at, normal = -d });
+                    continue;
+                }
+                var rel = c.Middle - o; float t = Vector3.Dot(rel, d);
                 if (t < 0 || t > max) continue;
                 float miss = (rel - d * t).magnitude; if (miss > c.Reach) continue;
                 float back = MathF.Sqrt(Math.Max(0, c.Reach * c.Reach - miss * miss)); float dist = Math.Max(0, t - back);
-                hits.Add(new RaycastHit { collider = c, distance = dist, point = o + d * dist, normal = (o + d * dist - c.transform.position).normalized });
+                hits.Add(new RaycastHit { collider = c, distance = dist, point = o + d * dist, normal = (o + d * dist - c.Middle).normalized });
             }
             if (d.y < -1e-4f && (mask & (1 << LayerMask.NameToLayer("terrain"))) != 0)
             {

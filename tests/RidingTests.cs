@@ -6,7 +6,7 @@ using Xunit;
 [Collection("world")]
 public class RidingTests
 {
-    private static string Output(params string[] lines)
+    internal static string Output(params string[] lines)
     {
         var was = Console.Out; var text = new StringWriter();
         Console.SetOut(text);

@@ -26,11 +26,11 @@ internal static class Prefabs
 
         Creature("Boar", true, "RawMeat"); Creature("Wolf", true, "RawMeat"); Creature("Lox", true, "Cloudberry");
         Creature("Neck", false, "NeckTail"); Body(Creature("Greydwarf", false, "Resin"), "Spine2", 1);
-        var deer = Add(new GameObject("Deer"));
+        var deer = Add(new GameObject("Deer")); deer.layer = LayerMask.NameToLayer("character");
         deer.AddComponent<ZNetView>(); deer.AddComponent<Character>(); deer.AddComponent<ZSyncAnimation>(); deer.AddComponent<CapsuleCollider>();
         deer.AddComponent<AnimalAI>(); Body(deer, "Spine1", 2);
 
-        var player = Add(new GameObject("Player"));
+        var player = Add(new GameObject("Player")); player.layer = LayerMask.NameToLayer("character");
         player.AddComponent<ZNetView>(); player.AddComponent<Player>(); player.AddComponent<CapsuleCollider>();
     }
 
@@ -68,8 +68,8 @@ internal static class Prefabs
     /// <summary>A fighting creature: a Humanoid with a MonsterAI that eats one food; tameable ones also breed.</summary>
     private static GameObject Creature(string name, bool tameable, string food)
     {
-        var prefab = Add(new GameObject(name));
-        prefab.AddComponent<ZNetView>(); prefab.AddComponent<ZSyncAnimation>(); prefab.AddComponent<CapsuleCollider>(); prefab.AddComponent<Rigidbody>();
+        var prefab = Add(new GameObject(name)); prefab.layer = LayerMask.NameToLayer("character");
+        prefab.AddComponent<ZNetView>(); prefab.AddComponent<ZSyncAnimation>(); prefab.AddComponent<CapsuleCollider>().center = new Vector3(0, 1, 0); prefab.AddComponent<Rigidbody>();
         prefab.AddComponent<Humanoid>().m_name = "$enemy_" + name.ToLower();
         prefab.AddComponent<MonsterAI>().m_consumeItems = new List<ItemDrop> { ObjectDB.instance.GetItemPrefab(food).GetComponent<ItemDrop>() };
         if (tameable) { prefab.AddComponent<Tameable>(); prefab.AddComponent<Procreation>(); }

@@ -93,9 +93,11 @@ public static class World
                     var g = Spawn(a[1], at, a.Contains("tamed"));
                     Say(NameOf(g) + " at " + at); break;
                 case "give":
-                    var item = ObjectDB.instance.GetItemPrefab(a[1]).GetComponent<ItemDrop>().m_itemData.Clone();
-                    item.m_dropPrefab = ObjectDB.instance.GetItemPrefab(a[1]); item.m_stack = a.Length > 2 ? int.Parse(a[2]) : 1;
+                    var item = Stack(a);
                     Say(Player.GetInventory().AddItem(item) ? "Given " + item.m_stack + " " + a[1] : "Inventory full"); break;
+                case "put":
+                    var stock = Stack(a);
+                    Say(Hovered<Container>()?.GetInventory().AddItem(stock) == true ? "Put " + stock.m_stack + " " + a[1] : "No room"); break;
                 case "drop":
                     var prefab = ObjectDB.instance.GetItemPrefab(a[1]);
                     var dropped = ItemDrop.DropItem(prefab.GetComponent<ItemDrop>().m_itemData.Clone(), a.Length > 2 ? int.Parse(a[2]) : 1, Player.transform.position + Player.transform.forward, Quaternion.identity);
@@ -117,12 +119,21 @@ public static class World
         catch (Exception e) { Say("Host: " + e.GetBaseException().Message); }
     }
 
+    /// <summary>A stack of the item named by a line's second word, as many as its third says.</summary>
+    private static ItemDrop.ItemData Stack(string[] a)
+    {
+        var item = ObjectDB.instance.GetItemPrefab(a[1]).GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = ObjectDB.instance.GetItemPrefab(a[1]); item.m_stack = a.Length > 2 ? int.Parse(a[2]) : 1;
+        return item;
+    }
+
     private static T Hovered<T>() where T : class => Player.GetHoverObject()?.GetComponentInParent<T>();
 
     /// <summary>What the screen shows: hover text, the GUI drawn in the last frame, and centre messages.</summary>
     private static void Show()
     {
         Say("Hover: " + (Hovered<Hoverable>()?.GetHoverText() ?? "(nothing)"));
+        if (Hovered<Container>() is Container chest) Say("Holds: " + string.Join(", ", chest.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack)));
         foreach (var text in HostLoop.Gui()) Say("GUI: " + text);
         foreach (var text in MessageHud.Shown) Say("Message: " + text);
         MessageHud.Shown.Clear();
