@@ -29,6 +29,25 @@ public class TamingTests
         Assert.StartsWith("Food: ", neck.GetComponent<Character>().GetHoverText().Split('\n')[1]);
         Assert.True(TamingApi.TryGetDiet("Neck".GetStableHashCode(), true, out var upkeep));
         Assert.Contains("FishRaw", upkeep);
+        Assert.Equal((TamingApi.SkillId, TamingApi.Provider), (417915434, "RenbeNor"));
+        Assert.True(TamingApi.GetLevel(World.Player) > 0);
+    }
+
+    [Fact]
+    public void ASpeciesWhoseRulesBlockWildTamingShowsTheReasonAndIgnoresItsFood()
+    {
+        World.Start();
+        string kept = System.IO.File.ReadAllText(System.IO.Path.Combine(Plugin.DirectoryPath, "Species.yaml"));
+        SpeciesRegistry.Resolve(kept.Replace("    - dordetor_River\n", "    - dordetor_River\n    taming: {requiredWorldKeys: [defeated_bonemass]}\n"), true);
+        try
+        {
+            var neck = NeckAt(500);
+            Assert.Contains("World progression requirement unmet", neck.GetComponent<Character>().GetHoverText());
+            World.Run("drop FishRaw");
+            World.Frames(30);
+            Assert.Equal(-1f, Data(neck).GetFloat(ZDOVars.s_tameTimeLeft, -1f));
+        }
+        finally { SpeciesRegistry.Resolve(kept, true); }
     }
 
     [Fact]
