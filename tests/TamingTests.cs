@@ -60,6 +60,17 @@ public class TamingTests
         Assert.Contains(ItemDrop.s_instances, i => i.m_itemData.m_shared.m_name == "$item_cookedmeat");
     }
 
+    [Fact]
+    public void SpeciesRulesLayerDefaultsPresetGroupsInOrderThenTheSpeciesOwn()
+    {
+        var rules = SpeciesDocument.Parse("schemaVersion: 1\ndefaults: {taming: {policy: deny}}\n"
+            + "groups:\n  early: {taming: {durationSeconds: 100, fedSeconds: 50}}\n  late: {taming: {durationSeconds: 200}}\n"
+            + "species:\n  Neck: {dietPreset: River}\n  Boar: {groups: [early, late], taming: {policy: enable, fedSeconds: 70}}\n");
+        Assert.Equal("deny", rules["Neck"].Policy);
+        Assert.Contains("FishRaw", rules["Neck"].WildFoods);
+        Assert.Equal(("enable", 200f, 70f), (rules["Boar"].Policy, rules["Boar"].DurationSeconds, rules["Boar"].FedSeconds));
+    }
+
     [Theory]
     [InlineData("schemaVersion: 1\nspecies:\n  Neck:\n    groups: [nosuchgroup]\n")]
     [InlineData("schemaVersion: 1\nspecies:\n  Neck:\n    taming: {policy: enable, wildFoods: [NoSuchFood]}\n")]
