@@ -96,7 +96,7 @@ public class Plugin : BaseUnityPlugin
         if (!Ready) return;
         if (!ZNet.instance) { if (inWorld) LeaveWorld(); return; }
         if (RetryLateSpecies) { RetryLateSpecies = false; SpeciesRegistry.Resolve(File.ReadAllText(SpeciesFile), true, null, true); }
-        Reproduction.Tick(); MountRuntime.Tick(); MountCargo.Tick(); RideTraining.Tick(); SkillProvider.PublishLocalLevel();
+        Reproduction.Tick(); MountRuntime.Tick(); MountCargo.Tick(); RideTraining.Tick(); SkillProvider.PublishLocalLevel(); SexHud.Refresh();
     }
 
     private void LeaveWorld()

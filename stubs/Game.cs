@@ -229,7 +229,7 @@ public class Humanoid : Character
     public GameObject[] m_defaultItems = new GameObject[0], m_randomWeapon = new GameObject[0], m_randomShield = new GameObject[0];
     protected Inventory m_inventory; protected ItemDrop.ItemData m_currentWeapon; protected float m_lastAttack = -1000;
     public override void Awake() { base.Awake(); m_inventory = new Inventory("Inventory", 8, 4); }
-    public override void Start() { }
+    public override void Start() { base.Start(); }
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() => m_currentWeapon;
     public bool EquipBestWeapon(Character target, StaticTarget staticTarget, Character hurtFriend, Character friend) => m_currentWeapon != null;
@@ -714,6 +714,8 @@ public class ZNetScene : MonoBehaviour
     public GameObject FindInstance(ZDOID id) { var z = ZDOMan.instance.GetZDO(id); var v = FindInstance(z); return v ? v.gameObject : null; }
     internal void Track(ZNetView view) { instances[view.GetZDO()] = view; }
     internal void Forget(ZNetView view) { if (view.GetZDO() != null) instances.Remove(view.GetZDO()); }
+    /// <summary>Each frame, records without an instance get one, as the game does for records in range.</summary>
+    private void Update() => CreateObjects(ZDOMan.instance.Objects(), new List<ZDO>());
     private void CreateObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
     {
         foreach (var z in currentNearObjects) if (FindInstance(z) == null && GetPrefab(z.GetPrefab()) is GameObject p) { ZNetView.Pending = z; UnityEngine.Object.Instantiate(p, z.GetPosition(), z.GetRotation()); ZNetView.Pending = null; }
@@ -726,6 +728,7 @@ public class ZDOMan
     public ZDOMan() { instance = this; }
     public ZDO CreateNewZDO(Vector3 position, int prefabHash = 0) { var z = new ZDO(new ZDOID(ZNet.GetUID(), next++)); z.SetPosition(position); z.SetPrefab(prefabHash); z.SetOwner(ZNet.GetUID()); m_objectsByID[z.m_uid] = z; return z; }
     public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out var z) ? z : null;
+    internal List<ZDO> Objects() => new List<ZDO>(m_objectsByID.Values);
     public void DestroyZDO(ZDO zdo) { zdo.Valid = false; m_objectsByID.Remove(zdo.m_uid); }
     public void ForceSendZDO(ZDOID id) { }
     public void ForceSendZDO(long peer, ZDOID id) { }

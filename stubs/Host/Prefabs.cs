@@ -25,7 +25,7 @@ internal static class Prefabs
         Piece("piece_workbench", "$piece_workbench", table).AddComponent<CraftingStation>().m_name = "$piece_workbench";
 
         Creature("Boar", true, "RawMeat"); Creature("Wolf", true, "RawMeat"); Creature("Lox", true, "Cloudberry");
-        Creature("Neck", false, "NeckTail"); Body(Creature("Greydwarf", false, "Resin"), "Spine2", 1);
+        Creature("Neck", false, "NeckTail"); Creature("Skeleton", false, "CookedMeat"); Body(Creature("Greydwarf", false, "Resin"), "Spine2", 1);
         var deer = Add(new GameObject("Deer")); deer.layer = LayerMask.NameToLayer("character");
         deer.AddComponent<ZNetView>(); deer.AddComponent<Character>(); deer.AddComponent<ZSyncAnimation>(); deer.AddComponent<CapsuleCollider>();
         deer.AddComponent<AnimalAI>(); Body(deer, "Spine1", 2);

@@ -134,6 +134,11 @@ public static class World
     {
         Say("Hover: " + (Hovered<Hoverable>()?.GetHoverText() ?? "(nothing)"));
         if (Hovered<Container>() is Container chest) Say("Holds: " + string.Join(", ", chest.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack)));
+        foreach (var icon in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.RawImage>().Where(i => i.enabled && i.texture is Texture2D))
+        {
+            var ink = ((Texture2D)icon.texture).GetPixels().First(p => p.r > .9f || p.b > .9f);
+            Say("HUD: " + icon.transform.parent.GetComponent<TMPro.TMP_Text>().text + " with a " + (ink.b > ink.r ? "blue male" : "pink female") + " icon");
+        }
         foreach (var text in HostLoop.Gui()) Say("GUI: " + text);
         foreach (var text in MessageHud.Shown) Say("Message: " + text);
         MessageHud.Shown.Clear();
