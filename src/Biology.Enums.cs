@@ -5,7 +5,7 @@
 namespace RenbeNor;
 
 /// <summary>The stage at which an offspring record was committed (saved in KT.CreatedStage.v1).</summary>
-public enum LifeStage { Birth = 1, Growth = 2, Hatch = 3 }
+public enum LifeStage { Birth = 1, Hatch = 2, Growth = 3 }
 
 /// <summary>Saved under BiologyRuntime.SexKey; one to three are the public values.</summary>
 public enum BiologicalSex { Unknown = 0, None = 1, Male = 2, Female = 3 }

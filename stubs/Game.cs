@@ -438,6 +438,7 @@ public class Growup : MonoBehaviour
 {
     public float m_growTime = 60; public bool m_inheritTame = true; public GameObject m_grownPrefab; public List<GrownEntry> m_altGrownPrefabs = new List<GrownEntry>();
     public class GrownEntry { public GameObject m_prefab; public float m_weight; }
+    private void Start() => InvokeRepeating(nameof(GrowUpdate), 5f, 5f);
     private void GrowUpdate()
     {
         var view = GetComponent<ZNetView>(); var z = view ? view.GetZDO() : null; if (z == null || !m_grownPrefab) return;
@@ -454,6 +455,7 @@ public class EggGrow : MonoBehaviour
     public float m_growTime = 60; public GameObject m_grownPrefab; public bool m_tamed; public bool m_requireNearbyFire, m_requireUnderRoof;
     private bool CanGrow() => true;
     private void UpdateEffects(float grow) { }
+    private void Start() => InvokeRepeating(nameof(GrowUpdate), 5f, 5f);
     private void GrowUpdate()
     {
         var view = GetComponent<ZNetView>(); var z = view ? view.GetZDO() : null; if (z == null || !m_grownPrefab) return;

@@ -21,7 +21,7 @@ public class BiologyTests
     [Fact]
     public void ASpawnedCreatureGetsASavedSexShownOnHoverAndInTheEnemyHud()
     {
-        World.Start();
+        TestWorld.Start();
         World.Run("move 700 0");
         var neck = World.Spawn("Neck", new Vector3(703, 0, 0));
         var skeleton = World.Spawn("Skeleton", new Vector3(703, 0, 3));
@@ -33,5 +33,46 @@ public class BiologyTests
         Assert.True(Icon(neck));
         Assert.Equal(BiologicalSex.None, BiologyApi.GetSex(skeleton.GetComponent<Character>()));
         Assert.False(Icon(skeleton));
+    }
+
+    private static GameObject[] Clones(string prefab) => UnityEngine.Object.FindObjectsOfType<Character>().Where(c => c && c.name == prefab + "(Clone)").Select(c => c.gameObject).ToArray();
+
+    [Fact]
+    public void TwoFedTameAdultsMateAndTheLitterIsBornOnceThenGrowsUpKeepingSexAndLineage()
+    {
+        TestWorld.Start();
+        World.Run("move 800 0");
+        var father = World.Spawn("Boar", new Vector3(803, 0, 0), true); var mother = World.Spawn("Boar", new Vector3(803, 0, 2), true);
+        World.Frames(0.1f);
+        Data(father).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Male); Data(mother).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Female);
+        var stages = new System.Collections.Generic.List<string>();
+        Action<OffspringEvent> fails = e => throw new InvalidOperationException("observer"), keeps = e => stages.Add(e.Stage);
+        BiologyApi.StageCommitted += fails; BiologyApi.StageCommitted += keeps;
+        try
+        {
+            World.Run("drop RawMeat"); World.Run("drop RawMeat");
+            World.Frames(30);
+            string pregnancy = Data(mother).GetString(Reproduction.Pregnancy);
+            Assert.True(Lineage.TryRead(pregnancy, ZNet.instance.GetWorldUID(), out var litter));
+            Assert.Equal((Data(mother).m_uid, Data(father).m_uid, 2), (litter.Mother, litter.Father, litter.Count));
+            World.Frames(25);
+            var young = Clones("Boar_piggy").Where(g => Data(g).GetString(Reproduction.Record).Length > 0).ToArray();
+            Assert.Equal(2, young.Length);
+            Assert.Equal("", Data(mother).GetString(Reproduction.Pregnancy));
+            // The same birth committed again reconciles to its receipt and makes no third piglet.
+            Data(mother).Set(Reproduction.Pregnancy, pregnancy); Data(mother).Set(Reproduction.Index, 0);
+            BirthTransactions.Request(Data(mother), LifeStage.Birth);
+            World.Frames(1);
+            Assert.Equal(2, Clones("Boar_piggy").Count(g => Data(g).GetString(Reproduction.Record).Length > 0));
+            Assert.Equal(1, Data(mother).GetInt(Reproduction.Index));
+            var sexes = young.Select(g => Data(g).GetInt(BiologyRuntime.SexKey)).OrderBy(x => x).ToArray();
+            var records = young.Select(g => Data(g).GetString(Reproduction.Record)).ToHashSet();
+            World.Frames(40);
+            var grown = Clones("Boar").Where(g => Data(g).GetInt(Reproduction.Stage) == (int)LifeStage.Growth).ToArray();
+            Assert.Equal(sexes, grown.Select(g => Data(g).GetInt(BiologyRuntime.SexKey)).OrderBy(x => x).ToArray());
+            Assert.True(records.SetEquals(grown.Select(g => Data(g).GetString(Reproduction.Record))));
+            Assert.Equal(new[] { "Birth", "Birth", "Growth", "Growth" }, stages);
+        }
+        finally { BiologyApi.StageCommitted -= fails; BiologyApi.StageCommitted -= keeps; }
     }
 }

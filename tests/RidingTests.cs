@@ -18,7 +18,7 @@ public class RidingTests
     [Fact]
     public void ATamedFittedMountPrintsItsResolvedRidingProfile()
     {
-        World.Start();
+        TestWorld.Start();
         World.Run("move 300 0");
         var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(302, 0, 0), true);
         var shown = Output("give Dordetor_BackCarrier", "aim " + World.NameOf(mount), "use Dordetor_BackCarrier", "wait 2", "kt_mountinfo", "kt_riding");

@@ -11,7 +11,7 @@ public class StartTests
     [Fact]
     public void TheLoaderStartsThePluginAndItBecomesReady()
     {
-        World.Start();
+        TestWorld.Start();
         Assert.True(Plugin.Ready);
         Assert.True(SpeciesRegistry.Count > 0);
         Assert.Contains("kt_riding", Terminal.commands.Keys);

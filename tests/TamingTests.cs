@@ -8,7 +8,7 @@ public class TamingTests
 {
     private static GameObject NeckAt(float x)
     {
-        World.Start();
+        TestWorld.Start();
         World.Run($"move {x} 0");
         return World.Spawn("Neck", new Vector3(x + 3, 0, 0));
     }
@@ -36,7 +36,7 @@ public class TamingTests
     [Fact]
     public void ASpeciesWhoseRulesBlockWildTamingShowsTheReasonAndIgnoresItsFood()
     {
-        World.Start();
+        TestWorld.Start();
         string kept = System.IO.File.ReadAllText(System.IO.Path.Combine(Plugin.DirectoryPath, "Species.yaml"));
         SpeciesRegistry.Resolve(kept.Replace("    - dordetor_River\n", "    - dordetor_River\n    taming: {requiredWorldKeys: [defeated_bonemass]}\n"), true);
         try
@@ -77,7 +77,7 @@ public class TamingTests
     [InlineData("schemaVersion: 1\nspecies:\n  Neck:\n    taming: {policy: enable, wildFoods: [FishRaw], durationSeconds: -5}\n")]
     public void ABadSpeciesDocumentIsRejectedWholeAndTheRegistryStays(string yaml)
     {
-        World.Start();
+        TestWorld.Start();
         int before = SpeciesRegistry.Count;
         Assert.ThrowsAny<Exception>(() => SpeciesRegistry.Resolve(yaml, true));
         Assert.Equal(before, SpeciesRegistry.Count);

@@ -24,7 +24,7 @@ internal static class Prefabs
         chest.AddComponent<Container>().m_name = "$piece_chest_wood";
         Piece("piece_workbench", "$piece_workbench", table).AddComponent<CraftingStation>().m_name = "$piece_workbench";
 
-        Creature("Boar", true, "RawMeat"); Creature("Wolf", true, "RawMeat"); Creature("Lox", true, "Cloudberry");
+        var boar = Creature("Boar", true, "RawMeat"); Creature("Boar_piggy", true, "RawMeat").AddComponent<Growup>().m_grownPrefab = boar; Creature("Wolf", true, "RawMeat"); Creature("Lox", true, "Cloudberry");
         Creature("Neck", false, "NeckTail"); Creature("Skeleton", false, "CookedMeat"); Body(Creature("Greydwarf", false, "Resin"), "Spine2", 1);
         var deer = Add(new GameObject("Deer")); deer.layer = LayerMask.NameToLayer("character");
         deer.AddComponent<ZNetView>(); deer.AddComponent<Character>(); deer.AddComponent<ZSyncAnimation>(); deer.AddComponent<CapsuleCollider>();

@@ -3,9 +3,10 @@ using System;
 
 public static class Program
 {
-    public static void Main()
+    /// <summary>The optional argument is the loader's folder to use, so a prepared config/RenbeNor can be given.</summary>
+    public static void Main(string[] args)
     {
-        World.Start();
+        World.Start(args.Length > 0 ? args[0] : null);
         for (string line; (line = Console.ReadLine()) != null && line.Trim() != "quit";)
         {
             World.Run(line.Trim());

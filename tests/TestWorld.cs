@@ -1,0 +1,15 @@
+using System;
+using System.IO;
+
+/// <summary>Starts the host world once, in a fresh folder holding the test species file (the Neck lays eggs, the Boar bears piglets).</summary>
+internal static class TestWorld
+{
+    internal static void Start()
+    {
+        if (World.Console) return;
+        string root = Path.Combine(Path.GetTempPath(), "renbenor-tests-" + Environment.ProcessId);
+        Directory.CreateDirectory(Path.Combine(root, "config", "RenbeNor"));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Species.yaml"), Path.Combine(root, "config", "RenbeNor", "Species.yaml"), true);
+        World.Start(root);
+    }
+}
