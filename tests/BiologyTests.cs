@@ -46,7 +46,7 @@ public class BiologyTests
         World.Frames(0.1f);
         Data(father).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Male); Data(mother).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Female);
         var stages = new System.Collections.Generic.List<string>();
-        Action<OffspringEvent> fails = e => throw new InvalidOperationException("observer"), keeps = e => stages.Add(e.Stage);
+        Action<OffspringEvent> fails = e => throw new InvalidOperationException("observer"), keeps = e => { if (e.Mother == Data(mother).m_uid) stages.Add(e.Stage); };
         BiologyApi.StageCommitted += fails; BiologyApi.StageCommitted += keeps;
         try
         {
@@ -74,5 +74,34 @@ public class BiologyTests
             Assert.Equal(new[] { "Birth", "Birth", "Growth", "Growth" }, stages);
         }
         finally { BiologyApi.StageCommitted -= fails; BiologyApi.StageCommitted -= keeps; }
+    }
+
+    [Fact]
+    public void ANeckLaysAnEggThatHatchesIntoAYoungNeckThatGrowsIntoANeck()
+    {
+        TestWorld.Start();
+        World.Run("move 900 0");
+        var father = World.Spawn("Neck", new Vector3(903, 0, 0), true); var mother = World.Spawn("Neck", new Vector3(903, 0, 2), true);
+        World.Frames(0.1f);
+        Data(father).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Male); Data(mother).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Female);
+        var seen = new System.Collections.Generic.List<string>();
+        Action<Character, string, string, ZDOID, ZDOID> fails = (c, t, s, m, f) => throw new InvalidOperationException("observer"), keeps = (c, t, s, m, f) => { if (m == Data(mother).m_uid) seen.Add(s); };
+        BiologyApi.OffspringCommitted += fails; BiologyApi.OffspringCommitted += keeps;
+        try
+        {
+            World.Run("drop FishRaw"); World.Run("drop FishRaw");
+            World.Frames(45);
+            var egg = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Single(i => i && i.name == "Dordetor_NeckEgg(Clone)");
+            Assert.True(egg.m_itemData.m_customData.ContainsKey(Lineage.ItemKey));
+            World.Frames(30);
+            var young = Assert.Single(Clones("Dordetor_NeckYoung"));
+            Assert.Equal((int)LifeStage.Hatch, Data(young).GetInt(Reproduction.Stage));
+            int sex = Data(young).GetInt(BiologyRuntime.SexKey);
+            World.Frames(35);
+            var grown = Assert.Single(Clones("Neck"), g => Data(g).GetInt(Reproduction.Stage) == (int)LifeStage.Growth);
+            Assert.Equal(sex, Data(grown).GetInt(BiologyRuntime.SexKey));
+            Assert.Equal(new[] { "Hatch", "Growth" }, seen);
+        }
+        finally { BiologyApi.OffspringCommitted -= fails; BiologyApi.OffspringCommitted -= keeps; }
     }
 }
