@@ -353,12 +353,20 @@ public class MonsterAI : BaseAI
     {
         if (!base.UpdateAI(dt)) return false;
         UpdateTarget(m_character as Humanoid, dt, out _, out _);
+        if (m_targetCreature && Vector3.Distance(m_targetCreature.transform.position, transform.position) < 2) DoAttack(m_targetCreature, false);
         if (!UpdateConsumeItem(m_character as Humanoid, dt)) SelectBestAttack(m_character as Humanoid, dt);
         return true;
     }
     public ItemDrop.ItemData SelectBestAttack(Humanoid humanoid, float dt) => humanoid ? humanoid.GetCurrentWeapon() : null;
     public bool DoAttack(Character target, bool isFriend) { m_timeSinceAttacking = 0; return m_character is Humanoid h && h.StartAttack(target, false); }
-    public void UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget) { canHearTarget = canSeeTarget = false; }
+    /// <summary>Targets the closest foe within 10 m: a player for a wild creature, a wild one for a tame.</summary>
+    public void UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
+    {
+        m_targetCreature = null; float best = 10;
+        foreach (var c in Character.GetAllCharacters())
+            if (c && !c.IsDead() && (m_character.IsTamed() ? IsEnemy(c) : c.IsPlayer()) && Vector3.Distance(c.transform.position, transform.position) is float d && d < best) { best = d; m_targetCreature = c; }
+        canHearTarget = canSeeTarget = m_targetCreature;
+    }
 }
 public class AnimalAI : BaseAI { public override void Awake() { base.Awake(); } }
 
@@ -433,7 +441,18 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
     public void RPC_ReleaseControl(long sender, long playerID) { }
     public void RPC_RemoveSaddle(long sender, Vector3 userPoint) { }
 }
-public class Procreation : MonoBehaviour { private void Procreate() { } private bool ReadyForProcreation() => false; }
+/// <summary>The game's own breeding, reduced to its timer and its pregnancy mark: a tame beside a tame partner of its kind gets pregnant.</summary>
+public class Procreation : MonoBehaviour
+{
+    private void Start() => InvokeRepeating(nameof(Procreate), 10f, 10f);
+    private void Procreate()
+    {
+        var z = GetComponent<ZNetView>()?.GetZDO();
+        if (z != null && z.IsOwner() && z.GetLong(ZDOVars.s_pregnant, 0) == 0 && ReadyForProcreation()) z.Set(ZDOVars.s_pregnant, ZNet.instance.GetTime().Ticks);
+    }
+    private bool ReadyForProcreation() => GetComponent<Character>() is Character c && c.IsTamed()
+        && Character.GetAllCharacters().Exists(o => o && o != c && o.IsTamed() && o.name == c.name && Vector3.Distance(o.transform.position, c.transform.position) < 4);
+}
 public class Growup : MonoBehaviour
 {
     public float m_growTime = 60; public bool m_inheritTame = true; public GameObject m_grownPrefab; public List<GrownEntry> m_altGrownPrefabs = new List<GrownEntry>();

@@ -370,7 +370,7 @@ namespace UnityEngine
     {
         internal static readonly List<Coroutine> Routines = new List<Coroutine>();
         internal bool started, awoken;
-        internal readonly Dictionary<string, (float at, float repeat)> invokes = new Dictionary<string, (float, float)>();
+        internal Dictionary<string, (float at, float repeat)> invokes = new Dictionary<string, (float, float)>();
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             var c = new Coroutine { Routine = routine, Owner = this, WaitUntil = -1 };
@@ -582,7 +582,7 @@ namespace UnityEngine
                 var n = (Component)typeof(Object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, null);
                 typeof(Object).GetField("id", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(n, NextId());
                 n.go = g;
-                if (n is MonoBehaviour mb) { mb.awoken = false; mb.started = false; mb.invokes.Clear(); }
+                if (n is MonoBehaviour mb) { mb.awoken = false; mb.started = false; mb.invokes = new Dictionary<string, (float at, float repeat)>(); }
                 g.components.Add(n);
                 map[c] = n;
             }

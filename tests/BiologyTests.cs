@@ -104,4 +104,29 @@ public class BiologyTests
         }
         finally { BiologyApi.OffspringCommitted -= fails; BiologyApi.OffspringCommitted -= keeps; }
     }
+
+    [Fact]
+    public void APassiveSpeciesGetsAPassiveBrainThatTakesNoTarget()
+    {
+        TestWorld.Start();
+        World.Run("move 1000 0");
+        var deer = World.Spawn("Deer", new Vector3(1001, 0, 0)); var neck = World.Spawn("Neck", new Vector3(1001, 0, 2));
+        World.Frames(1);
+        Assert.IsType<PassiveBrain>(deer.GetComponent<Character>().GetBaseAI());
+        Assert.Null(deer.GetComponent<AnimalAI>());
+        Assert.Null(deer.GetComponent<PassiveBrain>().GetTargetCreature());
+        Assert.Equal(World.Player, neck.GetComponent<MonsterAI>().GetTargetCreature());
+    }
+
+    [Fact]
+    public void TheGamesOwnBreedingRunsOnlyForANativeLitterSpecies()
+    {
+        TestWorld.Start();
+        World.Run("move 1100 0");
+        var wolves = new[] { World.Spawn("Wolf", new Vector3(1102, 0, 0), true), World.Spawn("Wolf", new Vector3(1102, 0, 1), true) };
+        var lox = new[] { World.Spawn("Lox", new Vector3(1102, 0, 10), true), World.Spawn("Lox", new Vector3(1102, 0, 11), true) };
+        World.Frames(11);
+        Assert.All(wolves, w => Assert.Equal(0, Data(w).GetLong(ZDOVars.s_pregnant)));
+        Assert.All(lox, l => Assert.NotEqual(0, Data(l).GetLong(ZDOVars.s_pregnant)));
+    }
 }
