@@ -43,7 +43,6 @@ public class BiologyTests
         TestWorld.Start();
         World.Run("move 800 0");
         var father = World.Spawn("Boar", new Vector3(803, 0, 0), true); var mother = World.Spawn("Boar", new Vector3(803, 0, 2), true);
-        World.Frames(0.1f);
         Data(father).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Male); Data(mother).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Female);
         var stages = new System.Collections.Generic.List<string>();
         Action<OffspringEvent> fails = e => throw new InvalidOperationException("observer"), keeps = e => { if (e.Mother == Data(mother).m_uid) stages.Add(e.Stage); };
@@ -82,7 +81,6 @@ public class BiologyTests
         TestWorld.Start();
         World.Run("move 900 0");
         var father = World.Spawn("Neck", new Vector3(903, 0, 0), true); var mother = World.Spawn("Neck", new Vector3(903, 0, 2), true);
-        World.Frames(0.1f);
         Data(father).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Male); Data(mother).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Female);
         var seen = new System.Collections.Generic.List<string>();
         Action<Character, string, string, ZDOID, ZDOID> fails = (c, t, s, m, f) => throw new InvalidOperationException("observer"), keeps = (c, t, s, m, f) => { if (m == Data(mother).m_uid) seen.Add(s); };
