@@ -57,11 +57,10 @@ public class Plugin : BaseUnityPlugin
             typeof(SkillArchive.Load), typeof(SkillArchive.Save), typeof(CreatureSetup) })
             harmony.PatchAll(type);
         SkillProvider.Register(!HasCompanions);
-        BiologyRuntime.Install(harmony); BirthTransactions.Install(); CargoRecovery.Install(); FeedingTrough.Install();
+        BiologyRuntime.Install(harmony); CargoRecovery.Install(); FeedingTrough.Install();
         MagicRiding.Install(harmony); MigrationPreview.Install(); MountCargo.Install(harmony);
-        MountRuntime.Install(harmony); MountedControls.Install(this, harmony); OffspringProviders.Install();
-        PackReview.Install(); PassiveAnimals.Install(harmony); Reproduction.Install(harmony); RideFooting.Install(harmony);
-        RideMobility.Install(harmony); RideView.Install(harmony);
+        MountRuntime.Install(harmony); MountedControls.Install(this, harmony);
+        PackReview.Install(); PassiveAnimals.Install(harmony); Reproduction.Install(harmony);
         new Terminal.ConsoleCommand("kt_policy_prepare", "kt_policy_prepare LegacyFile Bundle Species... - write a review bundle of legacy taming timers", a =>
             Answer(a, () => PolicyMigration.Prepare(Local(a, 1), SpeciesFile, Local(a, 2), a.Args.Skip(3).ToArray())));
         new Terminal.ConsoleCommand("kt_policy_commit", "kt_policy_commit Bundle [rollback] - swap the reviewed species file in or back", a =>

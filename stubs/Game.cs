@@ -278,7 +278,14 @@ public class Player : Humanoid
     private bool TakeInput() => true;
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
     {
-        if (m_doodadController != null) { Vector3 look = transform.forward; SetDoodadControlls(ref movedir, ref look, ref run, ref autoRun, blockHold); return; }
+        if (m_doodadController != null)
+        {
+            Vector3 look = transform.forward;
+            SetDoodadControlls(ref movedir, ref look, ref run, ref autoRun, blockHold);
+            // Jumping or attacking leaves the saddle.
+            if (jump | attack | attackHold | secondaryAttack) StopDoodadControl();
+            return;
+        }
         m_moveDir = movedir; m_run = run;
     }
     private void UpdateHover() { FindHoverObject(out m_hovering, out _); }
