@@ -213,7 +213,30 @@ public class Character : MonoBehaviour, Hoverable
     public void UpdateGroundTilt(float dt) { }
     public void OnCollisionStay(Collision collision) { }
     public float GetRunSpeedFactor() => 1f;
-    public void UpdateWalking(float dt) { var speed = m_run ? m_runSpeed : m_speed; if (m_body) m_body.linearVelocity = m_moveDir * speed; }
+    public void SetMoveDir(Vector3 dir) { m_moveDir = dir; }
+    /// <summary>Eases the body's level velocity toward the move direction at jog or run speed and turns it that way.</summary>
+    public void UpdateWalking(float dt)
+    {
+        if (!m_body) return;
+        var speed = m_run ? m_runSpeed * GetRunSpeedFactor() : m_speed; var v = m_body.linearVelocity;
+        var level = Vector3.Lerp(new Vector3(v.x, 0, v.z), m_moveDir * speed, m_acceleration);
+        m_body.linearVelocity = new Vector3(level.x, v.y, level.z);
+        if (m_moveDir.sqrMagnitude > 0.01f)
+        {
+            float yaw = transform.eulerAngles.y, want = Mathf.Atan2(m_moveDir.x, m_moveDir.z) * Mathf.Rad2Deg, turn = (m_run ? m_runTurnSpeed : m_turnSpeed) * dt;
+            transform.rotation = Quaternion.Euler(0, yaw + Mathf.Clamp(Mathf.DeltaAngle(yaw, want), -turn, turn), 0);
+        }
+    }
+    /// <summary>The physics step: the owner moves its body, which then falls to the flat ground.</summary>
+    private void FixedUpdate()
+    {
+        float dt = Time.fixedDeltaTime;
+        if (!m_body || m_body.isKinematic || IsAttached() || Z == null || !Z.IsOwner() || IsDead()) return;
+        UpdateMotion(dt);
+        var v = m_body.linearVelocity; var at = transform.position + v * dt;
+        if (at.y <= Physics.GroundY) { at.y = Physics.GroundY; if (v.y < 0) v.y = 0; } else v.y += Physics.gravity.y * dt;
+        m_body.linearVelocity = v; transform.position = at;
+    }
     public float GetSlideAngle() => 45f;
     public void UpdateMotion(float dt) { UpdateWalking(dt); }
     public void UpdateWater(float dt) { }
@@ -297,7 +320,17 @@ public class Player : Humanoid
     private void UpdateDoodadControls(float dt) { }
     private void UpdateEyeRotation() { }
 }
-public class PlayerController : MonoBehaviour { private bool TakeInput(bool look = false) => true; }
+/// <summary>Turns the held keys into the local player's controls each physics step: W/S/A/D move, Shift runs, the Jump button jumps.</summary>
+public class PlayerController : MonoBehaviour
+{
+    private bool TakeInput(bool look = false) => true;
+    private static float Axis(KeyCode plus, KeyCode minus) => (Input.GetKey(plus) ? 1 : 0) - (Input.GetKey(minus) ? 1 : 0);
+    private void FixedUpdate()
+    {
+        var p = GetComponent<Player>(); if (p != Player.m_localPlayer || !TakeInput()) return;
+        p.SetControls(new Vector3(Axis(KeyCode.D, KeyCode.A), 0, Axis(KeyCode.W, KeyCode.S)), false, false, false, false, false, false, ZInput.GetButtonDown("Jump"), false, Input.GetKey(KeyCode.LeftShift), false, false);
+    }
+}
 
 public class BaseAI : MonoBehaviour
 {
@@ -359,6 +392,7 @@ public class MonsterAI : BaseAI
     public override bool UpdateAI(float dt)
     {
         if (!base.UpdateAI(dt)) return false;
+        if (m_tamable && m_tamable.m_saddle && m_tamable.m_saddle.UpdateRiding(dt)) return true;
         UpdateTarget(m_character as Humanoid, dt, out _, out _);
         if (m_targetCreature && Vector3.Distance(m_targetCreature.transform.position, transform.position) < 2) DoAttack(m_targetCreature, false);
         if (!UpdateConsumeItem(m_character as Humanoid, dt)) SelectBestAttack(m_character as Humanoid, dt);
@@ -436,10 +470,18 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
     public string GetHoverName() => m_hoverText;
     public void RPC_Controls(long sender, Vector3 rideDir, int rideSpeed, float skill) { m_controlDir = rideDir; m_speed = rideSpeed; m_rideSkill = skill; }
     public void OnUseStop(Player player) { Z?.Set(ZDOVars.s_user, 0L); player.AttachStop(); }
-    public bool UpdateRiding(float dt) { if (!m_character || !m_character.IsTamed()) return false; if (m_tambable && m_tambable.IsHungry()) { } return true; }
-    public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block) { RPC_Controls(ZNet.GetUID(), moveDir, run ? 2 : moveDir.magnitude > 0 ? 1 : 0, 0); }
+    /// <summary>Drives the mount along the rider's facing at walk or run (running spends stamina); false when nobody steers it.</summary>
+    public bool UpdateRiding(float dt)
+    {
+        if (!isActiveAndEnabled || !m_character || !m_character.IsTamed() || !HaveValidUser() || m_speed == 0) return false;
+        bool run = m_speed == 2 && HaveStamina(1);
+        if (run) UseStamina(m_runStaminaDrain * dt);
+        m_character.SetRun(run); m_character.SetMoveDir(new Vector3(m_controlDir.x, 0, m_controlDir.z).normalized);
+        return true;
+    }
+    public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block) { RPC_Controls(ZNet.GetUID(), lookDir, moveDir.z > 0 ? (run ? 2 : 1) : 0, 0); }
     private void ResetControlls() { m_controlDir = Vector3.zero; m_speed = 0; }
-    private void FixedUpdate() { if (!m_character || !m_character.IsTamed()) return; UpdateRiding(Time.fixedDeltaTime); UpdateStamina(Time.fixedDeltaTime); }
+    private void FixedUpdate() { if (!m_character || !m_character.IsTamed()) return; if (m_speed == 0) m_character.SetMoveDir(Vector3.zero); UpdateStamina(Time.fixedDeltaTime); }
     private void UpdateStamina(float dt) { if (Z == null) return; float regen = m_tambable && m_tambable.IsHungry() ? m_staminaRegenHungry : m_staminaRegen; Z.Set(ZDOVars.s_stamina, Mathf.Min(m_maxStamina, GetStamina() + regen * dt)); }
     private bool HaveStamina(float amount) => GetStamina() >= amount;
     private void UseStamina(float v) { Z?.Set(ZDOVars.s_stamina, Mathf.Max(0, GetStamina() - v)); }

@@ -311,7 +311,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, position, rotation);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, position, rotation);
-        public static T[] FindObjectsOfType<T>() where T : Object => GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
+        public static T[] FindObjectsOfType<T>() where T : Object => GameObject.All.Where(g => g.activeInHierarchy && !g.IsTemplateTree).SelectMany(g => g.components.OfType<T>()).ToArray();
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
         private static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation)
@@ -602,6 +602,12 @@ namespace UnityEngine
                     if (f.IsInitOnly && f.FieldType.IsValueType) continue;
                     var v = f.GetValue(c);
                     if (v is Object && map.TryGetValue(v, out var n)) f.SetValue(c, n);
+                    else if (v is Object[] items && items.Any(i => i is not null && map.ContainsKey(i)))
+                    {
+                        var own = (Object[])items.Clone();
+                        for (int i = 0; i < own.Length; i++) if (own[i] is not null && map.TryGetValue(own[i], out var m)) own[i] = (Object)m;
+                        f.SetValue(c, own);
+                    }
                     else if (v is ICloneableState cs) f.SetValue(c, cs.CloneState());
                 }
         }
@@ -826,7 +832,7 @@ namespace UnityEngine
         /// <summary>Ground height of the host world (flat plane).</summary>
         public static float GroundY = 0;
         private static IEnumerable<Collider> Colliders(int mask, QueryTriggerInteraction q) =>
-            GameObject.All.Where(g => g.activeInHierarchy && (mask & (1 << g.layer)) != 0).SelectMany(g => g.GetComponents<Collider>()).Where(c => c.enabled && (q != QueryTriggerInteraction.Ignore || !c.isTrigger)).ToList();
+            GameObject.All.Where(g => g.activeInHierarchy && !g.IsTemplateTree && (mask & (1 << g.layer)) != 0).SelectMany(g => g.GetComponents<Collider>()).Where(c => c.enabled && (q != QueryTriggerInteraction.Ignore || !c.isTrigger)).ToList();
         public static int OverlapSphereNonAlloc(Vector3 p, float r, Collider[] results, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             int n = 0;

@@ -31,7 +31,7 @@ internal static class Prefabs
         deer.AddComponent<AnimalAI>(); Body(deer, "Spine1", 2);
 
         var player = Add(new GameObject("Player")); player.layer = LayerMask.NameToLayer("character");
-        player.AddComponent<ZNetView>(); player.AddComponent<Player>(); player.AddComponent<CapsuleCollider>();
+        player.AddComponent<ZNetView>(); player.AddComponent<Player>(); player.AddComponent<CapsuleCollider>(); player.AddComponent<PlayerController>();
     }
 
     private static GameObject Add(GameObject prefab)

@@ -103,7 +103,15 @@ public static class World
                     var dropped = ItemDrop.DropItem(prefab.GetComponent<ItemDrop>().m_itemData.Clone(), a.Length > 2 ? int.Parse(a[2]) : 1, Player.transform.position + Player.transform.forward, Quaternion.identity);
                     Say("Dropped " + Name(a[1], dropped.gameObject)); break;
                 case "aim": Player.SetHoverObject(Find(a[1])); Say("Aiming at " + a[1]); break;
-                case "interact": Say("Interact: " + Player.Interact(Player.GetHoverObject(), false, a.Contains("alt"))); break;
+                case "interact":
+                    // shift or ctrl is held down while the use key is pressed
+                    var modifiers = new[] { a.Contains("shift") ? KeyCode.LeftShift : KeyCode.None, a.Contains("ctrl") ? KeyCode.LeftControl : KeyCode.None };
+                    Input.Held.UnionWith(modifiers);
+                    Say("Interact: " + Player.Interact(Player.GetHoverObject(), false, a.Contains("alt")));
+                    Input.Held.ExceptWith(modifiers); break;
+                case "hold":
+                    var down = (KeyCode)Enum.Parse(typeof(KeyCode), a[1], true);
+                    Input.Held.Add(down); Frames(float.Parse(a[2])); Input.Held.Remove(down); break;
                 case "use":
                     var held = Player.GetInventory().GetAllItems().Find(i => i.m_dropPrefab && i.m_dropPrefab.name == a[1]);
                     Say("Use: " + (held != null && (Hovered<Interactable>()?.UseItem(Player, held) ?? false))); break;
@@ -132,6 +140,7 @@ public static class World
     /// <summary>What the screen shows: hover text, the GUI drawn in the last frame, and centre messages.</summary>
     private static void Show()
     {
+        Say("Player at " + Player.transform.position + (Player.IsAttached() ? " riding" : ""));
         Say("Hover: " + (Hovered<Hoverable>()?.GetHoverText() ?? "(nothing)"));
         if (Hovered<Container>() is Container chest) Say("Holds: " + string.Join(", ", chest.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack)));
         foreach (var icon in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.RawImage>().Where(i => i.enabled && i.texture is Texture2D))
