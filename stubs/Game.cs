@@ -8,7 +8,7 @@ using UnityEngine;
 
 public interface Hoverable { string GetHoverText(); string GetHoverName(); }
 public interface Interactable { bool Interact(Humanoid user, bool hold, bool alt); bool UseItem(Humanoid user, ItemDrop.ItemData item); }
-public interface IDoodadController { }
+public interface IDoodadController { bool IsValid(); }
 
 
 public class ZNetView : MonoBehaviour
@@ -242,7 +242,8 @@ public class Character : MonoBehaviour, Hoverable
     public void UpdateWater(float dt) { }
     public void UpdateSwimming(float dt) { }
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal) { SetHealth(GetHealth() - hit.GetTotalDamage()); if (IsDead()) OnDeath(); }
-    protected virtual void OnDeath() { GetComponent<Tameable>()?.OnDeath(); }
+    /// <summary>A dead creature's tame part drops its gear, then the creature is removed from the world.</summary>
+    protected virtual void OnDeath() { GetComponent<Tameable>()?.OnDeath(); if (!IsPlayer()) m_nview?.Destroy(); }
     public void RPC_SetTamed(long sender, bool tamed) { if (IsTamed() == tamed) return; SetTamed(tamed); }
 }
 public class EffectList { public GameObject[] Create(Vector3 position, Quaternion rotation) => new GameObject[0]; }
@@ -315,9 +316,10 @@ public class Player : Humanoid
     private void FindHoverObject(out GameObject hover, out Character hoverCreature) { hover = m_hovering; hoverCreature = hover ? hover.GetComponentInParent<Character>() : null; }
     private void AutoPickup(float dt) { Vector3 p = transform.position + Vector3.up; }
     private void Update() { if (this != m_localPlayer || !TakeInput()) return; if (ZInput.GetButtonDown("Use") && m_hovering) Interact(m_hovering, false, false); UpdateAttach(); UpdateDoodadControls(Time.deltaTime); }
-    private void UpdateAttach() { if (m_attached && m_attachPoint) { transform.position = m_attachPoint.position; transform.rotation = m_attachPoint.rotation; } }
+    private void UpdateAttach() { if (!m_attached) return; if (!m_attachPoint) { AttachStop(); return; } transform.position = m_attachPoint.position; transform.rotation = m_attachPoint.rotation; }
     private void UpdateAttackBowDraw(ItemDrop.ItemData weapon, float dt) { }
-    private void UpdateDoodadControls(float dt) { }
+    /// <summary>A controller that is gone (its creature died) ends the control.</summary>
+    private void UpdateDoodadControls(float dt) { if (m_doodadController != null && !m_doodadController.IsValid()) StopDoodadControl(); }
     private void UpdateEyeRotation() { }
 }
 /// <summary>Turns the held keys into the local player's controls each physics step: W/S/A/D move, Shift runs, the Jump button jumps.</summary>

@@ -27,4 +27,29 @@ public class RidingTests
         Assert.Contains("Jump and swim", shown);
         Assert.Contains("Riding progress:", shown);
     }
+
+    [Fact]
+    public void ARiderMountsRidesAtTheMountsPaceSprintsOnStaminaDismountsAndTheMountsDeathDropsItsGear()
+    {
+        TestWorld.Start();
+        World.Run("move 1400 0");
+        var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(1402, 0, 0), true);
+        var body = mount.GetComponent<Character>();
+        foreach (var line in new[] { "give Dordetor_BackCarrier", "aim " + World.NameOf(mount), "use Dordetor_BackCarrier", "wait 2", "interact shift", "wait 1", "hold W 1" }) World.Run(line);
+        Assert.True(World.Player.IsAttached());
+        var saddle = mount.GetComponent<Tameable>().m_saddle;
+        Assert.InRange(body.GetVelocity().magnitude, 4.1f, 5.1f);
+        Assert.Equal(saddle.GetMaxStamina(), saddle.GetStamina());
+        UnityEngine.Input.Held.Add(UnityEngine.KeyCode.LeftShift); World.Run("hold W 1"); UnityEngine.Input.Held.Clear();
+        Assert.InRange(body.GetVelocity().magnitude, 8.2f, 9.8f);
+        Assert.True(saddle.GetStamina() < saddle.GetMaxStamina());
+        World.Run("press Use ctrl");
+        Assert.False(World.Player.IsAttached());
+        World.Run("interact shift"); World.Run("wait 1");
+        Assert.True(World.Player.IsAttached());
+        body.ApplyDamage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 1000 } }, false, false);
+        World.Frames(1);
+        Assert.False(World.Player.IsAttached());
+        Assert.Contains(UnityEngine.Object.FindObjectsOfType<ItemDrop>(), i => i.name == "Dordetor_BackCarrier(Clone)" && UnityEngine.Vector3.Distance(i.transform.position, World.Player.transform.position) < 3);
+    }
 }

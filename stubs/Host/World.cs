@@ -104,18 +104,20 @@ public static class World
                     Say("Dropped " + Name(a[1], dropped.gameObject)); break;
                 case "aim": Player.SetHoverObject(Find(a[1])); Say("Aiming at " + a[1]); break;
                 case "interact":
-                    // shift or ctrl is held down while the use key is pressed
-                    var modifiers = new[] { a.Contains("shift") ? KeyCode.LeftShift : KeyCode.None, a.Contains("ctrl") ? KeyCode.LeftControl : KeyCode.None };
-                    Input.Held.UnionWith(modifiers);
+                    Input.Held.UnionWith(Modifiers(a));
                     Say("Interact: " + Player.Interact(Player.GetHoverObject(), false, a.Contains("alt")));
-                    Input.Held.ExceptWith(modifiers); break;
+                    Input.Held.Clear(); break;
                 case "hold":
                     var down = (KeyCode)Enum.Parse(typeof(KeyCode), a[1], true);
                     Input.Held.Add(down); Frames(float.Parse(a[2])); Input.Held.Remove(down); break;
                 case "use":
                     var held = Player.GetInventory().GetAllItems().Find(i => i.m_dropPrefab && i.m_dropPrefab.name == a[1]);
                     Say("Use: " + (held != null && (Hovered<Interactable>()?.UseItem(Player, held) ?? false))); break;
-                case "press": Input.Down.Add((KeyCode)Enum.Parse(typeof(KeyCode), a[1], true)); Input.Held.Add((KeyCode)Enum.Parse(typeof(KeyCode), a[1], true)); Frames(0.05f); Input.Held.Clear(); break;
+                case "press":
+                    // a key, or else a named game button such as Use or Jump
+                    if (Enum.TryParse(a[1], true, out KeyCode code)) { Input.Down.Add(code); Input.Held.Add(code); } else Input.ButtonsDown.Add(a[1]);
+                    Input.Held.UnionWith(Modifiers(a));
+                    Frames(0.05f); Input.Held.Clear(); break;
                 case "click": GUI.Clicks.Add(string.Join(" ", a.Skip(1))); Frames(0.05f); break;
                 case "move": (a.Length > 3 ? Find(a[3]).transform : Player.transform).position = new Vector3(float.Parse(a[1]), 0, float.Parse(a[2])); break;
                 case "wait": Frames(float.Parse(a[1])); break;
@@ -126,6 +128,9 @@ public static class World
         }
         catch (Exception e) { Say("Host: " + e.GetBaseException().Message); }
     }
+
+    /// <summary>The shift and ctrl words of a line, as the keys held down with it.</summary>
+    private static KeyCode[] Modifiers(string[] a) => new[] { a.Contains("shift") ? KeyCode.LeftShift : KeyCode.None, a.Contains("ctrl") ? KeyCode.LeftControl : KeyCode.None };
 
     /// <summary>A stack of the item named by a line's second word, as many as its third says.</summary>
     private static ItemDrop.ItemData Stack(string[] a)
