@@ -203,12 +203,14 @@ public class Character : MonoBehaviour, Hoverable
     public Collider GetLastGroundCollider() => null;
     public void SetRun(bool run) { m_run = run; }
     public bool IsRunning() => m_run;
-    public bool IsSwimming() => false; public bool InWater() => false; public bool InLiquid() => false; public bool IsOnGround() => true; public bool IsFlying() => m_flying;
+    public bool IsSwimming() => false; public bool InWater() => false; public bool InLiquid() => false; public bool IsOnGround() => !m_airborne && transform.position.y <= Physics.GroundY + 0.05f; public bool IsFlying() => m_flying;
     public bool IsTeleporting() => false; public bool IsKnockedBack() => false; public bool IsStaggering() => false;
     public virtual bool InAttack() => false;
     public bool IsAttached() => m_attached;
     public virtual float GetSkillLevel(Skills.SkillType skill) => 0;
-    public void Jump(bool force = false) { if (m_body) m_body.linearVelocity += Vector3.up * m_jumpForce; }
+    /// <summary>Sets the upward speed to the jump force and leaves the ground at once.</summary>
+    public void Jump(bool force = false) { if (!m_body) return; m_body.linearVelocity = new Vector3(m_body.linearVelocity.x, m_jumpForce, m_body.linearVelocity.z); m_airborne = true; }
+    private bool m_airborne;
     public void Message(MessageHud.MessageType type, string msg) { MessageHud.Show(msg); }
     public void UpdateGroundTilt(float dt) { }
     public void OnCollisionStay(Collision collision) { }
@@ -233,8 +235,10 @@ public class Character : MonoBehaviour, Hoverable
         float dt = Time.fixedDeltaTime;
         if (!m_body || m_body.isKinematic || IsAttached() || Z == null || !Z.IsOwner() || IsDead()) return;
         UpdateMotion(dt);
-        var v = m_body.linearVelocity; var at = transform.position + v * dt;
-        if (at.y <= Physics.GroundY) { at.y = Physics.GroundY; if (v.y < 0) v.y = 0; } else v.y += Physics.gravity.y * dt;
+        var v = m_body.linearVelocity;
+        if (transform.position.y > Physics.GroundY || v.y > 0) v.y += Physics.gravity.y * dt;
+        var at = transform.position + v * dt;
+        if (at.y <= Physics.GroundY) { at.y = Physics.GroundY; v.y = 0; m_airborne = false; }
         m_body.linearVelocity = v; transform.position = at;
     }
     public float GetSlideAngle() => 45f;

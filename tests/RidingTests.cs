@@ -29,7 +29,7 @@ public class RidingTests
     }
 
     [Fact]
-    public void ARiderMountsRidesAtTheMountsPaceSprintsOnStaminaDismountsAndTheMountsDeathDropsItsGear()
+    public void ARiderMountsRidesAtTheMountsPaceJumpsAndSprintsOnStaminaDismountsAndTheMountsDeathDropsItsGear()
     {
         TestWorld.Start();
         World.Run("move 1400 0");
@@ -40,9 +40,15 @@ public class RidingTests
         var saddle = mount.GetComponent<Tameable>().m_saddle;
         Assert.InRange(body.GetVelocity().magnitude, 4.1f, 5.1f);
         Assert.Equal(saddle.GetMaxStamina(), saddle.GetStamina());
+        World.Run("wait 0.5");
+        float peak = 0; UnityEngine.Input.ButtonsDown.Add("Jump");
+        for (int i = 0; i < 50; i++) { World.Frames(0.02f); peak = System.Math.Max(peak, mount.transform.position.y); }
+        Assert.InRange(peak, 0.35f, 0.55f);
+        Assert.True(saddle.GetStamina() < saddle.GetMaxStamina() - 5);
+        float before = saddle.GetStamina();
         UnityEngine.Input.Held.Add(UnityEngine.KeyCode.LeftShift); World.Run("hold W 1"); UnityEngine.Input.Held.Clear();
         Assert.InRange(body.GetVelocity().magnitude, 8.2f, 9.8f);
-        Assert.True(saddle.GetStamina() < saddle.GetMaxStamina());
+        Assert.True(saddle.GetStamina() < before);
         World.Run("press Use ctrl");
         Assert.False(World.Player.IsAttached());
         World.Run("interact shift"); World.Run("wait 1");

@@ -10,7 +10,7 @@ public static class Program
         for (string line; (line = Console.ReadLine()) != null && line.Trim() != "quit";)
         {
             World.Run(line.Trim());
-            World.Frames(0.05f);
+            World.Frames(0.02f);
         }
     }
 }

@@ -69,13 +69,13 @@ public static class World
     public static GameObject Find(string name) => named.TryGetValue(name, out var g) && g ? g : null;
     public static string NameOf(GameObject g) => named.FirstOrDefault(p => p.Value == g).Key;
 
-    /// <summary>Runs frames of 0.05 s for the given seconds; the world's clock runs with them.</summary>
+    /// <summary>Runs frames of 0.02 s (the game's physics step) for the given seconds; the world's clock runs with them.</summary>
     public static void Frames(float seconds)
     {
-        for (float t = 0; t < seconds; t += 0.05f)
+        for (float t = 0; t < seconds; t += 0.02f)
         {
-            ZNet.instance.TimeSeconds += 0.05;
-            HostLoop.Frame(0.05f);
+            ZNet.instance.TimeSeconds += 0.02;
+            HostLoop.Frame(0.02f);
         }
     }
 
@@ -117,8 +117,8 @@ public static class World
                     // a key, or else a named game button such as Use or Jump
                     if (Enum.TryParse(a[1], true, out KeyCode code)) { Input.Down.Add(code); Input.Held.Add(code); } else Input.ButtonsDown.Add(a[1]);
                     Input.Held.UnionWith(Modifiers(a));
-                    Frames(0.05f); Input.Held.Clear(); break;
-                case "click": GUI.Clicks.Add(string.Join(" ", a.Skip(1))); Frames(0.05f); break;
+                    Frames(0.02f); Input.Held.Clear(); break;
+                case "click": GUI.Clicks.Add(string.Join(" ", a.Skip(1))); Frames(0.02f); break;
                 case "move": (a.Length > 3 ? Find(a[3]).transform : Player.transform).position = new Vector3(float.Parse(a[1]), 0, float.Parse(a[2])); break;
                 case "wait": Frames(float.Parse(a[1])); break;
                 case "show": Show(); break;
