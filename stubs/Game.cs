@@ -721,10 +721,11 @@ public class Piece : MonoBehaviour
 public class PieceTable : MonoBehaviour { public List<GameObject> m_pieces = new List<GameObject>(); public List<Piece> m_availablePieces => m_pieces.ConvertAll(p => p.GetComponent<Piece>()); }
 public class CharacterDrop : MonoBehaviour { public class Drop { public GameObject m_prefab; public int m_amountMin = 1, m_amountMax = 1; public float m_chance = 1; } public List<Drop> m_drops = new List<Drop>(); }
 public class CraftingStation : MonoBehaviour { public string m_name = ""; }
-public class Recipe : ScriptableObject { }
+/// <summary>What crafting an item takes: the item, and each resource's prefab name and amount.</summary>
+public class Recipe : ScriptableObject { public ItemDrop m_item; public string m_craftingStation; public List<(string item, int amount)> m_resources = new List<(string, int)>(); }
 public class ObjectDB : MonoBehaviour
 {
-    public static ObjectDB instance; public List<GameObject> m_items = new List<GameObject>();
+    public static ObjectDB instance; public List<GameObject> m_items = new List<GameObject>(); public List<Recipe> m_recipes = new List<Recipe>();
     private void Awake() { instance = this; }
     public GameObject GetItemPrefab(string name) => m_items.Find(i => i && i.name == name);
     public GameObject GetItemPrefab(int hash) => m_items.Find(i => i && i.name.GetStableHashCode() == hash);

@@ -39,6 +39,12 @@ namespace Jotunn.Managers
             if (!ObjectDB.instance.m_items.Contains(item.ItemPrefab)) ObjectDB.instance.m_items.Add(item.ItemPrefab);
             var shared = item.ItemDrop.m_itemData.m_shared;
             if (item.Config != null) { if (item.Config.Name != null) shared.m_name = item.Config.Name; if (item.Config.Description != null) shared.m_description = item.Config.Description; }
+            if (item.Config?.Requirements.Length > 0)
+            {
+                var recipe = new Recipe { m_item = item.ItemDrop, m_craftingStation = item.Config.CraftingStation };
+                foreach (var need in item.Config.Requirements) recipe.m_resources.Add((need.Item, need.Amount));
+                ObjectDB.instance.m_recipes.Add(recipe);
+            }
             return true;
         }
     }

@@ -1,3 +1,4 @@
+using System.Linq;
 using System;
 using System.IO;
 using RenbeNor;
@@ -57,5 +58,24 @@ public class RidingTests
         World.Frames(1);
         Assert.False(World.Player.IsAttached());
         Assert.Contains(UnityEngine.Object.FindObjectsOfType<ItemDrop>(), i => i.name == "Dordetor_BackCarrier(Clone)" && UnityEngine.Vector3.Distance(i.transform.position, World.Player.transform.position) < 3);
+    }
+
+    [Fact]
+    public void TackIsCraftedFromItsRecipeFitsByPostureAndComesBackWithUnfit()
+    {
+        TestWorld.Start();
+        var tack = new[] { "Dordetor_MakeshiftSaddle", "Dordetor_RidingSaddle", "Dordetor_BackCarrier", "Dordetor_Saddlebags" };
+        Assert.All(tack, id => Assert.Contains(ObjectDB.instance.m_recipes, r => r.m_item.name == id && r.m_resources.Count == 2));
+        Assert.All(tack, id => Assert.NotEmpty(ObjectDB.instance.GetItemPrefab(id).GetComponent<ItemDrop>().m_itemData.m_shared.m_icons));
+        World.Run("move 1600 0");
+        var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(1602, 0, 0), true);
+        int before = World.Player.GetInventory().GetAllItems().Count;
+        var shown = Output("give LeatherScraps 18", "give Wood 12", "craft Dordetor_RidingSaddle", "craft Dordetor_BackCarrier", "aim " + World.NameOf(mount),
+            "use Dordetor_RidingSaddle", "use Dordetor_BackCarrier", "wait 2", "kt_mountinfo", "kt_unfit", "wait 2");
+        Assert.Contains("Equipment could not be fitted.", shown);
+        Assert.Contains("gear=Dordetor_BackCarrier", shown);
+        Assert.Contains("Equipment removed.", shown);
+        var carried = World.Player.GetInventory().GetAllItems().Skip(before).Select(i => i.m_dropPrefab.name).ToArray();
+        Assert.Equal(new[] { "Dordetor_BackCarrier", "Dordetor_RidingSaddle" }, carried.OrderBy(n => n));
     }
 }

@@ -52,6 +52,8 @@ internal static class Prefabs
         prefab.AddComponent<ZNetView>();
         var shared = prefab.AddComponent<ItemDrop>().m_itemData.m_shared;
         shared.m_name = "$item_" + name.ToLower(); shared.m_itemType = type; shared.m_maxStackSize = stack;
+        // the game's icon art is not here: a blank placeholder
+        shared.m_icons = new[] { Sprite.Create(new Texture2D(64, 64), new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f)) };
         prefab.GetComponent<ItemDrop>().m_itemData.m_dropPrefab = prefab;
         ObjectDB.instance.m_items.Add(prefab);
         return prefab;

@@ -98,6 +98,13 @@ public static class World
                 case "put":
                     var stock = Stack(a);
                     Say(Hovered<Container>()?.GetInventory().AddItem(stock) == true ? "Put " + stock.m_stack + " " + a[1] : "No room"); break;
+                case "craft":
+                    // takes the recipe's resources from the inventory, as the crafting menu does
+                    var recipe = ObjectDB.instance.m_recipes.Find(r => r.m_item.name == a[1]); var bag = Player.GetInventory();
+                    var stocks = recipe?.m_resources.Select(need => bag.GetAllItems().Find(i => i.m_dropPrefab && i.m_dropPrefab.name == need.item && i.m_stack >= need.amount)).ToList();
+                    if (stocks == null || stocks.Contains(null)) { Say("Cannot craft " + a[1]); break; }
+                    for (int i = 0; i < stocks.Count; i++) bag.RemoveItem(stocks[i], recipe.m_resources[i].amount);
+                    Run("give " + a[1]); break;
                 case "drop":
                     var prefab = ObjectDB.instance.GetItemPrefab(a[1]);
                     var dropped = ItemDrop.DropItem(prefab.GetComponent<ItemDrop>().m_itemData.Clone(), a.Length > 2 ? int.Parse(a[2]) : 1, Player.transform.position + Player.transform.forward, Quaternion.identity);
@@ -146,6 +153,7 @@ public static class World
     private static void Show()
     {
         Say("Player at " + Player.transform.position + (Player.IsAttached() ? " riding" : ""));
+        Say("Carrying: " + string.Join(", ", Player.GetInventory().GetAllItems().Select(i => i.m_dropPrefab?.name + " x" + i.m_stack)));
         Say("Hover: " + (Hovered<Hoverable>()?.GetHoverText() ?? "(nothing)"));
         if (Hovered<Container>() is Container chest) Say("Holds: " + string.Join(", ", chest.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack)));
         foreach (var icon in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.RawImage>().Where(i => i.enabled && i.texture is Texture2D))
