@@ -933,8 +933,14 @@ namespace UnityEngine
         public static bool Button(Rect r, GUIContent c) => Button(r, c.text);
         public static bool Toggle(Rect r, bool value, string text) { Drawn.Add((value ? "[x] " : "[ ] ") + text); return enabled && Clicks.Remove(text) ? !value : value; }
         public static string TextField(Rect r, string text) => TextField(r, text, 256);
-        public static string TextField(Rect r, string text, int max) { Drawn.Add("<" + text + ">"); return Typed.Count > 0 ? TakeTyped(text) : text; }
-        private static string TakeTyped(string text) { var k = Typed.Keys.First(); var v = Typed[k]; Typed.Remove(k); return v; }
+        /// <summary>Text fields are numbered in drawing order within a pass; the host types into one by its number.</summary>
+        public static string TextField(Rect r, string text, int max)
+        {
+            string number = (Fields++).ToString(); Drawn.Add("<" + text + "> #" + number);
+            if (!enabled || !Typed.Remove(number, out var typed)) return text;
+            changed = true; return typed;
+        }
+        internal static int Fields;
         public static string TextField(Rect r, string text, GUIStyle s) => TextField(r, text);
         public static float HorizontalSlider(Rect r, float v, float lo, float hi) { Drawn.Add($"<{v:0.###} in {lo:0.###}..{hi:0.###}>"); return v; }
         public static int SelectionGrid(Rect r, int selected, string[] texts, int columns)
@@ -1008,7 +1014,7 @@ namespace UnityEngine
         /// <summary>Runs one OnGUI pass and returns the text it drew.</summary>
         public static List<string> Gui()
         {
-            GUI.Drawn.Clear();
+            GUI.Drawn.Clear(); GUI.Fields = 0;
             foreach (var m in Live()) if (m) m.CallMessage("OnGUI");
             return GUI.Drawn.ToList();
         }

@@ -125,7 +125,8 @@ public static class World
                     if (Enum.TryParse(a[1], true, out KeyCode code)) { Input.Down.Add(code); Input.Held.Add(code); } else Input.ButtonsDown.Add(a[1]);
                     Input.Held.UnionWith(Modifiers(a));
                     Frames(0.02f); Input.Held.Clear(); break;
-                case "click": GUI.Clicks.Add(string.Join(" ", a.Skip(1))); Frames(0.02f); break;
+                case "click": GUI.Clicks.Add(string.Join(" ", a.Skip(1))); HostLoop.Gui(); Frames(0.02f); break;
+                case "type": GUI.Typed[a[1]] = string.Join(" ", a.Skip(2)); HostLoop.Gui(); Frames(0.02f); break;
                 case "move": (a.Length > 3 ? Find(a[3]).transform : Player.transform).position = new Vector3(float.Parse(a[1]), 0, float.Parse(a[2])); break;
                 case "wait": Frames(float.Parse(a[1])); break;
                 case "show": Show(); break;
