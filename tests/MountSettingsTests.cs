@@ -35,4 +35,24 @@ public class MountSettingsTests
         Assert.Contains("- -0.55", System.IO.File.ReadAllText(File("Mounts.yaml")));
         Assert.Equal(-0.55f, MountSettings.Current.Species["Greydwarf"].Seat[2]);
     }
+
+    [Theory]
+    [InlineData("posture: Sideways\n")]
+    [InlineData("pose: kneel\n")]
+    [InlineData("exit: [0.2, 0, 0.1]\n")]
+    [InlineData("seat: [0, 1]\n")]
+    public void APlacementThatCannotHoldIsRefused(string line)
+    {
+        Assert.NotNull(MountDocument.Decode("bone: '@Spine1'\n"));
+        Assert.ThrowsAny<System.Exception>(() => MountDocument.Decode("bone: '@Spine1'\n" + line));
+    }
+
+    [Theory]
+    [InlineData("schemaVersion: 2\nspecies: {}\n")]
+    [InlineData("schemaVersion: 1\nspecies: {\"bad name\": {}}\n")]
+    [InlineData("schemaVersion: 1\nspecies: {}\nhandling: {Wolf: {jog: -3}}\n")]
+    public void AMountDocumentThatCannotHoldIsRefused(string yaml)
+    {
+        Assert.ThrowsAny<System.Exception>(() => MountDocument.Parse(yaml));
+    }
 }

@@ -85,4 +85,16 @@ public class RidingPolicyTests
         Assert.Equal(a.Ground.Sprint, b.Ground.Sprint);
         Assert.Equal(a.Advantages, b.Advantages);
     }
+
+    [Fact]
+    public void AHandlingRowOverridesOnlyWhatItSetsAndSprintNeverFallsBelowJog()
+    {
+        var doc = new MountDocument { Handling = new() { ["Wolf"] = new RideStats { Jog = 8f, Sprint = 6f, ProtectionMax = .2f } } };
+        var wolf = RideStats.Resolve(doc, "Wolf", "Horizontal");
+        Assert.Equal((8f, 8f, 425f, .2f), (wolf.Jog.Value, wolf.Sprint.Value, wolf.Turn.Value, wolf.ProtectionMax.Value));
+        var boar = RideStats.Resolve(doc, "Boar", "Horizontal");
+        Assert.Equal((4.6f, 9f), (boar.Jog.Value, boar.Sprint.Value));
+        Assert.Null(boar.ProtectionMax);
+        Assert.Equal(4.5f, RideStats.Resolve(doc, "Stranger", "Vertical").Jog.Value);
+    }
 }
