@@ -30,7 +30,7 @@ public class RidingTests
     }
 
     [Fact]
-    public void ARiderMountsRidesAtTheMountsPaceJumpsAndSprintsOnStaminaDismountsAndTheMountsDeathDropsItsGear()
+    public void ARiderMountsRidesAtTheMountsPaceJumpsAndSprintsOnStaminaIsProtectedDismountsAndTheMountsDeathDropsItsGear()
     {
         TestWorld.Start();
         World.Run("move 1400 0");
@@ -50,6 +50,10 @@ public class RidingTests
         UnityEngine.Input.Held.Add(UnityEngine.KeyCode.LeftShift); World.Run("hold W 1"); UnityEngine.Input.Held.Clear();
         Assert.InRange(body.GetVelocity().magnitude, 8.2f, 9.8f);
         Assert.True(saddle.GetStamina() < before);
+        float health = World.Player.GetHealth();
+        World.Player.ApplyDamage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 4 }, m_hitType = HitData.HitType.EnemyHit }, false, false);
+        Assert.InRange(health - World.Player.GetHealth(), 2.9f, 3.7f);
+        World.Player.SetHealth(health);
         World.Run("press Use ctrl");
         Assert.False(World.Player.IsAttached());
         World.Run("interact shift"); World.Run("wait 1");
