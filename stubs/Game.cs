@@ -274,7 +274,7 @@ public class Player : Humanoid
     private Vector3 m_detachOffset; private GameObject m_hovering; private RaycastHit[] m_raycastHoverHits = new RaycastHit[64];
     private ZSyncAnimation m_zanim; private string m_attachAnimation = ""; private IDoodadController m_doodadController; private Transform m_attachPoint;
     private Skills m_skills; private PieceTable m_buildPieces; public float m_maxCarryWeight = 300;
-    public override void Awake() { base.Awake(); if (!players.Contains(this)) players.Add(this); m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>(); m_zanim = GetComponent<ZSyncAnimation>(); }
+    public override void Awake() { base.Awake(); if (!players.Contains(this)) players.Add(this); m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>(); m_zanim = GetComponent<ZSyncAnimation>(); m_nview?.GetZDO()?.Set(ZDOVars.s_playerID, PlayerID); }
     public override void OnDestroy() { base.OnDestroy(); players.Remove(this); }
     public static List<Player> GetAllPlayers() => players;
     public static Player GetClosestPlayer(Vector3 point, float maxRange) { Player best = null; float d = maxRange; foreach (var p in players) { float x = Vector3.Distance(p.transform.position, point); if (x <= d) { d = x; best = p; } } return best; }

@@ -66,6 +66,10 @@ public static class World
         return prefab + "#" + counts[prefab];
     }
 
+    /// <summary>The closest live object of a prefab, for objects the world made by itself.</summary>
+    private static GameObject Nearest(string prefab) => UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject)
+        .Where(g => Utils.GetPrefabName(g) == prefab).OrderBy(g => Vector3.Distance(g.transform.position, Player.transform.position)).FirstOrDefault();
+
     public static GameObject Find(string name) => named.TryGetValue(name, out var g) && g ? g : null;
     public static string NameOf(GameObject g) => named.FirstOrDefault(p => p.Value == g).Key;
 
@@ -97,7 +101,8 @@ public static class World
                     Say(Player.GetInventory().AddItem(item) ? "Given " + item.m_stack + " " + a[1] : "Inventory full"); break;
                 case "put":
                     var stock = Stack(a);
-                    Say(Hovered<Container>()?.GetInventory().AddItem(stock) == true ? "Put " + stock.m_stack + " " + a[1] : "No room"); break;
+                    Say((OpenContainer() ?? Hovered<Container>())?.GetInventory().AddItem(stock) == true ? "Put " + stock.m_stack + " " + a[1] : "No room"); break;
+                case "close": InventoryGui.instance.Hide(); Frames(0.02f); break;
                 case "craft":
                     // takes the recipe's resources from the inventory, as the crafting menu does
                     var recipe = ObjectDB.instance.m_recipes.Find(r => r.m_item.name == a[1]); var bag = Player.GetInventory();
@@ -109,7 +114,8 @@ public static class World
                     var prefab = ObjectDB.instance.GetItemPrefab(a[1]);
                     var dropped = ItemDrop.DropItem(prefab.GetComponent<ItemDrop>().m_itemData.Clone(), a.Length > 2 ? int.Parse(a[2]) : 1, Player.transform.position + Player.transform.forward, Quaternion.identity);
                     Say("Dropped " + Name(a[1], dropped.gameObject)); break;
-                case "aim": Player.SetHoverObject(Find(a[1])); Say("Aiming at " + a[1]); break;
+                case "aim": Player.SetHoverObject(Find(a[1]) ?? Nearest(a[1])); Say("Aiming at " + (Player.GetHoverObject() ? a[1] : "nothing")); break;
+                case "hurt": Find(a[1]).GetComponent<Character>().ApplyDamage(new HitData { m_damage = new HitData.DamageTypes { m_damage = float.Parse(a[2]) }, m_hitType = HitData.HitType.EnemyHit }, false, false); Frames(0.02f); break;
                 case "interact":
                     Input.Held.UnionWith(Modifiers(a));
                     Say("Interact: " + Player.Interact(Player.GetHoverObject(), false, a.Contains("alt")));
@@ -148,6 +154,9 @@ public static class World
         return item;
     }
 
+    /// <summary>The container the inventory screen shows, if any.</summary>
+    private static Container OpenContainer() => typeof(InventoryGui).GetField("m_currentContainer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(InventoryGui.instance) is Container c && c ? c : null;
+
     private static T Hovered<T>() where T : class => Player.GetHoverObject()?.GetComponentInParent<T>();
 
     /// <summary>What the screen shows: hover text, the GUI drawn in the last frame, and centre messages.</summary>
@@ -156,6 +165,8 @@ public static class World
         Say("Player at " + Player.transform.position + (Player.IsAttached() ? " riding" : ""));
         Say("Carrying: " + string.Join(", ", Player.GetInventory().GetAllItems().Select(i => i.m_dropPrefab?.name + " x" + i.m_stack)));
         Say("Hover: " + (Hovered<Hoverable>()?.GetHoverText() ?? "(nothing)"));
+        if (OpenContainer() is Container open)
+            Say("Open: " + open.m_name + ": " + string.Join(", ", open.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack)));
         if (Hovered<Container>() is Container chest) Say("Holds: " + string.Join(", ", chest.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack)));
         foreach (var icon in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.RawImage>().Where(i => i.enabled && i.texture is Texture2D))
         {

@@ -1,0 +1,58 @@
+using System.IO;
+using System.Linq;
+using RenbeNor;
+using UnityEngine;
+using Xunit;
+
+[Collection("world")]
+public class CargoTests
+{
+    private static GameObject BaggedMount(float x)
+    {
+        TestWorld.Start();
+        World.Run($"move {x} 0");
+        var mount = World.Spawn("Greydwarf", new Vector3(x + 2, 0, 0), true);
+        foreach (var line in new[] { "give Dordetor_BackCarrier", "give Dordetor_Saddlebags", "aim " + World.NameOf(mount), "use Dordetor_BackCarrier", "wait 2", "use Dordetor_Saddlebags", "wait 2" }) World.Run(line);
+        return mount;
+    }
+
+    private static string Output(params string[] lines) => RidingTests.Output(lines);
+
+    [Fact]
+    public void SaddlebagsOpenUnderAReceiptKeepTheirItemsAndAreRefusedWithoutBags()
+    {
+        var bare = World.Spawn("Greydwarf", new Vector3(1805, 0, 0), true);
+        var mount = BaggedMount(1800);
+        var shown = Output("kt_cargo", "wait 2", "put Wood 5", "close", "kt_cargo", "wait 1", "show", "close");
+        Assert.Contains("Open: Saddlebags: Wood x5", shown);
+        string token = mount.GetComponent<ZNetView>().GetZDO().GetString("KT.CargoId.v1");
+        Assert.Matches("^[0-9a-f]{32}$", token);
+        Assert.True(File.Exists(Path.Combine(Plugin.DirectoryPath, "Cargo", ZNet.instance.GetWorldUID().ToString(), token + ".receipt")));
+        Assert.True(MountCargoApi.TryGetSummary(mount.GetComponent<Character>(), World.Player, out int used, out int slots));
+        Assert.Equal((1, 8), (used, slots));
+        Assert.Contains("Target an available tame with fitted saddlebags.", Output("aim " + World.NameOf(bare), "kt_cargo"));
+    }
+
+    [Fact]
+    public void StrandedBagsOpenOnlyDuringTheHostsThirtySecondGrant()
+    {
+        var mount = BaggedMount(1900);
+        Output("kt_cargo", "wait 2", "put Wood 3", "close", "hurt " + World.NameOf(mount) + " 1000", "wait 1", "aim Dordetor_SaddlebagCargo");
+        Assert.Contains("Interact: False", Output("interact"));
+        Assert.Contains("Recovery authorized", Output("kt_cargo_recover", "wait 1"));
+        Assert.Contains("Open: Saddlebags: Wood x3", Output("interact", "wait 1", "show", "close"));
+        Assert.Contains("Interact: False", Output("wait 30", "interact"));
+    }
+
+    [Fact]
+    public void ATokenIsThirtyTwoHexDigitsNotAllZeroAndGrantsLapseAtTheirTime()
+    {
+        Assert.True(MountCargo.Valid("3e2d1ace96c64860acb1168d0f70ba7c"));
+        Assert.False(MountCargo.Valid(new string('0', 32)));
+        Assert.False(MountCargo.Valid("3e2d1ace-96c6-4860-acb1-168d0f70ba7c"));
+        Assert.False(MountCargo.Valid("not a token"));
+        var grants = new System.Collections.Generic.Dictionary<string, float> { ["past"] = 9f, ["now"] = 10f, ["later"] = 11f };
+        CargoRecovery.RemoveExpired(grants, 10f);
+        Assert.Equal(new[] { "later" }, grants.Keys);
+    }
+}
