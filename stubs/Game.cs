@@ -14,7 +14,7 @@ public interface IDoodadController { bool IsValid(); }
 public class ZNetView : MonoBehaviour
 {
     public ZDO m_zdo; public ZDO.ObjectType m_type; public bool m_distant; public bool m_persistent = true;
-    private readonly Dictionary<string, Delegate> rpcs = new Dictionary<string, Delegate>();
+    private Dictionary<string, Delegate> rpcs = new Dictionary<string, Delegate>();
     /// <summary>A ZDO the scene is creating an instance for; otherwise Awake makes a new one.</summary>
     internal static ZDO Pending;
     private void Awake()
@@ -658,7 +658,7 @@ public class Skills : MonoBehaviour
 {
     public enum SkillType { None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8, ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14, Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Cooking = 105, Farming = 106, Crafting = 107, Ride = 110, All = 999 }
     public class Skill { public SkillType m_type; public float m_level, m_accumulator; }
-    private readonly Dictionary<SkillType, Skill> m_skillData = new Dictionary<SkillType, Skill>();
+    private Dictionary<SkillType, Skill> m_skillData = new Dictionary<SkillType, Skill>();
     private Skill Get(SkillType t) { if (!m_skillData.TryGetValue(t, out var s)) m_skillData[t] = s = new Skill { m_type = t }; return s; }
     public float GetSkillLevel(SkillType t) => m_skillData.TryGetValue(t, out var s) ? s.m_level : 0;
     public float GetSkillFactor(SkillType t) => GetSkillLevel(t) / 100f;
@@ -706,7 +706,7 @@ public class EnemyHud : MonoBehaviour
     }
     private void LateUpdate() { UpdateHuds(Player.m_localPlayer, null, Time.deltaTime); }
 }
-public class ZSyncAnimation : MonoBehaviour { private readonly Dictionary<string, bool> bools = new Dictionary<string, bool>(); public void SetBool(string name, bool v) { bools[name] = v; } public void SetTrigger(string name) { } public bool GetBool(string name) => bools.TryGetValue(name, out var v) && v; }
+public class ZSyncAnimation : MonoBehaviour { private Dictionary<string, bool> bools = new Dictionary<string, bool>(); public void SetBool(string name, bool v) { bools[name] = v; } public void SetTrigger(string name) { } public bool GetBool(string name) => bools.TryGetValue(name, out var v) && v; }
 public class ZSFX : MonoBehaviour { private float volume = 1; public void SetVolumeModifier(float v) { volume = v; } public float GetVolumeModifier() => volume; }
 public class FootStep : MonoBehaviour { private Character m_character; private void Awake() { m_character = GetComponent<Character>(); } public void SetEffectCreator(GameObject effectCreator) { } }
 public class StaticTarget : MonoBehaviour { }

@@ -609,6 +609,9 @@ namespace UnityEngine
                         f.SetValue(c, own);
                     }
                     else if (v is ICloneableState cs) f.SetValue(c, cs.CloneState());
+                    // As Instantiate does: a public (serialized) collection is copied, a private one starts empty.
+                    else if (v is System.Collections.ICollection && v is not Array && v.GetType().IsGenericType && !f.IsInitOnly)
+                        f.SetValue(c, f.IsPublic ? Activator.CreateInstance(v.GetType(), v) : Activator.CreateInstance(v.GetType()));
                 }
         }
     }

@@ -19,10 +19,10 @@ public class CargoTests
     private static string Output(params string[] lines) => RidingTests.Output(lines);
 
     [Fact]
-    public void SaddlebagsOpenUnderAReceiptKeepTheirItemsAndAreRefusedWithoutBags()
+    public void SaddlebagsOpenUnderAReceiptKeepTheirItemsOpenFromTheSaddleAndAreRefusedWithoutBags()
     {
-        var bare = World.Spawn("Greydwarf", new Vector3(1805, 0, 0), true);
         var mount = BaggedMount(1800);
+        var bare = World.Spawn("Greydwarf", new Vector3(1812, 0, 0), true);
         var shown = Output("kt_cargo", "wait 2", "put Wood 5", "close", "kt_cargo", "wait 1", "show", "close");
         Assert.Contains("Open: Saddlebags: Wood x5", shown);
         string token = mount.GetComponent<ZNetView>().GetZDO().GetString("KT.CargoId.v1");
@@ -30,6 +30,8 @@ public class CargoTests
         Assert.True(File.Exists(Path.Combine(Plugin.DirectoryPath, "Cargo", ZNet.instance.GetWorldUID().ToString(), token + ".receipt")));
         Assert.True(MountCargoApi.TryGetSummary(mount.GetComponent<Character>(), World.Player, out int used, out int slots));
         Assert.Equal((1, 8), (used, slots));
+        var ridden = Output("interact shift", "wait 1", "press I LeftAlt", "wait 1", "show", "close", "press Use ctrl");
+        Assert.Contains("Open: Saddlebags: Wood x5", ridden);
         Assert.Contains("Target an available tame with fitted saddlebags.", Output("aim " + World.NameOf(bare), "kt_cargo"));
     }
 

@@ -130,6 +130,8 @@ public static class World
                     // a key, or else a named game button such as Use or Jump
                     if (Enum.TryParse(a[1], true, out KeyCode code)) { Input.Down.Add(code); Input.Held.Add(code); } else Input.ButtonsDown.Add(a[1]);
                     Input.Held.UnionWith(Modifiers(a));
+                    // further key names are held down with it (press I LeftAlt)
+                    foreach (var other in a.Skip(2)) if (Enum.TryParse(other, true, out KeyCode extra)) Input.Held.Add(extra);
                     Frames(0.02f); Input.Held.Clear(); break;
                 case "click": GUI.Clicks.Add(string.Join(" ", a.Skip(1))); HostLoop.Gui(); Frames(0.02f); break;
                 case "type": GUI.Typed[a[1]] = string.Join(" ", a.Skip(2)); HostLoop.Gui(); Frames(0.02f); break;
