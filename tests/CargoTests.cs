@@ -43,7 +43,8 @@ public class CargoTests
         Assert.Contains("Interact: False", Output("interact"));
         Assert.Contains("Recovery authorized", Output("kt_cargo_recover", "wait 1"));
         Assert.Contains("Open: Saddlebags: Wood x3", Output("interact", "wait 1", "show", "close"));
-        Assert.Contains("Interact: False", Output("wait 30", "interact"));
+        // A second request inside the retry window is refused, so the grant still lapses 30 s after the first.
+        Assert.Contains("Interact: False", Output("kt_cargo_recover", "wait 29.5", "interact"));
     }
 
     [Fact]
