@@ -85,7 +85,7 @@ public class Plugin : BaseUnityPlugin
             WriteFile(SpeciesFile, Standalone.ExpandSpecies("schemaVersion: 1\nspecies: {}\n", ZNetScene.instance.GetPrefabNames(), Standalone.CanAdd));
         SpeciesRegistry.Resolve(File.ReadAllText(SpeciesFile), true);
         if (ZNet.instance && ZNet.instance.IsServer()) MountSettings.LoadHost();
-        PackReview.FirstCatalog();
+        SpeciesRegistry.WriteCatalog(); PackReview.FirstCatalog();
         Ready = inWorld = true;
         Log.LogInfo("RenbeNor Ready: " + SpeciesRegistry.Count + " species.");
     }

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-/// <summary>Starts the host world once, in a fresh folder holding the test species file (the Neck lays eggs, the Boar bears piglets).</summary>
+/// <summary>Starts the host world once, in a fresh folder holding the test species file (the Neck lays eggs, the Boar bears piglets) and a pack trial.</summary>
 internal static class TestWorld
 {
     internal static void Start()
@@ -10,6 +10,10 @@ internal static class TestWorld
         string root = Path.Combine(Path.GetTempPath(), "renbenor-tests-" + Environment.ProcessId);
         Directory.CreateDirectory(Path.Combine(root, "config", "RenbeNor"));
         File.Copy(Path.Combine(AppContext.BaseDirectory, "Species.yaml"), Path.Combine(root, "config", "RenbeNor", "Species.yaml"), true);
+        // a pack trial waiting for its first review
+        string pack = Path.Combine(root, "RenbeNor-reports", "0.7.11", "pack");
+        Directory.CreateDirectory(pack);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Combined.trial.yaml"), Path.Combine(pack, "Combined.trial.yaml"), true);
         World.Start(root);
     }
 }
