@@ -553,12 +553,13 @@ public class Container : MonoBehaviour, Interactable, Hoverable
     public bool Interact(Humanoid character, bool hold, bool alt) { if (hold || !(character is Player p)) return false; RPC_RequestOpen(ZNet.GetUID(), p.GetPlayerID()); return true; }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public string GetHoverText() => m_name; public string GetHoverName() => m_name;
-    private void Save() { var z = m_nview ? m_nview.GetZDO() : null; if (z == null || loading) return; var p = new ZPackage(); m_inventory.Save(p); z.Set(ZDOVars.s_items, p.GetBase64()); }
+    /// <summary>The inventory is kept on the record as raw bytes.</summary>
+    private void Save() { var z = m_nview ? m_nview.GetZDO() : null; if (z == null || loading) return; var p = new ZPackage(); m_inventory.Save(p); z.Set(ZDOVars.s_items, p.GetArray()); }
     private bool loading;
     private bool Load()
     {
         var z = m_nview ? m_nview.GetZDO() : null; if (z == null) return false;
-        string data = z.GetString(ZDOVars.s_items, ""); if (data.Length == 0) return true;
+        byte[] data = z.GetByteArray(ZDOVars.s_items); if (data == null || data.Length == 0) return true;
         loading = true; try { m_inventory.Load(new ZPackage(data)); } finally { loading = false; }
         return true;
     }
@@ -625,7 +626,7 @@ public class ItemDrop : MonoBehaviour, Hoverable
         public static (int, ItemData) Load(ZPackage p, Version.Item version) { int pos = p.GetPos(); string prefab = p.ReadString(); p.SetPos(pos); var item = new ItemData(); Load(p, item, version); return (prefab.Length == 0 ? 0 : prefab.GetStableHashCode(), item); }
     }
 }
-public static class Version { public enum Item { Current = 106 } }
+public static class Version { public enum Item { Current = 110 } }
 public class Inventory
 {
     private readonly List<ItemDrop.ItemData> items = new List<ItemDrop.ItemData>(); private readonly int width, height; public string m_name;
@@ -651,8 +652,9 @@ public class Inventory
     public bool RemoveItem(ItemDrop.ItemData item, int amount) { if (!items.Contains(item)) return false; item.m_stack -= amount; if (item.m_stack <= 0) items.Remove(item); Changed(); return true; }
     public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
     public void RemoveAll() { items.Clear(); Changed(); }
-    public void Save(ZPackage p) { p.Write((int)Version.Item.Current); p.Write(items.Count); foreach (var i in items) i.Save(p); }
-    public void Load(ZPackage p) { var v = (Version.Item)p.ReadInt(); int n = p.ReadInt(); items.Clear(); for (int k = 0; k < n; k++) { var i = new ItemDrop.ItemData(); ItemDrop.ItemData.Load(p, i, v); items.Add(i); } Changed(); }
+    /// <summary>The item format version, the stack count as a ushort, then each stack.</summary>
+    public void Save(ZPackage p) { p.Write((int)Version.Item.Current); p.Write((ushort)items.Count); foreach (var i in items) i.Save(p); }
+    public void Load(ZPackage p) { var v = (Version.Item)p.ReadInt(); int n = p.ReadUShort(); items.Clear(); for (int k = 0; k < n; k++) { var i = new ItemDrop.ItemData(); ItemDrop.ItemData.Load(p, i, v); items.Add(i); } Changed(); }
 }
 public class Skills : MonoBehaviour
 {
