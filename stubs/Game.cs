@@ -665,7 +665,17 @@ public class Skills : MonoBehaviour
     public float GetSkillLevel(SkillType t) => m_skillData.TryGetValue(t, out var s) ? s.m_level : 0;
     public float GetSkillFactor(SkillType t) => GetSkillLevel(t) / 100f;
     public void RaiseSkill(SkillType t, float factor = 1) { var s = Get(t); s.m_accumulator += factor; while (s.m_accumulator >= 1 && s.m_level < 100) { s.m_accumulator -= 1; s.m_level += 1; } }
-    public void Load(ZPackage pkg) { m_skillData.Clear(); int version = pkg.ReadInt(); int n = pkg.ReadInt(); for (int i = 0; i < n; i++) { var s = Get((SkillType)pkg.ReadInt()); s.m_level = pkg.ReadSingle(); s.m_accumulator = pkg.ReadSingle(); } }
+    /// <summary>Entries of skills this game does not know (not built in, not registered) are read past and dropped.</summary>
+    public void Load(ZPackage pkg)
+    {
+        m_skillData.Clear(); int version = pkg.ReadInt(); int n = pkg.ReadInt();
+        for (int i = 0; i < n; i++)
+        {
+            var type = (SkillType)pkg.ReadInt(); float level = pkg.ReadSingle(), accumulator = pkg.ReadSingle();
+            if (!Enum.IsDefined(typeof(SkillType), type) && Jotunn.Managers.SkillManager.Instance.GetSkill(type) == null) continue;
+            var s = Get(type); s.m_level = level; s.m_accumulator = accumulator;
+        }
+    }
     public void Save(ZPackage pkg) { pkg.Write(2); pkg.Write(m_skillData.Count); foreach (var s in m_skillData.Values) { pkg.Write((int)s.m_type); pkg.Write(s.m_level); pkg.Write(s.m_accumulator); } }
 }
 public class HitData
