@@ -37,13 +37,20 @@ public class BiologyTests
 
     private static GameObject[] Clones(string prefab) => UnityEngine.Object.FindObjectsOfType<Character>().Where(c => c && c.name == prefab + "(Clone)").Select(c => c.gameObject).ToArray();
 
+    /// <summary>A tame male and female of a prefab side by side, their sexes saved before they start.</summary>
+    private static (GameObject father, GameObject mother) Pair(string prefab, float x)
+    {
+        TestWorld.Start();
+        World.Run($"move {x} 0");
+        var father = World.Spawn(prefab, new Vector3(x + 3, 0, 0), true); var mother = World.Spawn(prefab, new Vector3(x + 3, 0, 2), true);
+        Data(father).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Male); Data(mother).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Female);
+        return (father, mother);
+    }
+
     [Fact]
     public void TwoFedTameAdultsMateAndTheLitterIsBornOnceThenGrowsUpKeepingSexAndLineage()
     {
-        TestWorld.Start();
-        World.Run("move 800 0");
-        var father = World.Spawn("Boar", new Vector3(803, 0, 0), true); var mother = World.Spawn("Boar", new Vector3(803, 0, 2), true);
-        Data(father).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Male); Data(mother).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Female);
+        var (father, mother) = Pair("Boar", 800);
         var stages = new System.Collections.Generic.List<string>();
         Action<OffspringEvent> fails = e => throw new InvalidOperationException("observer"), keeps = e => { if (e.Mother == Data(mother).m_uid) stages.Add(e.Stage); };
         BiologyApi.StageCommitted += fails; BiologyApi.StageCommitted += keeps;
@@ -78,10 +85,7 @@ public class BiologyTests
     [Fact]
     public void ANeckLaysAnEggThatHatchesIntoAYoungNeckThatGrowsIntoANeck()
     {
-        TestWorld.Start();
-        World.Run("move 900 0");
-        var father = World.Spawn("Neck", new Vector3(903, 0, 0), true); var mother = World.Spawn("Neck", new Vector3(903, 0, 2), true);
-        Data(father).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Male); Data(mother).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Female);
+        var (father, mother) = Pair("Neck", 900);
         var seen = new System.Collections.Generic.List<string>();
         Action<Character, string, string, ZDOID, ZDOID> fails = (c, t, s, m, f) => throw new InvalidOperationException("observer"), keeps = (c, t, s, m, f) => { if (m == Data(mother).m_uid) seen.Add(s); };
         BiologyApi.OffspringCommitted += fails; BiologyApi.OffspringCommitted += keeps;
