@@ -203,7 +203,10 @@ public class Character : MonoBehaviour, Hoverable
     public Collider GetLastGroundCollider() => null;
     public void SetRun(bool run) { m_run = run; }
     public bool IsRunning() => m_run;
-    public bool IsSwimming() => false; public bool InWater() => false; public bool InLiquid() => false; public bool IsOnGround() => !m_airborne && transform.position.y <= Physics.GroundY + 0.05f; public bool IsFlying() => m_flying;
+    public float m_swimDepth = 1;
+    private float Depth => ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel - transform.position.y : -1;
+    /// <summary>Deep enough water floats the body: it swims at its swim depth below the surface.</summary>
+    public bool IsSwimming() => m_canSwim && Depth >= m_swimDepth - 0.05f; public bool InWater() => Depth > 0; public bool InLiquid() => InWater(); public bool IsOnGround() => !m_airborne && transform.position.y <= Physics.GroundY + 0.05f; public bool IsFlying() => m_flying;
     public bool IsTeleporting() => false; public bool IsKnockedBack() => false; public bool IsStaggering() => false;
     public virtual bool InAttack() => false;
     public bool IsAttached() => m_attached;
@@ -236,15 +239,23 @@ public class Character : MonoBehaviour, Hoverable
         if (!m_body || m_body.isKinematic || IsAttached() || Z == null || !Z.IsOwner() || IsDead()) return;
         UpdateMotion(dt);
         var v = m_body.linearVelocity;
-        if (transform.position.y > Physics.GroundY || v.y > 0) v.y += Physics.gravity.y * dt;
+        if (IsSwimming()) { v.y = 0; transform.position = new Vector3(transform.position.x, Mathf.Max(Physics.GroundY, ZoneSystem.instance.m_waterLevel - m_swimDepth), transform.position.z); }
+        else if (transform.position.y > Physics.GroundY || v.y > 0) v.y += Physics.gravity.y * dt;
         var at = transform.position + v * dt;
         if (at.y <= Physics.GroundY) { at.y = Physics.GroundY; v.y = 0; m_airborne = false; }
         m_body.linearVelocity = v; transform.position = at;
     }
     public float GetSlideAngle() => 45f;
-    public void UpdateMotion(float dt) { UpdateWalking(dt); }
+    public void UpdateMotion(float dt) { if (IsSwimming()) UpdateSwimming(dt); else UpdateWalking(dt); }
     public void UpdateWater(float dt) { }
-    public void UpdateSwimming(float dt) { }
+    /// <summary>Eases the level velocity toward the move direction at swim speed.</summary>
+    public void UpdateSwimming(float dt)
+    {
+        if (!m_body) return;
+        var level = Vector3.Lerp(new Vector3(m_body.linearVelocity.x, 0, m_body.linearVelocity.z), m_moveDir * m_swimSpeed, m_swimAcceleration);
+        m_body.linearVelocity = level;
+        if (m_moveDir.sqrMagnitude > 0.01f) transform.rotation = Quaternion.LookRotation(new Vector3(m_moveDir.x, 0, m_moveDir.z));
+    }
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal) { SetHealth(GetHealth() - hit.GetTotalDamage()); if (IsDead()) OnDeath(); }
     /// <summary>A dead creature's tame part drops its gear, then the creature is removed from the world.</summary>
     protected virtual void OnDeath() { GetComponent<Tameable>()?.OnDeath(); if (!IsPlayer()) m_nview?.Destroy(); }
@@ -481,7 +492,7 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
     {
         if (!isActiveAndEnabled || !m_character || !m_character.IsTamed() || !HaveValidUser() || m_speed == 0) return false;
         bool run = m_speed == 2 && HaveStamina(1);
-        if (run) UseStamina(m_runStaminaDrain * dt);
+        if (m_character.IsSwimming()) UseStamina(m_swimStaminaDrain * dt); else if (run) UseStamina(m_runStaminaDrain * dt);
         m_character.SetRun(run); m_character.SetMoveDir(new Vector3(m_controlDir.x, 0, m_controlDir.z).normalized);
         return true;
     }
@@ -833,7 +844,8 @@ public static class ZInput
     public static bool GetButton(string name) => Input.GetButton(name);
     public static bool IsGamepadActive() => false;
 }
-public class ZoneSystem : MonoBehaviour { public static ZoneSystem instance; public readonly HashSet<string> GlobalKeys = new HashSet<string>(); private void Awake() { instance = this; } public bool GetGlobalKey(string key) => GlobalKeys.Contains(key); }
+/// <summary>The world's keys and its sea level (far below the flat ground until the host floods it).</summary>
+public class ZoneSystem : MonoBehaviour { public static ZoneSystem instance; public float m_waterLevel = -10000; public readonly HashSet<string> GlobalKeys = new HashSet<string>(); private void Awake() { instance = this; } public bool GetGlobalKey(string key) => GlobalKeys.Contains(key); }
 public struct Vector2i { public int x, y; public Vector2i(int x, int y) { this.x = x; this.y = y; } }
 public static class Utils { public static string GetPrefabName(GameObject go) { var n = go.name; int i = n.IndexOf('('); return (i >= 0 ? n.Substring(0, i) : n).Trim(); } }
 /// <summary>The game's stable string hash: the same value on every run and machine.</summary>

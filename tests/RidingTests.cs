@@ -82,4 +82,22 @@ public class RidingTests
         var carried = World.Player.GetInventory().GetAllItems().Skip(before).Select(i => i.m_dropPrefab.name).ToArray();
         Assert.Equal(new[] { "Dordetor_BackCarrier", "Dordetor_RidingSaddle" }, carried.OrderBy(n => n));
     }
+
+    [Fact]
+    public void ARiddenMountSwimsAtItsSwimTargetAndSpendsStaminaInDeepWater()
+    {
+        TestWorld.Start();
+        World.Run("move 2200 0");
+        var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(2202, 0, 0), true);
+        try
+        {
+            foreach (var line in new[] { "give Dordetor_BackCarrier", "aim " + World.NameOf(mount), "use Dordetor_BackCarrier", "wait 2", "interact shift", "wait 1", "water 2", "hold W 3" }) World.Run(line);
+            var body = mount.GetComponent<Character>(); var saddle = mount.GetComponent<Tameable>().m_saddle;
+            Assert.True(body.IsSwimming());
+            var target = float.Parse(System.Text.RegularExpressions.Regex.Match(Output("kt_mobility"), @"Swim target ([\d.]+) m/s").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+            Assert.InRange(body.GetVelocity().magnitude, target * .95f, target * 1.01f);
+            Assert.InRange(saddle.GetStamina(), 60f, 80f);
+        }
+        finally { World.Run("water -10000"); World.Run("press Use ctrl"); }
+    }
 }

@@ -137,6 +137,7 @@ public static class World
                 case "type": GUI.Typed[a[1]] = string.Join(" ", a.Skip(2)); HostLoop.Gui(); Frames(0.02f); break;
                 case "move": (a.Length > 3 ? Find(a[3]).transform : Player.transform).position = new Vector3(float.Parse(a[1]), 0, float.Parse(a[2])); break;
                 case "wait": Frames(float.Parse(a[1])); break;
+                case "water": ZoneSystem.instance.m_waterLevel = float.Parse(a[1]); Frames(0.02f); break;
                 case "show": Show(); break;
                 case "zdo": foreach (var key in a.Skip(2)) Say(key + " = " + Find(a[1]).GetComponent<ZNetView>().GetZDO().Raw(key)); break;
                 default: Console.TryRunCommand(line); break;
