@@ -268,7 +268,16 @@ public class Humanoid : Character
     public GameObject[] m_defaultItems = new GameObject[0], m_randomWeapon = new GameObject[0], m_randomShield = new GameObject[0];
     protected Inventory m_inventory; protected ItemDrop.ItemData m_currentWeapon; protected float m_lastAttack = -1000;
     public override void Awake() { base.Awake(); m_inventory = new Inventory("Inventory", 8, 4); }
-    public override void Start() { base.Start(); }
+    /// <summary>Carries its default items and holds the first one that can attack.</summary>
+    public override void Start()
+    {
+        base.Start();
+        foreach (var prefab in m_defaultItems)
+        {
+            var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone(); item.m_dropPrefab = prefab;
+            m_inventory.AddItem(item); if (m_currentWeapon == null && item.HavePrimaryAttack()) m_currentWeapon = item;
+        }
+    }
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() => m_currentWeapon;
     public bool EquipBestWeapon(Character target, StaticTarget staticTarget, Character hurtFriend, Character friend) => m_currentWeapon != null;
@@ -705,7 +714,15 @@ public class Attack
     private Humanoid m_character;
     private float GetAttackStamina() => m_attackStamina;
 }
-public class GameCamera : MonoBehaviour { public static GameCamera instance; private Vector3 m_currentBaseOffset; private bool m_freeFly; private void Awake() { instance = this; } private Vector3 GetOffsetedEyePos() => Player.m_localPlayer ? Player.m_localPlayer.transform.position + Vector3.up * 1.6f : Vector3.zero; private void UpdateCameraShake(float dt) { } }
+public class GameCamera : MonoBehaviour { public static GameCamera instance; private Vector3 m_currentBaseOffset; private bool m_freeFly; private void Awake() { instance = this; }
+    /// <summary>The camera looks out from the local player's eyes, toward what the player aims at, else the way the player faces.</summary>
+    private void LateUpdate()
+    {
+        var p = Player.m_localPlayer; if (!p) return;
+        transform.position = GetOffsetedEyePos(); var aim = p.GetHoverObject();
+        var body = aim ? aim.GetComponentInParent<Character>() : null;
+        transform.rotation = aim ? Quaternion.LookRotation((body ? body.GetCenterPoint() : aim.transform.position) - transform.position) : p.transform.rotation;
+    } private Vector3 GetOffsetedEyePos() => Player.m_localPlayer ? Player.m_localPlayer.transform.position + Vector3.up * 1.6f : Vector3.zero; private void UpdateCameraShake(float dt) { } }
 public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance; private Container m_currentContainer;

@@ -811,6 +811,13 @@ namespace UnityEngine
         }
     }
     public class MeshCollider : Collider { public Mesh sharedMesh { get; set; } public bool convex { get; set; } public override float Reach => 1; }
+    /// <summary>The flat ground's collider: hits on the ground plane report it; shape queries treat the plane separately.</summary>
+    public class TerrainCollider : Collider
+    {
+        public override float Reach => 0;
+        private static TerrainCollider ground;
+        internal static TerrainCollider Ground => ground ? ground : ground = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain") }.AddComponent<TerrainCollider>();
+    }
 
     public struct RaycastHit
     {
@@ -835,7 +842,7 @@ namespace UnityEngine
         /// <summary>Ground height of the host world (flat plane).</summary>
         public static float GroundY = 0;
         private static IEnumerable<Collider> Colliders(int mask, QueryTriggerInteraction q) =>
-            GameObject.All.Where(g => g.activeInHierarchy && !g.IsTemplateTree && (mask & (1 << g.layer)) != 0).SelectMany(g => g.GetComponents<Collider>()).Where(c => c.enabled && (q != QueryTriggerInteraction.Ignore || !c.isTrigger)).ToList();
+            GameObject.All.Where(g => g.activeInHierarchy && !g.IsTemplateTree && (mask & (1 << g.layer)) != 0).SelectMany(g => g.GetComponents<Collider>()).Where(c => c.enabled && c is not TerrainCollider && (q != QueryTriggerInteraction.Ignore || !c.isTrigger)).ToList();
         public static int OverlapSphereNonAlloc(Vector3 p, float r, Collider[] results, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             int n = 0;
@@ -874,7 +881,7 @@ namespace UnityEngine
             if (d.y < -1e-4f && (mask & (1 << LayerMask.NameToLayer("terrain"))) != 0)
             {
                 float t = (o.y - GroundY) / -d.y;
-                if (t >= 0 && t <= max) hits.Add(new RaycastHit { distance = t, point = o + d * t, normal = Vector3.up });
+                if (t >= 0 && t <= max) hits.Add(new RaycastHit { collider = TerrainCollider.Ground, distance = t, point = o + d * t, normal = Vector3.up });
             }
             return hits.OrderBy(h => h.distance).ToArray();
         }

@@ -100,4 +100,26 @@ public class RidingTests
         }
         finally { World.Run("water -10000"); World.Run("press Use ctrl"); }
     }
+
+    [Fact]
+    public void TheRiderAimsAndTheMountAttacksOnTheShortcutOnceInItsInterval()
+    {
+        TestWorld.Start();
+        World.Run("move 2300 0");
+        var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(2302, 0, 0), true);
+        foreach (var line in new[] { "give Dordetor_BackCarrier", "aim " + World.NameOf(mount), "use Dordetor_BackCarrier", "wait 2", "interact shift", "wait 1" }) World.Run(line);
+        var boar = World.Spawn("Boar", new UnityEngine.Vector3(2302, 0, 2.5f));
+        World.Run("aim " + World.NameOf(boar)); World.Run("wait 0.1");
+        var beast = mount.GetComponent<Humanoid>(); var saddle = mount.GetComponent<Tameable>().m_saddle;
+        float full = saddle.GetStamina();
+        try
+        {
+            World.Run("press Y LeftAlt");
+            Assert.True(beast.GetTimeSinceLastAttack() < 0.1f);
+            Assert.InRange(full - saddle.GetStamina(), 4.9f, 5.1f);
+            World.Run("wait 0.5"); World.Run("press Y LeftAlt");
+            Assert.InRange(beast.GetTimeSinceLastAttack(), 0.5f, 0.6f);
+        }
+        finally { World.Run("press Use ctrl"); }
+    }
 }

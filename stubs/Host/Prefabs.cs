@@ -26,6 +26,12 @@ internal static class Prefabs
 
         var boar = Creature("Boar", true, "RawMeat"); Creature("Boar_piggy", true, "RawMeat").AddComponent<Growup>().m_grownPrefab = boar; Creature("Wolf", true, "RawMeat"); Creature("Lox", true, "Cloudberry");
         Creature("Neck", false, "NeckTail"); Creature("Skeleton", false, "CookedMeat"); Body(Creature("Greydwarf", false, "Resin"), "Spine2", 1);
+        // the Greydwarf's own weapon: a primary attack that its animator's "attack" trigger plays
+        var claws = Item("Greydwarf_attack", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+        var attack = claws.GetComponent<ItemDrop>().m_itemData.m_shared; attack.m_attack.m_attackAnimation = "attack"; attack.m_aiTargetType = ItemDrop.ItemData.AiTarget.Enemy;
+        var greydwarf = ZNetScene.instance.GetPrefab("Greydwarf"); greydwarf.GetComponent<Humanoid>().m_defaultItems = new[] { claws };
+        var animator = Child(greydwarf, "Visual").gameObject.AddComponent<Animator>();
+        animator.runtimeAnimatorController = new RuntimeAnimatorController(); animator.parameters = new[] { new AnimatorControllerParameter { name = "attack", type = AnimatorControllerParameterType.Trigger } };
         var deer = Add(new GameObject("Deer")); deer.layer = LayerMask.NameToLayer("character");
         deer.AddComponent<ZNetView>(); deer.AddComponent<Character>(); deer.AddComponent<ZSyncAnimation>(); deer.AddComponent<CapsuleCollider>();
         deer.AddComponent<AnimalAI>(); Body(deer, "Spine1", 2);
