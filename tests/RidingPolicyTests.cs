@@ -97,4 +97,13 @@ public class RidingPolicyTests
         Assert.Null(boar.ProtectionMax);
         Assert.Equal(4.5f, RideStats.Resolve(doc, "Stranger", "Vertical").Jog.Value);
     }
+
+    [Theory]
+    [InlineData(1, 2f, 3f, 1.5f, 2f)]
+    [InlineData(0, 2f, 3f, 1.5f, 3f)]
+    [InlineData(2, 2f, 3f, 1.5f, 3f)]
+    public void AnEnlargedMountsFootingRadiusGrowsWithTheLargerScaleAcrossItsAxis(int axis, float x, float y, float z, float factor)
+    {
+        Assert.Equal(factor, RideFooting.RadiusScale(axis, x, y, z));
+    }
 }
