@@ -22,11 +22,12 @@ public class RidingTests
         TestWorld.Start();
         World.Run("move 300 0");
         var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(302, 0, 0), true);
-        var shown = Output("give Dordetor_BackCarrier", "aim " + World.NameOf(mount), "use Dordetor_BackCarrier", "wait 2", "kt_mountinfo", "kt_riding");
+        var shown = Output("give Dordetor_BackCarrier", "aim " + World.NameOf(mount), "use Dordetor_BackCarrier", "wait 2", "kt_mountinfo", "kt_riding", "kt_riding_export");
         Assert.Contains("gear=Dordetor_BackCarrier", shown);
         Assert.Contains("aptitude ", shown);
         Assert.Contains("Jump and swim", shown);
         Assert.Contains("Riding progress:", shown);
+        Assert.Matches(@"handling:\s+Greydwarf:\s+jog: 4.6", shown);
     }
 
     [Fact]
