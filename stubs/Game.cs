@@ -714,7 +714,10 @@ public class Attack
     private Humanoid m_character;
     private float GetAttackStamina() => m_attackStamina;
 }
-public class GameCamera : MonoBehaviour { public static GameCamera instance; private Vector3 m_currentBaseOffset; private bool m_freeFly; private void Awake() { instance = this; }
+public class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance; private Vector3 m_currentBaseOffset; private bool m_freeFly;
+    private void Awake() { instance = this; }
     /// <summary>The camera looks out from the local player's eyes, toward what the player aims at, else the way the player faces.</summary>
     private void LateUpdate()
     {
@@ -722,7 +725,10 @@ public class GameCamera : MonoBehaviour { public static GameCamera instance; pri
         transform.position = GetOffsetedEyePos(); var aim = p.GetHoverObject();
         var body = aim ? aim.GetComponentInParent<Character>() : null;
         transform.rotation = aim ? Quaternion.LookRotation((body ? body.GetCenterPoint() : aim.transform.position) - transform.position) : p.transform.rotation;
-    } private Vector3 GetOffsetedEyePos() => Player.m_localPlayer ? Player.m_localPlayer.transform.position + Vector3.up * 1.6f : Vector3.zero; private void UpdateCameraShake(float dt) { } }
+    }
+    private Vector3 GetOffsetedEyePos() => Player.m_localPlayer ? Player.m_localPlayer.transform.position + Vector3.up * 1.6f : Vector3.zero;
+    private void UpdateCameraShake(float dt) { }
+}
 public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance; private Container m_currentContainer;

@@ -582,7 +582,8 @@ namespace UnityEngine
                 var n = (Component)typeof(Object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, null);
                 typeof(Object).GetField("id", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(n, NextId());
                 n.go = g;
-                if (n is MonoBehaviour mb) { mb.awoken = false; mb.started = false; mb.invokes = new Dictionary<string, (float at, float repeat)>(); }
+                // Remap below gives the copy its own timers and other private collections.
+                if (n is MonoBehaviour mb) { mb.awoken = false; mb.started = false; }
                 g.components.Add(n);
                 map[c] = n;
             }

@@ -7,8 +7,6 @@ using Xunit;
 [Collection("world")]
 public class BiologyRulesTests
 {
-    private static ZDO Data(GameObject g) => g.GetComponent<ZNetView>().GetZDO();
-
     [Fact]
     public void ChooseFollowsTheModeAndTheMaleChanceAndIsTheSameForTheSameRecord()
     {
@@ -30,7 +28,7 @@ public class BiologyRulesTests
         TestWorld.Start();
         World.Run("move 1200 0");
         var boar = World.Spawn("Boar", new Vector3(1203, 0, 0)); var neck = World.Spawn("Neck", new Vector3(1203, 0, 3));
-        foreach (var g in new[] { boar, neck }) { Data(g).Set(BiologyRuntime.SexKey, 0); Data(g).Set(LegacyGuard.Sex, 2); }
+        foreach (var g in new[] { boar, neck }) { TestWorld.Data(g).Set(BiologyRuntime.SexKey, 0); TestWorld.Data(g).Set(LegacyGuard.Sex, 2); }
         Assert.Equal(BiologicalSex.Female, BiologyApi.GetSex(boar.GetComponent<Character>()));
         Assert.Equal(BiologicalSex.Unknown, BiologyApi.GetSex(neck.GetComponent<Character>()));
     }
@@ -66,11 +64,11 @@ public class BiologyRulesTests
         TestWorld.Start();
         World.Run("move 1300 0");
         var herd = Enumerable.Range(0, 5).Select(i => World.Spawn("Boar", new Vector3(1302, 0, i), true)).ToArray();
-        foreach (var boar in herd) Data(boar).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Male);
-        Data(herd[0]).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Female);
+        foreach (var boar in herd) TestWorld.Data(boar).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Male);
+        TestWorld.Data(herd[0]).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Female);
         for (int i = 0; i < 5; i++) World.Run("drop RawMeat");
         World.Frames(30);
-        Assert.Equal("", Data(herd[0]).GetString(Reproduction.Pregnancy));
-        Assert.True(Data(herd[0]).GetLong(ZDOVars.s_tameLastFeeding) > 0);
+        Assert.Equal("", TestWorld.Data(herd[0]).GetString(Reproduction.Pregnancy));
+        Assert.True(TestWorld.Data(herd[0]).GetLong(ZDOVars.s_tameLastFeeding) > 0);
     }
 }

@@ -7,8 +7,6 @@ using Xunit;
 [Collection("world")]
 public class BiologyTests
 {
-    private static ZDO Data(GameObject g) => g.GetComponent<ZNetView>().GetZDO();
-
     /// <summary>Whether the enemy HUD shows an icon beside the creature's name.</summary>
     private static bool Icon(GameObject g)
     {
@@ -28,7 +26,7 @@ public class BiologyTests
         World.Frames(1);
         var sex = BiologyApi.GetSex(neck.GetComponent<Character>());
         Assert.Contains(sex, new[] { BiologicalSex.Male, BiologicalSex.Female });
-        Assert.Equal((int)sex, Data(neck).GetInt(BiologyRuntime.SexKey));
+        Assert.Equal((int)sex, TestWorld.Data(neck).GetInt(BiologyRuntime.SexKey));
         Assert.EndsWith("\n" + sex, neck.GetComponent<Character>().GetHoverText());
         Assert.True(Icon(neck));
         Assert.Equal(BiologicalSex.None, BiologyApi.GetSex(skeleton.GetComponent<Character>()));
@@ -43,7 +41,7 @@ public class BiologyTests
         TestWorld.Start();
         World.Run($"move {x} 0");
         var father = World.Spawn(prefab, new Vector3(x + 3, 0, 0), true); var mother = World.Spawn(prefab, new Vector3(x + 3, 0, 2), true);
-        Data(father).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Male); Data(mother).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Female);
+        TestWorld.Data(father).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Male); TestWorld.Data(mother).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Female);
         return (father, mother);
     }
 
@@ -52,31 +50,31 @@ public class BiologyTests
     {
         var (father, mother) = Pair("Boar", 800);
         var stages = new System.Collections.Generic.List<string>();
-        Action<OffspringEvent> fails = e => throw new InvalidOperationException("observer"), keeps = e => { if (e.Mother == Data(mother).m_uid) stages.Add(e.Stage); };
+        Action<OffspringEvent> fails = e => throw new InvalidOperationException("observer"), keeps = e => { if (e.Mother == TestWorld.Data(mother).m_uid) stages.Add(e.Stage); };
         BiologyApi.StageCommitted += fails; BiologyApi.StageCommitted += keeps;
         try
         {
             World.Run("drop RawMeat"); World.Run("drop RawMeat");
             World.Frames(30);
-            string pregnancy = Data(mother).GetString(Reproduction.Pregnancy);
+            string pregnancy = TestWorld.Data(mother).GetString(Reproduction.Pregnancy);
             Assert.True(Lineage.TryRead(pregnancy, ZNet.instance.GetWorldUID(), out var litter));
-            Assert.Equal((Data(mother).m_uid, Data(father).m_uid, 2), (litter.Mother, litter.Father, litter.Count));
+            Assert.Equal((TestWorld.Data(mother).m_uid, TestWorld.Data(father).m_uid, 2), (litter.Mother, litter.Father, litter.Count));
             World.Frames(25);
-            var young = Clones("Boar_piggy").Where(g => Data(g).GetString(Reproduction.Record).Length > 0).ToArray();
+            var young = Clones("Boar_piggy").Where(g => TestWorld.Data(g).GetString(Reproduction.Record).Length > 0).ToArray();
             Assert.Equal(2, young.Length);
-            Assert.Equal("", Data(mother).GetString(Reproduction.Pregnancy));
+            Assert.Equal("", TestWorld.Data(mother).GetString(Reproduction.Pregnancy));
             // The same birth committed again reconciles to its receipt and makes no third piglet.
-            Data(mother).Set(Reproduction.Pregnancy, pregnancy); Data(mother).Set(Reproduction.Index, 0);
-            BirthTransactions.Request(Data(mother), LifeStage.Birth);
+            TestWorld.Data(mother).Set(Reproduction.Pregnancy, pregnancy); TestWorld.Data(mother).Set(Reproduction.Index, 0);
+            BirthTransactions.Request(TestWorld.Data(mother), LifeStage.Birth);
             World.Frames(1);
-            Assert.Equal(2, Clones("Boar_piggy").Count(g => Data(g).GetString(Reproduction.Record).Length > 0));
-            Assert.Equal(1, Data(mother).GetInt(Reproduction.Index));
-            var sexes = young.Select(g => Data(g).GetInt(BiologyRuntime.SexKey)).OrderBy(x => x).ToArray();
-            var records = young.Select(g => Data(g).GetString(Reproduction.Record)).ToHashSet();
+            Assert.Equal(2, Clones("Boar_piggy").Count(g => TestWorld.Data(g).GetString(Reproduction.Record).Length > 0));
+            Assert.Equal(1, TestWorld.Data(mother).GetInt(Reproduction.Index));
+            var sexes = young.Select(g => TestWorld.Data(g).GetInt(BiologyRuntime.SexKey)).OrderBy(x => x).ToArray();
+            var records = young.Select(g => TestWorld.Data(g).GetString(Reproduction.Record)).ToHashSet();
             World.Frames(40);
-            var grown = Clones("Boar").Where(g => Data(g).GetInt(Reproduction.Stage) == (int)LifeStage.Growth).ToArray();
-            Assert.Equal(sexes, grown.Select(g => Data(g).GetInt(BiologyRuntime.SexKey)).OrderBy(x => x).ToArray());
-            Assert.True(records.SetEquals(grown.Select(g => Data(g).GetString(Reproduction.Record))));
+            var grown = Clones("Boar").Where(g => TestWorld.Data(g).GetInt(Reproduction.Stage) == (int)LifeStage.Growth).ToArray();
+            Assert.Equal(sexes, grown.Select(g => TestWorld.Data(g).GetInt(BiologyRuntime.SexKey)).OrderBy(x => x).ToArray());
+            Assert.True(records.SetEquals(grown.Select(g => TestWorld.Data(g).GetString(Reproduction.Record))));
             Assert.Equal(new[] { "Birth", "Birth", "Growth", "Growth" }, stages);
         }
         finally { BiologyApi.StageCommitted -= fails; BiologyApi.StageCommitted -= keeps; }
@@ -87,7 +85,7 @@ public class BiologyTests
     {
         var (father, mother) = Pair("Neck", 900);
         var seen = new System.Collections.Generic.List<string>();
-        Action<Character, string, string, ZDOID, ZDOID> fails = (c, t, s, m, f) => throw new InvalidOperationException("observer"), keeps = (c, t, s, m, f) => { if (m == Data(mother).m_uid) seen.Add(s); };
+        Action<Character, string, string, ZDOID, ZDOID> fails = (c, t, s, m, f) => throw new InvalidOperationException("observer"), keeps = (c, t, s, m, f) => { if (m == TestWorld.Data(mother).m_uid) seen.Add(s); };
         BiologyApi.OffspringCommitted += fails; BiologyApi.OffspringCommitted += keeps;
         try
         {
@@ -97,11 +95,11 @@ public class BiologyTests
             Assert.True(egg.m_itemData.m_customData.ContainsKey(Lineage.ItemKey));
             World.Frames(30);
             var young = Assert.Single(Clones("Dordetor_NeckYoung"));
-            Assert.Equal((int)LifeStage.Hatch, Data(young).GetInt(Reproduction.Stage));
-            int sex = Data(young).GetInt(BiologyRuntime.SexKey);
+            Assert.Equal((int)LifeStage.Hatch, TestWorld.Data(young).GetInt(Reproduction.Stage));
+            int sex = TestWorld.Data(young).GetInt(BiologyRuntime.SexKey);
             World.Frames(35);
-            var grown = Assert.Single(Clones("Neck"), g => Data(g).GetInt(Reproduction.Stage) == (int)LifeStage.Growth);
-            Assert.Equal(sex, Data(grown).GetInt(BiologyRuntime.SexKey));
+            var grown = Assert.Single(Clones("Neck"), g => TestWorld.Data(g).GetInt(Reproduction.Stage) == (int)LifeStage.Growth);
+            Assert.Equal(sex, TestWorld.Data(grown).GetInt(BiologyRuntime.SexKey));
             Assert.Equal(new[] { "Hatch", "Growth" }, seen);
         }
         finally { BiologyApi.OffspringCommitted -= fails; BiologyApi.OffspringCommitted -= keeps; }
@@ -128,7 +126,7 @@ public class BiologyTests
         var wolves = new[] { World.Spawn("Wolf", new Vector3(1102, 0, 0), true), World.Spawn("Wolf", new Vector3(1102, 0, 1), true) };
         var lox = new[] { World.Spawn("Lox", new Vector3(1102, 0, 10), true), World.Spawn("Lox", new Vector3(1102, 0, 11), true) };
         World.Frames(11);
-        Assert.All(wolves, w => Assert.Equal(0, Data(w).GetLong(ZDOVars.s_pregnant)));
-        Assert.All(lox, l => Assert.NotEqual(0, Data(l).GetLong(ZDOVars.s_pregnant)));
+        Assert.All(wolves, w => Assert.Equal(0, TestWorld.Data(w).GetLong(ZDOVars.s_pregnant)));
+        Assert.All(lox, l => Assert.NotEqual(0, TestWorld.Data(l).GetLong(ZDOVars.s_pregnant)));
     }
 }

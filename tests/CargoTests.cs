@@ -16,35 +16,33 @@ public class CargoTests
         return mount;
     }
 
-    private static string Output(params string[] lines) => RidingTests.Output(lines);
-
     [Fact]
     public void SaddlebagsOpenUnderAReceiptKeepTheirItemsOpenFromTheSaddleAndAreRefusedWithoutBags()
     {
         var mount = BaggedMount(1800);
         var bare = World.Spawn("Greydwarf", new Vector3(1812, 0, 0), true);
-        var shown = Output("kt_cargo", "wait 2", "put Wood 5", "close", "kt_cargo", "wait 1", "show", "close");
+        var shown = TestWorld.Output("kt_cargo", "wait 2", "put Wood 5", "close", "kt_cargo", "wait 1", "show", "close");
         Assert.Contains("Open: Saddlebags: Wood x5", shown);
-        string token = mount.GetComponent<ZNetView>().GetZDO().GetString("KT.CargoId.v1");
+        string token = TestWorld.Data(mount).GetString("KT.CargoId.v1");
         Assert.Matches("^[0-9a-f]{32}$", token);
         Assert.True(File.Exists(Path.Combine(Plugin.DirectoryPath, "Cargo", ZNet.instance.GetWorldUID().ToString(), token + ".receipt")));
         Assert.True(MountCargoApi.TryGetSummary(mount.GetComponent<Character>(), World.Player, out int used, out int slots));
         Assert.Equal((1, 8), (used, slots));
-        var ridden = Output("interact shift", "wait 1", "press I LeftAlt", "wait 1", "show", "close", "press Use ctrl");
+        var ridden = TestWorld.Output("interact shift", "wait 1", "press I LeftAlt", "wait 1", "show", "close", "press Use ctrl");
         Assert.Contains("Open: Saddlebags: Wood x5", ridden);
-        Assert.Contains("Target an available tame with fitted saddlebags.", Output("aim " + World.NameOf(bare), "kt_cargo"));
+        Assert.Contains("Target an available tame with fitted saddlebags.", TestWorld.Output("aim " + World.NameOf(bare), "kt_cargo"));
     }
 
     [Fact]
     public void StrandedBagsOpenOnlyDuringTheHostsThirtySecondGrant()
     {
         var mount = BaggedMount(1900);
-        Output("kt_cargo", "wait 2", "put Wood 3", "close", "hurt " + World.NameOf(mount) + " 1000", "wait 1", "aim Dordetor_SaddlebagCargo");
-        Assert.Contains("Interact: False", Output("interact"));
-        Assert.Contains("Recovery authorized", Output("kt_cargo_recover", "wait 1"));
-        Assert.Contains("Open: Saddlebags: Wood x3", Output("interact", "wait 1", "show", "close"));
+        TestWorld.Output("kt_cargo", "wait 2", "put Wood 3", "close", "hurt " + World.NameOf(mount) + " 1000", "wait 1", "aim Dordetor_SaddlebagCargo");
+        Assert.Contains("Interact: False", TestWorld.Output("interact"));
+        Assert.Contains("Recovery authorized", TestWorld.Output("kt_cargo_recover", "wait 1"));
+        Assert.Contains("Open: Saddlebags: Wood x3", TestWorld.Output("interact", "wait 1", "show", "close"));
         // A second request inside the retry window is refused, so the grant still lapses 30 s after the first.
-        Assert.Contains("Interact: False", Output("kt_cargo_recover", "wait 29.5", "interact"));
+        Assert.Contains("Interact: False", TestWorld.Output("kt_cargo_recover", "wait 29.5", "interact"));
     }
 
     [Fact]

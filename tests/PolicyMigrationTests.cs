@@ -15,18 +15,18 @@ public class PolicyMigrationTests
         System.IO.File.WriteAllText(File("legacy.yaml"), "Neck:\n  tamingTime: '450'\n  fedDuration: '300'\n");
         try
         {
-            Assert.Contains("Neck\tdurationSeconds\t(inherited)\t450", RidingTests.Output("kt_policy_prepare legacy.yaml review1 Neck"));
+            Assert.Contains("Neck\tdurationSeconds\t(inherited)\t450", TestWorld.Output("kt_policy_prepare legacy.yaml review1 Neck"));
             Assert.All(new[] { "before.yaml", "after.yaml", "journal.tsv" }, f => Assert.True(System.IO.File.Exists(File(Path.Combine("review1", f)))));
-            Assert.Contains("Choose a new review bundle directory.", RidingTests.Output("kt_policy_prepare legacy.yaml review1 Neck"));
-            Assert.Contains("Select unique, explicit species IDs.", RidingTests.Output("kt_policy_prepare legacy.yaml review2 Neck Neck"));
-            Assert.Contains("one explicit reviewed entry for Wolf", RidingTests.Output("kt_policy_prepare legacy.yaml review3 Wolf"));
+            Assert.Contains("Choose a new review bundle directory.", TestWorld.Output("kt_policy_prepare legacy.yaml review1 Neck"));
+            Assert.Contains("Select unique, explicit species IDs.", TestWorld.Output("kt_policy_prepare legacy.yaml review2 Neck Neck"));
+            Assert.Contains("one explicit reviewed entry for Wolf", TestWorld.Output("kt_policy_prepare legacy.yaml review3 Wolf"));
             System.IO.File.AppendAllText(File("Species.yaml"), "# edited\n");
-            Assert.Contains("Target changed since the preview.", RidingTests.Output("kt_policy_commit review1"));
+            Assert.Contains("Target changed since the preview.", TestWorld.Output("kt_policy_commit review1"));
             System.IO.File.WriteAllText(File("Species.yaml"), policy);
-            Assert.Contains("Reviewed timers applied.", RidingTests.Output("kt_policy_commit review1"));
+            Assert.Contains("Reviewed timers applied.", TestWorld.Output("kt_policy_commit review1"));
             Assert.Contains("durationSeconds: 450", System.IO.File.ReadAllText(File("Species.yaml")));
-            Assert.Contains("Already at the requested revision.", RidingTests.Output("kt_policy_commit review1"));
-            Assert.Contains("Original policy restored.", RidingTests.Output("kt_policy_commit review1 rollback"));
+            Assert.Contains("Already at the requested revision.", TestWorld.Output("kt_policy_commit review1"));
+            Assert.Contains("Original policy restored.", TestWorld.Output("kt_policy_commit review1 rollback"));
             Assert.Equal(policy, System.IO.File.ReadAllText(File("Species.yaml")));
         }
         finally { System.IO.File.WriteAllText(File("Species.yaml"), policy); }

@@ -11,7 +11,7 @@ public class ReviewTests
     public void ADietDraftIsWrittenForACompatibleCreatureAndAnUnknownPrefabIsRefused()
     {
         TestWorld.Start();
-        var shown = RidingTests.Output("kt_dietpreview Skeleton Neck", "kt_dietpreview NoSuchPrefab Neck");
+        var shown = TestWorld.Output("kt_dietpreview Skeleton Neck", "kt_dietpreview NoSuchPrefab Neck");
         Assert.Contains("Diet-Skeleton.review.yaml", shown);
         Assert.Contains("FishRaw", File.ReadAllText(Pack("Diet-Skeleton.review.yaml")));
         Assert.Contains("prefab missing", shown);
@@ -21,7 +21,7 @@ public class ReviewTests
     public void AFitDraftIsWrittenDisabled()
     {
         TestWorld.Start();
-        Assert.Contains("Disabled draft saved", RidingTests.Output("kt_fitpreview Greydwarf Vertical"));
+        Assert.Contains("Disabled draft saved", TestWorld.Output("kt_fitpreview Greydwarf Vertical"));
         var draft = MountDocument.Parse(File.ReadAllText(Pack("Fit-Greydwarf.review.yaml")));
         Assert.False(draft.Enabled);
         Assert.Equal("Vertical", draft.Species["Greydwarf"].Posture);
@@ -32,7 +32,7 @@ public class ReviewTests
     {
         TestWorld.Start();
         Assert.Contains("Skeleton\ttrial diet", File.ReadAllText(Pack("ReferenceChecks.tsv")));
-        Assert.Contains("Pack review:", RidingTests.Output("kt_review"));
+        Assert.Contains("Pack review:", TestWorld.Output("kt_review"));
         Assert.Contains("Deer\tAnimalAI\tno\tenable", File.ReadAllText(Path.Combine(Plugin.DirectoryPath, "SpeciesCatalog.tsv")));
         Assert.Contains("Deer\tknown\treference OK", File.ReadAllText(Path.Combine(Plugin.DirectoryPath, "PassiveAnimals.tsv")));
     }

@@ -1,28 +1,17 @@
 using System.Linq;
-using System;
-using System.IO;
 using RenbeNor;
 using Xunit;
 
 [Collection("world")]
 public class RidingTests
 {
-    internal static string Output(params string[] lines)
-    {
-        var was = Console.Out; var text = new StringWriter();
-        Console.SetOut(text);
-        try { foreach (var line in lines) World.Run(line); }
-        finally { Console.SetOut(was); }
-        return text.ToString();
-    }
-
     [Fact]
     public void ATamedFittedMountPrintsItsResolvedRidingProfile()
     {
         TestWorld.Start();
         World.Run("move 300 0");
         var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(302, 0, 0), true);
-        var shown = Output("give Dordetor_BackCarrier", "aim " + World.NameOf(mount), "use Dordetor_BackCarrier", "wait 2", "kt_mountinfo", "kt_riding", "kt_riding_export");
+        var shown = TestWorld.Output("give Dordetor_BackCarrier", "aim " + World.NameOf(mount), "use Dordetor_BackCarrier", "wait 2", "kt_mountinfo", "kt_riding", "kt_riding_export");
         Assert.Contains("gear=Dordetor_BackCarrier", shown);
         Assert.Contains("aptitude ", shown);
         Assert.Contains("Jump and swim", shown);
@@ -75,7 +64,7 @@ public class RidingTests
         World.Run("move 1600 0");
         var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(1602, 0, 0), true);
         int before = World.Player.GetInventory().GetAllItems().Count;
-        var shown = Output("give LeatherScraps 18", "give Wood 12", "craft Dordetor_RidingSaddle", "craft Dordetor_BackCarrier", "aim " + World.NameOf(mount),
+        var shown = TestWorld.Output("give LeatherScraps 18", "give Wood 12", "craft Dordetor_RidingSaddle", "craft Dordetor_BackCarrier", "aim " + World.NameOf(mount),
             "use Dordetor_RidingSaddle", "use Dordetor_BackCarrier", "wait 2", "kt_mountinfo", "kt_unfit", "wait 2");
         Assert.Contains("Equipment could not be fitted.", shown);
         Assert.Contains("gear=Dordetor_BackCarrier", shown);
@@ -95,7 +84,7 @@ public class RidingTests
             foreach (var line in new[] { "give Dordetor_BackCarrier", "aim " + World.NameOf(mount), "use Dordetor_BackCarrier", "wait 2", "interact shift", "wait 1", "water 2", "hold W 3" }) World.Run(line);
             var body = mount.GetComponent<Character>(); var saddle = mount.GetComponent<Tameable>().m_saddle;
             Assert.True(body.IsSwimming());
-            var target = float.Parse(System.Text.RegularExpressions.Regex.Match(Output("kt_mobility"), @"Swim target ([\d.]+) m/s").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+            var target = float.Parse(System.Text.RegularExpressions.Regex.Match(TestWorld.Output("kt_mobility"), @"Swim target ([\d.]+) m/s").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
             Assert.InRange(body.GetVelocity().magnitude, target * .95f, target * 1.01f);
             Assert.InRange(saddle.GetStamina(), 60f, 80f);
         }

@@ -10,7 +10,7 @@ public class SkillTests
         TestWorld.Start();
         World.Player.RaiseSkill((Skills.SkillType)SkillProvider.Id, 3);
         World.Frames(2.1f);
-        var record = World.Player.GetComponent<ZNetView>().GetZDO();
+        var record = TestWorld.Data(World.Player.gameObject);
         Assert.Equal(SkillProvider.Id, record.GetInt("RenbeNor.TrainerProvider.v1"));
         Assert.Equal(TamingApi.GetLevel(World.Player), record.GetFloat("RenbeNor.TrainerLevel.v1"));
         Assert.True(TamingApi.GetLevel(World.Player) >= 3);
@@ -44,7 +44,7 @@ public class SkillTests
         TestWorld.Start();
         World.Run("move 2100 0");
         World.Spawn("Neck", new UnityEngine.Vector3(2103, 0, 0), true);
-        var shown = RidingTests.Output("spawn KT_FeedingTrough 8 0", "aim KT_FeedingTrough", "put FishRaw 2", "kt_migration_preview");
+        var shown = TestWorld.Output("spawn KT_FeedingTrough 8 0", "aim KT_FeedingTrough", "put FishRaw 2", "kt_migration_preview");
         Assert.Matches(@"World: \d+ tames, \d+ inventories\. Review flags: 0\.", shown);
         string path = shown.Substring(shown.IndexOf("No saves changed. ") + 18).Split('\n')[0].Trim();
         var report = System.IO.File.ReadAllText(path);

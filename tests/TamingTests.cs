@@ -13,8 +13,6 @@ public class TamingTests
         return World.Spawn("Neck", new Vector3(x + 3, 0, 0));
     }
 
-    private static ZDO Data(GameObject g) => g.GetComponent<ZNetView>().GetZDO();
-
     [Fact]
     public void AWildNeckEatsItsDietUntilTamedAndThenShowsItsUpkeepFood()
     {
@@ -25,7 +23,7 @@ public class TamingTests
         World.Run("drop FishRaw"); World.Run("drop FishRaw");
         World.Frames(980);
         Assert.True(neck.GetComponent<Character>().IsTamed());
-        Assert.Equal(Data(neck).m_uid, done);
+        Assert.Equal(TestWorld.Data(neck).m_uid, done);
         Assert.StartsWith("Food: ", neck.GetComponent<Character>().GetHoverText().Split('\n')[1]);
         Assert.True(TamingApi.TryGetDiet("Neck".GetStableHashCode(), true, out var upkeep));
         Assert.Contains("FishRaw", upkeep);
@@ -45,7 +43,7 @@ public class TamingTests
             Assert.Contains("World progression requirement unmet", neck.GetComponent<Character>().GetHoverText());
             World.Run("drop FishRaw");
             World.Frames(30);
-            Assert.Equal(-1f, Data(neck).GetFloat(ZDOVars.s_tameTimeLeft, -1f));
+            Assert.Equal(-1f, TestWorld.Data(neck).GetFloat(ZDOVars.s_tameTimeLeft, -1f));
         }
         finally { SpeciesRegistry.Resolve(kept, true); }
     }
@@ -56,7 +54,7 @@ public class TamingTests
         var neck = NeckAt(200);
         World.Run("drop CookedMeat");
         World.Frames(30);
-        Assert.Equal(-1f, Data(neck).GetFloat(ZDOVars.s_tameTimeLeft, -1f));
+        Assert.Equal(-1f, TestWorld.Data(neck).GetFloat(ZDOVars.s_tameTimeLeft, -1f));
         Assert.Contains(ItemDrop.s_instances, i => i.m_itemData.m_shared.m_name == "$item_cookedmeat");
     }
 

@@ -16,4 +16,16 @@ internal static class TestWorld
         File.Copy(Path.Combine(AppContext.BaseDirectory, "Combined.trial.yaml"), Path.Combine(pack, "Combined.trial.yaml"), true);
         World.Start(root);
     }
+
+    /// <summary>Runs host lines and returns what they printed.</summary>
+    internal static string Output(params string[] lines)
+    {
+        var was = Console.Out; var text = new StringWriter();
+        Console.SetOut(text);
+        try { foreach (var line in lines) World.Run(line); }
+        finally { Console.SetOut(was); }
+        return text.ToString();
+    }
+
+    internal static ZDO Data(UnityEngine.GameObject g) => g.GetComponent<ZNetView>().GetZDO();
 }

@@ -9,7 +9,7 @@ public class TroughTests
     public void AHungryTameWalksToATroughAndEatsOneItemFromIt()
     {
         TestWorld.Start();
-        var shown = RidingTests.Output("move 400 0", "spawn KT_FeedingTrough 8 0", "aim KT_FeedingTrough#1", "put FishRaw 3", "kt_trough");
+        var shown = TestWorld.Output("move 400 0", "spawn KT_FeedingTrough 8 0", "aim KT_FeedingTrough#1", "put FishRaw 3", "kt_trough");
         var trough = World.Find("KT_FeedingTrough#1");
         var neck = World.Spawn("Neck", new Vector3(403, 0, 0), true);
         World.Frames(12);

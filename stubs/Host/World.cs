@@ -160,17 +160,19 @@ public static class World
     /// <summary>The container the inventory screen shows, if any.</summary>
     private static Container OpenContainer() => typeof(InventoryGui).GetField("m_currentContainer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(InventoryGui.instance) is Container c && c ? c : null;
 
+    private static string Listing(Inventory stock) => string.Join(", ", stock.GetAllItems().Select(i => i.m_dropPrefab?.name + " x" + i.m_stack));
+
     private static T Hovered<T>() where T : class => Player.GetHoverObject()?.GetComponentInParent<T>();
 
     /// <summary>What the screen shows: hover text, the GUI drawn in the last frame, and centre messages.</summary>
     private static void Show()
     {
         Say("Player at " + Player.transform.position + (Player.IsAttached() ? " riding" : ""));
-        Say("Carrying: " + string.Join(", ", Player.GetInventory().GetAllItems().Select(i => i.m_dropPrefab?.name + " x" + i.m_stack)));
+        Say("Carrying: " + Listing(Player.GetInventory()));
         Say("Hover: " + (Hovered<Hoverable>()?.GetHoverText() ?? "(nothing)"));
         if (OpenContainer() is Container open)
-            Say("Open: " + open.m_name + ": " + string.Join(", ", open.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack)));
-        if (Hovered<Container>() is Container chest) Say("Holds: " + string.Join(", ", chest.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack)));
+            Say("Open: " + open.m_name + ": " + Listing(open.GetInventory()));
+        if (Hovered<Container>() is Container chest) Say("Holds: " + Listing(chest.GetInventory()));
         foreach (var icon in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.RawImage>().Where(i => i.enabled && i.texture is Texture2D))
         {
             var ink = ((Texture2D)icon.texture).GetPixels().First(p => p.r > .9f || p.b > .9f);
