@@ -816,11 +816,13 @@ public class ZNet : MonoBehaviour
     public long GetWorldUID() => WorldUID;
     public bool IsServer() => Server;
     public bool IsAdmin(string host) => Admins.Contains(host);
-    public bool LocalPlayerIsAdminOrHost() => Server;
+    public bool LocalPlayerIsAdminOrHost() => Server || IsAdmin("localhost");
     public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(TimeSeconds);
     public double GetTimeSeconds() => TimeSeconds;
     public ZNetPeer GetServerPeer() => Server ? null : peers.Find(p => p.m_uid != LocalUID);
     public ZNetPeer GetPeer(long uid) => uid == LocalUID ? new ZNetPeer { m_uid = uid } : peers.Find(p => p.m_uid == uid);
+    /// <summary>Makes this machine a client of a loopback server (uid 2) in the same process, or the host again.</summary>
+    public void Join(bool client) { Server = !client; peers.Clear(); if (client) peers.AddRange(new[] { new ZNetPeer { m_uid = 2 }, new ZNetPeer { m_uid = LocalUID } }); }
     public List<ZDO> GetAllCharacterZDOS() { var r = new List<ZDO>(); foreach (var p in Player.GetAllPlayers()) { var z = p.GetComponent<ZNetView>()?.GetZDO(); if (z != null) r.Add(z); } return r; }
     public void Save(bool sync, bool saveOtherPlayerProfiles = false, bool waitForNextFrame = false) { }
 }

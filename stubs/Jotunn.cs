@@ -117,12 +117,16 @@ namespace Jotunn.Entities
         public delegate IEnumerator CoroutineHandler(long sender, ZPackage package);
         public string Name; private readonly CoroutineHandler server, client;
         public CustomRPC(string name, CoroutineHandler server, CoroutineHandler client) { Name = name; this.server = server; this.client = client; }
-        /// <summary>In the one-machine host the local peer is both server and client: a package sent to the server runs the server handler.</summary>
+        /// <summary>
+        /// A package to this machine runs its own side's handler; one to the other peer of the loopback
+        /// runs that side's handler while the machine plays it (its uid and server role).
+        /// </summary>
         public void SendPackage(long target, ZPackage package)
         {
-            var copy = new ZPackage(package.GetArray());
-            var handler = ZNet.instance && ZNet.instance.IsServer() && target == ZNet.GetUID() ? server : client;
-            var run = handler?.Invoke(ZNet.GetUID(), copy); while (run != null && run.MoveNext()) { }
+            var net = ZNet.instance; long from = ZNet.GetUID(); bool server = net.IsServer();
+            if (target != from) { ZNet.LocalUID = target; net.Server = !server; }
+            try { var run = (net.IsServer() ? this.server : client)?.Invoke(from, new ZPackage(package.GetArray())); while (run != null && run.MoveNext()) { } }
+            finally { ZNet.LocalUID = from; net.Server = server; }
         }
     }
 }

@@ -36,6 +36,20 @@ public class MountSettingsTests
         Assert.Equal(-0.55f, MountSettings.Current.Species["Greydwarf"].Seat[2]);
     }
 
+    [Fact]
+    public void AClientsSpeciesEditGoesToTheServerWhichSavesItAndAnswers()
+    {
+        TestWorld.Start();
+        World.Run("move 2400 0");
+        var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(2402, 0, 0), true);
+        string said;
+        try { said = TestWorld.Output("aim " + World.NameOf(mount), "client", "kt_mount", "click Species", "click Rider seat", "type 3 -0.45", "click Save"); }
+        finally { World.Run("client off"); }
+        Assert.Contains("Species placement saved.", said);
+        Assert.Contains("- -0.45", System.IO.File.ReadAllText(File("Mounts.yaml")));
+        Assert.Equal(-0.45f, MountSettings.Current.Species["Greydwarf"].Seat[2]);
+    }
+
     [Theory]
     [InlineData("posture: Sideways\n")]
     [InlineData("pose: kneel\n")]

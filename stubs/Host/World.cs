@@ -138,6 +138,7 @@ public static class World
                 case "move": (a.Length > 3 ? Find(a[3]).transform : Player.transform).position = new Vector3(float.Parse(a[1]), 0, float.Parse(a[2])); break;
                 case "wait": Frames(float.Parse(a[1])); break;
                 case "water": ZoneSystem.instance.m_waterLevel = float.Parse(a[1]); Frames(0.02f); break;
+                case "client": ZNet.instance.Join(a.Length < 2 || a[1] != "off"); Say(ZNet.instance.IsServer() ? "Hosting" : "Client of the loopback server"); break;
                 case "show": Show(); break;
                 case "zdo": foreach (var key in a.Skip(2)) Say(key + " = " + Find(a[1]).GetComponent<ZNetView>().GetZDO().Raw(key)); break;
                 default: Console.TryRunCommand(line); break;
