@@ -26,9 +26,13 @@ public class RidingTests
         World.Run("move 1400 0");
         var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(1402, 0, 0), true);
         var body = mount.GetComponent<Character>();
-        foreach (var line in new[] { "give Dordetor_BackCarrier", "aim " + World.NameOf(mount), "use Dordetor_BackCarrier", "wait 2", "interact shift", "wait 1", "hold W 1" }) World.Run(line);
-        Assert.True(World.Player.IsAttached());
+        foreach (var line in new[] { "give Dordetor_BackCarrier", "aim " + World.NameOf(mount), "use Dordetor_BackCarrier", "wait 2" }) World.Run(line);
         var saddle = mount.GetComponent<Tameable>().m_saddle;
+        float drain = saddle.m_runStaminaDrain;
+        TestWorld.Data(mount).Set(RideBridge.Aptitude, "0123456789abcdef0123456789abcdef"); // its roll lowers the run cost to x0.949
+        foreach (var line in new[] { "interact shift", "wait 1", "hold W 1" }) World.Run(line);
+        Assert.True(World.Player.IsAttached());
+        Assert.Equal(drain * RideTraining.Result.Run, saddle.m_runStaminaDrain, 4);
         Assert.InRange(body.GetVelocity().magnitude, 4.1f, 5.1f);
         Assert.Equal(saddle.GetMaxStamina(), saddle.GetStamina());
         World.Run("wait 0.5");
@@ -46,6 +50,7 @@ public class RidingTests
         World.Player.SetHealth(health);
         World.Run("press Use ctrl");
         Assert.False(World.Player.IsAttached());
+        Assert.Equal(drain, saddle.m_runStaminaDrain);
         World.Run("interact shift"); World.Run("wait 1");
         Assert.True(World.Player.IsAttached());
         body.ApplyDamage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 1000 } }, false, false);
