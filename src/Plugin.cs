@@ -83,7 +83,7 @@ public class Plugin : BaseUnityPlugin
     {
         if (!File.Exists(SpeciesFile))
             WriteFile(SpeciesFile, Standalone.ExpandSpecies("schemaVersion: 1\nspecies: {}\n", ZNetScene.instance.GetPrefabNames(), Standalone.CanAdd));
-        SpeciesRegistry.Resolve(File.ReadAllText(SpeciesFile), true);
+        SpeciesRegistry.Resolve(File.ReadAllText(SpeciesFile), false);
         if (ZNet.instance && ZNet.instance.IsServer()) MountSettings.LoadHost();
         SpeciesRegistry.WriteCatalog(); PackReview.FirstCatalog();
         Ready = inWorld = true;
@@ -94,7 +94,7 @@ public class Plugin : BaseUnityPlugin
     {
         if (!Ready) return;
         if (!ZNet.instance) { if (inWorld) LeaveWorld(); return; }
-        if (RetryLateSpecies) { RetryLateSpecies = false; SpeciesRegistry.Resolve(File.ReadAllText(SpeciesFile), true, null, true); }
+        if (RetryLateSpecies) { RetryLateSpecies = false; SpeciesRegistry.Resolve(File.ReadAllText(SpeciesFile), false, null, true); }
         Reproduction.Tick(); MountRuntime.Tick(); MountCargo.Tick(); RideTraining.Tick(); SkillProvider.PublishLocalLevel(); SexHud.Refresh();
     }
 

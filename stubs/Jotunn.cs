@@ -14,8 +14,14 @@ namespace Jotunn.Managers
     {
         public static PrefabManager Instance { get; } = new PrefabManager();
         public static event Action OnVanillaPrefabsAvailable;
-        /// <summary>Raised by the host once the game's prefabs exist.</summary>
-        public static void RaiseVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable?.Invoke();
+        private static readonly BepInEx.Logging.ManualLogSource log = new BepInEx.Logging.ManualLogSource("Jotunn");
+        /// <summary>Raised by the host once the game's prefabs exist: each handler in turn, a handler's exception logged.</summary>
+        public static void RaiseVanillaPrefabsAvailable()
+        {
+            foreach (Action handler in OnVanillaPrefabsAvailable?.GetInvocationList() ?? new Delegate[0])
+                try { handler(); }
+                catch (Exception e) { log.LogError(e); }
+        }
         public GameObject GetPrefab(string name) => ZNetScene.instance ? ZNetScene.instance.GetPrefab(name) : null;
         public GameObject CreateClonedPrefab(string name, GameObject source)
         {

@@ -1,3 +1,4 @@
+using System.IO;
 using RenbeNor;
 using Xunit;
 
@@ -15,5 +16,15 @@ public class StartTests
         Assert.True(Plugin.Ready);
         Assert.True(SpeciesRegistry.Count > 0);
         Assert.Contains("kt_riding", Terminal.commands.Keys);
+    }
+
+    [Fact]
+    public void AnEntryWithAnUnknownFoodIsLeftOutWithItsReasonAndTheOthersLoad()
+    {
+        TestWorld.Start();
+        Assert.True(Plugin.Ready);
+        Assert.True(SpeciesRegistry.TryGet("Neck".GetStableHashCode(), out _));
+        Assert.False(SpeciesRegistry.TryGet("Skeleton".GetStableHashCode(), out _));
+        Assert.Contains("Skeleton\tMonsterAI\tno\tunresolved food NoSuchFood", File.ReadAllText(Path.Combine(Plugin.DirectoryPath, "SpeciesCatalog.tsv")));
     }
 }

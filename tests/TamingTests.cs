@@ -36,7 +36,7 @@ public class TamingTests
     {
         TestWorld.Start();
         string kept = System.IO.File.ReadAllText(System.IO.Path.Combine(Plugin.DirectoryPath, "Species.yaml"));
-        SpeciesRegistry.Resolve(kept.Replace("    - dordetor_River\n", "    - dordetor_River\n    taming: {requiredWorldKeys: [defeated_bonemass]}\n"), true);
+        SpeciesRegistry.Resolve(kept.Replace("    - dordetor_River\n", "    - dordetor_River\n    taming: {requiredWorldKeys: [defeated_bonemass]}\n"), false);
         try
         {
             var neck = NeckAt(500);
@@ -45,7 +45,7 @@ public class TamingTests
             World.Frames(30);
             Assert.Equal(-1f, TestWorld.Data(neck).GetFloat(ZDOVars.s_tameTimeLeft, -1f));
         }
-        finally { SpeciesRegistry.Resolve(kept, true); }
+        finally { SpeciesRegistry.Resolve(kept, false); }
     }
 
     [Fact]
