@@ -327,6 +327,11 @@ namespace RenbeNor
                     prefix: new HarmonyMethod(typeof(MountRuntime), nameof(NativeOnly)));
             new Terminal.ConsoleCommand("kt_riding_export", "Host only. Export loaded ground profiles and calibration candidates", a =>
                 a.Context.AddString(RideBridge.Export(mounts.Values)));
+            new Terminal.ConsoleCommand("kt_reload", "Host only. Reload Mounts.yaml from disk", a =>
+            {
+                if (ZNet.instance && !ZNet.instance.IsServer()) { a.Context.AddString("Host only."); return; }
+                MountSettings.LoadHost(); a.Context.AddString("Mounts.yaml reloaded.");
+            });
             new Terminal.ConsoleCommand("kt_mount", "Open placement editor for the creature under the crosshair", a =>
             {
                 try { MountEditor.Open(Target()); }
