@@ -193,6 +193,7 @@ internal sealed class RidingResult
             // Turn's innate column.
             Rows.Add(new[] { "Sprint turn", $"{b.Turn * .85f:0.##}", Rows[2][2], $"{Ground.Turn * .85f:0.00} deg/s",
                 "85% of effective turn" });
+            Rows.Add(Protection.Row());
             Rows.Add(new[] { "Jump and swim" });
         }
         // Jump caps are rolled only for mounts that can jump; otherwise the profile's values pass
