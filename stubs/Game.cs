@@ -362,7 +362,11 @@ public class BaseAI : MonoBehaviour
 {
     public bool m_randomFly;
     protected Tameable m_tamable; protected Character m_character; protected ZNetView m_nview; protected ZSyncAnimation m_animator;
-    public virtual void Awake() { m_tamable = GetComponent<Tameable>(); m_character = GetComponent<Character>(); m_nview = GetComponent<ZNetView>(); m_animator = GetComponent<ZSyncAnimation>(); }
+    public virtual void Awake()
+    {
+        m_tamable = GetComponent<Tameable>(); m_character = GetComponent<Character>(); m_nview = GetComponent<ZNetView>(); m_animator = GetComponent<ZSyncAnimation>();
+        if (m_nview && m_nview.GetZDO() is ZDO z && z.GetLong(ZDOVars.s_spawnTime, 0) == 0) z.Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
+    }
     public bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
         var d = point - transform.position; d.y = 0;
@@ -746,6 +750,7 @@ public class EnemyHud : MonoBehaviour
     private void Awake() { instance = this; }
     private void UpdateHuds(Player player, Sadle sadle, float dt)
     {
+        foreach (var gone in m_huds.Keys.Where(c => !c).ToList()) { Destroy(m_huds[gone].m_gui); m_huds.Remove(gone); }
         foreach (var c in Character.GetAllCharacters())
             if (c && !c.IsPlayer() && player && Vector3.Distance(c.transform.position, player.transform.position) < 30 && !m_huds.ContainsKey(c))
             { var gui = new GameObject("hud"); var name = gui.AddComponent<TMPro.TextMeshProUGUI>(); name.text = c.GetHoverName(); m_huds[c] = new HudData { m_character = c, m_gui = gui, m_name = name }; }

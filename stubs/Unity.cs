@@ -411,6 +411,8 @@ namespace UnityEngine
         public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         public void SetParent(Transform p) => SetParent(p, true);
+        /// <summary>A transform's children go with it (this stand-in keeps an added RectTransform beside the object's transform).</summary>
+        internal override void Kill() { foreach (var ch in children.ToList()) ch.gameObject.Kill(); base.Kill(); }
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position; Quaternion rot = rotation;

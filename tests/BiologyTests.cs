@@ -7,11 +7,13 @@ using Xunit;
 [Collection("world")]
 public class BiologyTests
 {
+    private static System.Collections.IDictionary Huds() => (System.Collections.IDictionary)typeof(EnemyHud)
+        .GetField("m_huds", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(EnemyHud.instance);
+
     /// <summary>Whether the enemy HUD shows an icon beside the creature's name.</summary>
     private static bool Icon(GameObject g)
     {
-        var huds = (System.Collections.IDictionary)typeof(EnemyHud).GetField("m_huds", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(EnemyHud.instance);
-        var hud = huds[g.GetComponent<Character>()];
+        var hud = Huds()[g.GetComponent<Character>()];
         var name = (Component)hud.GetType().GetField("m_name").GetValue(hud);
         return UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.RawImage>().Any(i => i.enabled && i.transform.parent.gameObject == name.gameObject);
     }
@@ -43,6 +45,25 @@ public class BiologyTests
         var father = World.Spawn(prefab, new Vector3(x + 3, 0, 0), true); var mother = World.Spawn(prefab, new Vector3(x + 3, 0, 2), true);
         TestWorld.Data(father).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Male); TestWorld.Data(mother).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Female);
         return (father, mother);
+    }
+
+    [Fact]
+    public void ASpawnedTameYoungGrowsIntoAnAdultKeepingItsSexAndSeedAndItsHudEntryGoes()
+    {
+        TestWorld.Start();
+        World.Run("move 3300 0");
+        var young = World.Spawn("Boar_piggy", new Vector3(3303, 0, 0), true); var body = young.GetComponent<Character>();
+        World.Frames(1);
+        TestWorld.Data(young).Set(RideBridge.Aptitude, "0123456789abcdef0123456789abcdef");
+        int sex = TestWorld.Data(young).GetInt(BiologyRuntime.SexKey);
+        Assert.Contains((BiologicalSex)sex, new[] { BiologicalSex.Male, BiologicalSex.Female });
+        World.Frames(70);
+        Assert.False(young);
+        var adult = Clones("Boar").OrderBy(g => Vector3.Distance(g.transform.position, new Vector3(3303, 0, 0))).First();
+        Assert.Equal((sex, "0123456789abcdef0123456789abcdef"), (TestWorld.Data(adult).GetInt(BiologyRuntime.SexKey), TestWorld.Data(adult).GetString(RideBridge.Aptitude)));
+        Assert.EndsWith("\n" + (BiologicalSex)sex, adult.GetComponent<Character>().GetHoverText());
+        Assert.False(Huds().Contains(body));
+        Assert.True(Icon(adult));
     }
 
     [Fact]

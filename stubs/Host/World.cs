@@ -133,14 +133,14 @@ public static class World
                     // further key names are held down with it (press I LeftAlt)
                     foreach (var other in a.Skip(2)) if (Enum.TryParse(other, true, out KeyCode extra)) Input.Held.Add(extra);
                     Frames(0.02f); Input.Held.Clear(); break;
-                case "click": GUI.Clicks.Add(string.Join(" ", a.Skip(1))); HostLoop.Gui(); Frames(0.02f); break;
-                case "type": GUI.Typed[a[1]] = string.Join(" ", a.Skip(2)); HostLoop.Gui(); Frames(0.02f); break;
+                case "click": GUI.Clicks.Add(string.Join(" ", a.Skip(1))); GuiPass(); break;
+                case "type": GUI.Typed[a[1]] = string.Join(" ", a.Skip(2)); GuiPass(); break;
                 case "move": (a.Length > 3 ? Find(a[3]).transform : Player.transform).position = new Vector3(float.Parse(a[1]), 0, float.Parse(a[2])); break;
                 case "wait": Frames(float.Parse(a[1])); break;
                 case "water": ZoneSystem.instance.m_waterLevel = float.Parse(a[1]); Frames(0.02f); break;
                 case "client": ZNet.instance.Join(a.Length < 2 || a[1] != "off"); Say(ZNet.instance.IsServer() ? "Hosting" : "Client of the loopback server"); break;
                 case "show": Show(); break;
-                case "zdo": foreach (var key in a.Skip(2)) Say(key + " = " + Find(a[1]).GetComponent<ZNetView>().GetZDO().Raw(key)); break;
+                case "zdo": foreach (var key in a.Skip(2)) Say(key + " = " + (Find(a[1]) ?? Nearest(a[1])).GetComponent<ZNetView>().GetZDO().Raw(key)); break;
                 default: Console.TryRunCommand(line); break;
             }
         }
@@ -166,6 +166,13 @@ public static class World
     private static T Hovered<T>() where T : class => Player.GetHoverObject()?.GetComponentInParent<T>();
 
     /// <summary>What the screen shows: hover text, the GUI drawn in the last frame, and centre messages.</summary>
+    /// <summary>One GUI pass for a click or typed text; as in Unity, input that no enabled control took is dropped with the pass.</summary>
+    private static void GuiPass()
+    {
+        HostLoop.Gui(); GUI.Clicks.Clear(); GUI.Typed.Clear();
+        Frames(0.02f);
+    }
+
     private static void Show()
     {
         Say("Player at " + Player.transform.position + (Player.IsAttached() ? " riding" : ""));
