@@ -614,11 +614,13 @@ public class ItemDrop : MonoBehaviour, Hoverable
         var z = go.GetComponent<ZNetView>()?.GetZDO(); if (z != null) SaveToZDO(drop.m_itemData, z);
         return drop;
     }
+    [Serializable]
     public class ItemData
     {
         public enum ItemType { None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7, Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24 }
         public enum AiTarget { Enemy, FriendHurt, Friend }
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[0] : null;
+        [Serializable]
         public class SharedData
         {
             public string m_name = "", m_description = ""; public ItemType m_itemType = ItemType.Material; public int m_maxStackSize = 1, m_maxQuality = 1;
@@ -711,6 +713,7 @@ public class HitData
     public HitData Clone() => (HitData)MemberwiseClone();
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 }
+[Serializable]
 public class Attack
 {
     public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }

@@ -613,9 +613,28 @@ namespace UnityEngine
                     }
                     else if (v is ICloneableState cs) f.SetValue(c, cs.CloneState());
                     // As Instantiate does: a public (serialized) collection is copied, a private one starts empty.
-                    else if (v is System.Collections.ICollection && v is not Array && v.GetType().IsGenericType && !f.IsInitOnly)
+                    else if (Collection(v) && !f.IsInitOnly)
                         f.SetValue(c, f.IsPublic ? Activator.CreateInstance(v.GetType(), v) : Activator.CreateInstance(v.GetType()));
+                    else if (f.IsPublic && Serialized(v)) f.SetValue(c, Copy(v));
                 }
+        }
+
+        private static bool Collection(object v) => v is System.Collections.ICollection && v is not Array && v.GetType().IsGenericType;
+        /// <summary>A serializable class that is not an engine object, such as ItemDrop.ItemData: a public field of it is copied with the instance.</summary>
+        private static bool Serialized(object v) => v != null && v is not Object && v is not string && v is not Array && v is not Delegate
+            && !Collection(v) && !v.GetType().IsValueType && v.GetType().IsSerializable;
+        private static readonly MethodInfo memberwise = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+        /// <summary>The copy of a serializable class, with its public serializable classes and collections, nested ones included, copied too.</summary>
+        private static object Copy(object v)
+        {
+            var copy = memberwise.Invoke(v, null);
+            foreach (var f in v.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
+            {
+                var inner = f.GetValue(copy);
+                if (Collection(inner)) f.SetValue(copy, Activator.CreateInstance(inner.GetType(), inner));
+                else if (Serialized(inner)) f.SetValue(copy, Copy(inner));
+            }
+            return copy;
         }
     }
 

@@ -75,6 +75,11 @@ public class RidingTests
         var tack = new[] { "Dordetor_MakeshiftSaddle", "Dordetor_RidingSaddle", "Dordetor_BackCarrier", "Dordetor_Saddlebags" };
         Assert.All(tack, id => Assert.Contains(ObjectDB.instance.m_recipes, r => r.m_item.name == id && r.m_resources.Count == 2));
         Assert.All(tack, id => Assert.NotEmpty(ObjectDB.instance.GetItemPrefab(id).GetComponent<ItemDrop>().m_itemData.m_shared.m_icons));
+        foreach (var (id, label) in tack.Zip(new[] { "Makeshift Saddle", "Riding Saddle", "Back Carrier", "Saddlebags" }))
+        {
+            string dropped = TestWorld.Output("drop " + id).Trim().Substring("Dropped ".Length);
+            Assert.Contains("Hover: " + label + "\n", TestWorld.Output("aim " + dropped, "show"));
+        }
         World.Run("move 1600 0");
         var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(1602, 0, 0), true);
         int before = World.Player.GetInventory().GetAllItems().Count;
