@@ -262,7 +262,8 @@ namespace UnityEngine
     public static class Cursor { public static CursorLockMode lockState; public static bool visible; }
     public static class Screen { public static int width = 1920, height = 1080; }
     public static class Application { public static bool isBatchMode = true; public static string version = "host"; public static bool isEditor => false; }
-    public static class SystemInfo { public static Rendering.GraphicsDeviceType graphicsDeviceType = Rendering.GraphicsDeviceType.Null; }
+    /// <summary>Reports a graphics device, so the art path runs; Null gives a headless machine.</summary>
+    public static class SystemInfo { public static Rendering.GraphicsDeviceType graphicsDeviceType = Rendering.GraphicsDeviceType.OpenGLCore; }
     public static class Debug
     {
         public static void Log(object m) => Console.WriteLine(m);
@@ -665,17 +666,6 @@ namespace UnityEngine
         public void Apply() { }
         public void Apply(bool mip, bool readOnly) { }
         internal void Resize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
-    }
-    public static class ImageConversion
-    {
-        // Reads a PNG's size from its header; pixel data is not decoded (no renderer here).
-        public static bool LoadImage(Texture2D tex, byte[] data)
-        {
-            if (data == null || data.Length < 24 || data[1] != 'P' || data[2] != 'N' || data[3] != 'G') return false;
-            int w = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19], h = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
-            tex.Resize(w, h);
-            return true;
-        }
     }
     public class RenderTexture : Texture
     {

@@ -17,4 +17,21 @@ public class TroughTests
         Assert.Equal(2, trough.GetComponent<Container>().GetInventory().GetAllItems()[0].m_stack);
         Assert.InRange(Vector3.Distance(neck.transform.position, trough.transform.position), 0, 2.1f);
     }
+
+    [Fact]
+    public void ATroughShowsASampleOfTheFoodItHoldsAndHidesItWhenEmptied()
+    {
+        TestWorld.Start();
+        World.Run("move 3500 0");
+        var trough = Object.Instantiate(ZNetScene.instance.GetPrefab("KT_FeedingTrough"), new Vector3(3508, 0, 0), Quaternion.identity);
+        World.Frames(0.1f);
+        World.Player.SetHoverObject(trough);
+        TestWorld.Output("put FishRaw 1");
+        var sample = System.Array.Find(trough.GetComponentsInChildren<MeshFilter>(true), f => f.name == "KT_TroughFood");
+        Assert.True(sample.gameObject.activeSelf);
+        Assert.Equal("KT_Feed_Fish", sample.sharedMesh.name);
+        var stock = trough.GetComponent<Container>().GetInventory();
+        stock.RemoveItem(stock.GetAllItems()[0], 1);
+        Assert.False(sample.gameObject.activeSelf);
+    }
 }

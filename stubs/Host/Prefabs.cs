@@ -22,6 +22,7 @@ internal static class Prefabs
         hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
         var chest = Piece("piece_chest_wood", "$piece_chest_wood", table);
         chest.AddComponent<Container>().m_name = "$piece_chest_wood";
+        Child(chest, "New").gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = "woodchest" };
         Piece("piece_workbench", "$piece_workbench", table).AddComponent<CraftingStation>().m_name = "$piece_workbench";
 
         var boar = Creature("Boar", true, "RawMeat"); Creature("Boar_piggy", true, "RawMeat").AddComponent<Growup>().m_grownPrefab = boar; Creature("Wolf", true, "RawMeat"); Creature("Lox", true, "Cloudberry");

@@ -161,11 +161,11 @@ public static class World
     /// <summary>The container the inventory screen shows, if any.</summary>
     private static Container OpenContainer() => typeof(InventoryGui).GetField("m_currentContainer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(InventoryGui.instance) is Container c && c ? c : null;
 
-    private static string Listing(Inventory stock) => string.Join(", ", stock.GetAllItems().Select(i => i.m_dropPrefab?.name + " x" + i.m_stack));
+    private static string Listing(Inventory stock) => string.Join(", ", stock.GetAllItems().Select(i => i.m_dropPrefab?.name + " x" + i.m_stack
+        + (i.m_shared.m_icons?.FirstOrDefault() is Sprite icon && !string.IsNullOrEmpty(icon.name) ? " (icon " + icon.name + ")" : "")));
 
     private static T Hovered<T>() where T : class => Player.GetHoverObject()?.GetComponentInParent<T>();
 
-    /// <summary>What the screen shows: hover text, the GUI drawn in the last frame, and centre messages.</summary>
     /// <summary>One GUI pass for a click or typed text; as in Unity, input that no enabled control took is dropped with the pass.</summary>
     private static void GuiPass()
     {
@@ -173,6 +173,7 @@ public static class World
         Frames(0.02f);
     }
 
+    /// <summary>What the screen shows: hover text, the aimed object's meshes, the GUI drawn in the last frame, and centre messages.</summary>
     private static void Show()
     {
         Say("Player at " + Player.transform.position + (Player.IsAttached() ? " riding" : ""));
@@ -181,6 +182,8 @@ public static class World
         if (OpenContainer() is Container open)
             Say("Open: " + open.m_name + ": " + Listing(open.GetInventory()));
         if (Hovered<Container>() is Container chest) Say("Holds: " + Listing(chest.GetInventory()));
+        if (Hovered<ZNetView>() is ZNetView aimed) Say("Meshes: " + string.Join(", ", aimed.GetComponentsInChildren<MeshFilter>()
+            .Where(f => f.sharedMesh && f.GetComponent<MeshRenderer>()?.enabled == true).Select(f => f.gameObject.name + " " + f.sharedMesh.name)));
         foreach (var icon in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.RawImage>().Where(i => i.enabled && i.texture is Texture2D))
         {
             var ink = ((Texture2D)icon.texture).GetPixels().First(p => p.r > .9f || p.b > .9f);
