@@ -32,8 +32,9 @@ internal static class SkillArchive
 
     /// <summary>
     /// Returns null for an unknown version or for a count larger than the remaining bytes could
-    /// hold (8 bytes per entry in version 1, 12 in version 2). Only ids 15008 and 532355178 are
-    /// kept. The read position is restored in every case, including exceptions.
+    /// hold (8 bytes per entry in version 1, 12 in version 2). Only the ids SkillProvider.BesSkill
+    /// and SkillProvider.DordetorSkill are kept. The read position is restored in every case,
+    /// including exceptions.
     /// </summary>
     internal static Dictionary<int, Record> Read(ZPackage data)
     {
@@ -51,7 +52,7 @@ internal static class SkillArchive
             {
                 int id = data.ReadInt();
                 float first = data.ReadSingle(), second = version == 2 ? data.ReadSingle() : 0;
-                if (id is 15008 or 532355178)
+                if (id is SkillProvider.BesSkill or SkillProvider.DordetorSkill)
                     records[id] = new Record(id, first, second);
             }
             return records;
@@ -139,6 +140,6 @@ internal static class SkillArchive
         string Text(int id) => records != null && records.TryGetValue(id, out Record record)
             ? $"{record.Level.ToString("R", CultureInfo.InvariantCulture)} level, {record.Accumulator.ToString("R", CultureInfo.InvariantCulture)} accumulated XP"
             : "no saved entry";
-        return $"Provider {SkillProvider.Name}. BES {Text(15008)}. Dordetor {Text(532355178)}.";
+        return $"Provider {SkillProvider.Name}. BES {Text(SkillProvider.BesSkill)}. Dordetor {Text(SkillProvider.DordetorSkill)}.";
     }
 }

@@ -26,13 +26,13 @@ public class SkillTests
         {
             var loaded = new ZPackage();
             loaded.Write(2); loaded.Write(3);
-            foreach (var (id, level) in new[] { (15008, 5f), (532355178, 7f), ((int)Skills.SkillType.Run, 9f) }) { loaded.Write(id); loaded.Write(level); loaded.Write(.5f); }
+            foreach (var (id, level) in new[] { (15008, 5f), (SkillProvider.DordetorSkill, 7f), ((int)Skills.SkillType.Run, 9f) }) { loaded.Write(id); loaded.Write(level); loaded.Write(.5f); }
             loaded.SetPos(0);
             skills.Load(loaded);
             var saved = new ZPackage(); skills.Save(saved); saved.SetPos(0);
             Assert.Equal(0f, skills.GetSkillLevel((Skills.SkillType)15008));
             var records = SkillArchive.Read(saved);
-            Assert.Equal((5f, 7f), (records[15008].Level, records[532355178].Level));
+            Assert.Equal((5f, 7f), (records[15008].Level, records[SkillProvider.DordetorSkill].Level));
             Assert.Equal(9f, skills.GetSkillLevel(Skills.SkillType.Run));
         }
         finally { skills.Load(kept); }
