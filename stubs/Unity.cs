@@ -412,8 +412,6 @@ namespace UnityEngine
         public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         public void SetParent(Transform p) => SetParent(p, true);
-        /// <summary>A transform's children go with it (this stand-in keeps an added RectTransform beside the object's transform).</summary>
-        internal override void Kill() { foreach (var ch in children.ToList()) ch.gameObject.Kill(); base.Kill(); }
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position; Quaternion rot = rotation;
@@ -422,6 +420,8 @@ namespace UnityEngine
             p?.children.Add(this);
             if (worldPositionStays) { position = pos; rotation = rot; }
         }
+        /// <summary>A transform's children go with it (this stand-in keeps an added RectTransform beside the object's transform).</summary>
+        internal override void Kill() { foreach (var ch in children.ToList()) ch.gameObject.Kill(); base.Kill(); }
         public Vector3 lossyScale => parentT == null ? localScale : Vector3.Scale(parentT.lossyScale, localScale);
         public Vector3 position
         {

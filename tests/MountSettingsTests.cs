@@ -56,11 +56,8 @@ public class MountSettingsTests
         TestWorld.Start();
         World.Run("move 3100 0");
         var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(3102, 0, 0), true);
-        string kept = System.IO.File.ReadAllText(File("Mounts.yaml"));
-        try
+        TestWorld.WithHandling("Greydwarf", new RideStats { Jog = 3.2f }, () =>
         {
-            var edited = MountDocument.Parse(kept); (edited.Handling ??= new())["Greydwarf"] = new RideStats { Jog = 3.2f };
-            System.IO.File.WriteAllText(File("Mounts.yaml"), MountDocument.Encode(edited));
             Assert.Contains("Mounts.yaml changed on disk. Run kt_reload first.",
                 TestWorld.Output("aim " + World.NameOf(mount), "kt_mount", "click Species", "click Rider seat", "type 3 -0.35", "wait 0.3", "click Save", "show"));
             string said = TestWorld.Output("kt_reload", "kt_mountinfo", "click Save");
@@ -68,8 +65,7 @@ public class MountSettingsTests
             Assert.Contains("Jog 3.2 /", said);
             Assert.Contains("- -0.35", System.IO.File.ReadAllText(File("Mounts.yaml")));
             Assert.Equal(-0.35f, MountSettings.Current.Species["Greydwarf"].Seat[2]);
-        }
-        finally { System.IO.File.WriteAllText(File("Mounts.yaml"), kept); World.Run("kt_reload"); }
+        });
     }
 
     [Theory]

@@ -18,14 +18,8 @@ public class RidingTests
         Assert.Contains("Riding progress:", shown);
         Assert.Matches(@"handling:\s+Greydwarf:\s+jog: 4.6", shown);
         Assert.Matches(@"Protection \| 18% \| [-+]?[\d.]+% \| [\d.]+% \| Rider damage reduction.*Range 12% to 24%", shown);
-        string file = System.IO.Path.Combine(Plugin.DirectoryPath, "Mounts.yaml"), kept = System.IO.File.ReadAllText(file);
-        try
-        {
-            var edited = MountDocument.Parse(kept); (edited.Handling ??= new())["Greydwarf"] = new RideStats { ProtectionMin = .5f, ProtectionMax = .5f };
-            System.IO.File.WriteAllText(file, MountDocument.Encode(edited));
-            Assert.Contains("Protection | 50% | 0% | 50% |", TestWorld.Output("kt_reload", "kt_riding"));
-        }
-        finally { System.IO.File.WriteAllText(file, kept); World.Run("kt_reload"); }
+        TestWorld.WithHandling("Greydwarf", new RideStats { ProtectionMin = .5f, ProtectionMax = .5f },
+            () => Assert.Contains("Protection | 50% | 0% | 50% |", TestWorld.Output("kt_reload", "kt_riding")));
     }
 
     [Fact]

@@ -28,4 +28,17 @@ internal static class TestWorld
     }
 
     internal static ZDO Data(UnityEngine.GameObject g) => g.GetComponent<ZNetView>().GetZDO();
+
+    /// <summary>Writes Mounts.yaml on disk with one handling row for the species, runs the check, then puts the file back and reloads it.</summary>
+    internal static void WithHandling(string species, RenbeNor.RideStats row, Action check)
+    {
+        string file = Path.Combine(RenbeNor.Plugin.DirectoryPath, "Mounts.yaml"), kept = File.ReadAllText(file);
+        try
+        {
+            var edited = RenbeNor.MountDocument.Parse(kept); (edited.Handling ??= new())[species] = row;
+            File.WriteAllText(file, RenbeNor.MountDocument.Encode(edited));
+            check();
+        }
+        finally { File.WriteAllText(file, kept); World.Run("kt_reload"); }
+    }
 }
