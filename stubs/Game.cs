@@ -284,6 +284,14 @@ public class Humanoid : Character
     public float GetTimeSinceLastAttack() => Time.time - m_lastAttack;
     public override bool InAttack() => false;
     public bool StartAttack(Character target, bool secondaryAttack) { m_lastAttack = Time.time; return m_currentWeapon != null; }
+    /// <summary>Takes a world item into the inventory when it allows pickup and fits; the item then leaves the world.</summary>
+    public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
+    {
+        var drop = go ? go.GetComponent<ItemDrop>() : null;
+        if (!drop || !drop.CanPickup(autoPickupDelay) || !m_inventory.AddItem(drop.m_itemData.Clone())) return false;
+        if (go.GetComponent<ZNetView>() is ZNetView view && view) view.Destroy(); else Destroy(go);
+        return true;
+    }
 }
 public class Player : Humanoid
 {
@@ -591,15 +599,32 @@ public class Container : MonoBehaviour, Interactable, Hoverable
     private void RPC_RequestStack(long uid, long playerID) { RPC_StackResponse(uid, true); }
     private void RPC_RequestTakeAll(long uid, long playerID) { RPC_TakeAllResponse(uid, true); }
     private void RPC_OpenResponse(long uid, bool granted) { if (granted && Player.m_localPlayer) InventoryGui.instance?.Show(this); }
-    private void RPC_StackResponse(long uid, bool granted) { }
-    private void RPC_TakeAllResponse(long uid, bool granted) { }
+    /// <summary>Moves the local player's items of kinds this container already holds into it.</summary>
+    private void RPC_StackResponse(long uid, bool granted)
+    {
+        var bag = Player.m_localPlayer?.GetInventory(); if (!granted || bag == null) return;
+        foreach (var item in bag.GetAllItems().Where(i => m_inventory.GetAllItems().Any(h => h.m_shared.m_name == i.m_shared.m_name)).ToList())
+            if (m_inventory.AddItem(item.Clone())) bag.RemoveItem(item);
+    }
+    /// <summary>Moves everything in this container into the local player's inventory, as far as it fits.</summary>
+    private void RPC_TakeAllResponse(long uid, bool granted)
+    {
+        var bag = Player.m_localPlayer?.GetInventory(); if (!granted || bag == null) return;
+        foreach (var item in m_inventory.GetAllItems().ToList())
+            if (bag.AddItem(item.Clone())) m_inventory.RemoveItem(item);
+    }
+    public void StackAll() { if (Player.m_localPlayer) RPC_RequestStack(ZNet.GetUID(), Player.m_localPlayer.GetPlayerID()); }
+    public void TakeAll(Humanoid character) { if (character is Player p) RPC_RequestTakeAll(ZNet.GetUID(), p.GetPlayerID()); }
 }
-public class ItemDrop : MonoBehaviour, Hoverable
+public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData = new ItemData();
     protected ZNetView m_nview;
-    public virtual void Awake() { m_nview = GetComponent<ZNetView>(); m_itemData.m_dropPrefab = m_itemData.m_dropPrefab ?? ObjectDB.instance?.GetItemPrefab(Utils.GetPrefabName(gameObject)); s_instances.Add(this); Load(); }
+    /// <summary>The item is of its own prefab, not of the template that a clone copied it from.</summary>
+    public virtual void Awake() { m_nview = GetComponent<ZNetView>(); m_itemData.m_dropPrefab = ObjectDB.instance?.GetItemPrefab(Utils.GetPrefabName(gameObject)) ?? m_itemData.m_dropPrefab; s_instances.Add(this); Load(); }
+    public bool Interact(Humanoid character, bool repeat, bool alt) => !repeat && character.Pickup(gameObject);
+    public bool UseItem(Humanoid user, ItemData item) => false;
     private void OnDestroy() { s_instances.Remove(this); }
     public string GetHoverText() => m_itemData.m_shared.m_name + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "");
     public string GetHoverName() => m_itemData.m_shared.m_name;

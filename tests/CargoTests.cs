@@ -46,6 +46,21 @@ public class CargoTests
     }
 
     [Fact]
+    public void AChestStacksAndGivesBackItsItemsButSaddlebagsRefuseBoth()
+    {
+        var mount = BaggedMount(3800);
+        World.Player.GetInventory().RemoveAll();
+        var chest = World.Spawn("piece_chest_wood", new Vector3(3800, 0, 2));
+        var stacked = TestWorld.Output("aim " + World.NameOf(chest), "put Wood 2", "give Wood 5", "give Resin 3", "interact", "stack", "show");
+        Assert.Contains("Carrying: Resin x3" + System.Environment.NewLine, stacked);
+        Assert.Contains("Open: $piece_chest_wood: Wood x7", stacked);
+        Assert.Contains("Carrying: Resin x3, Wood x7", TestWorld.Output("takeall", "show", "close"));
+        var bags = TestWorld.Output("aim " + World.NameOf(mount), "kt_cargo", "wait 2", "put Wood 4", "stack", "takeall", "show", "close");
+        Assert.Contains("Carrying: Resin x3, Wood x7", bags);
+        Assert.Contains("Open: Saddlebags: Wood x4", bags);
+    }
+
+    [Fact]
     public void ATokenIsThirtyTwoHexDigitsNotAllZeroAndGrantsLapseAtTheirTime()
     {
         Assert.True(MountCargo.Valid("3e2d1ace96c64860acb1168d0f70ba7c"));

@@ -103,6 +103,8 @@ public static class World
                     var stock = Stack(a);
                     Say((OpenContainer() ?? Hovered<Container>())?.GetInventory().AddItem(stock) == true ? "Put " + stock.m_stack + " " + a[1] : "No room"); break;
                 case "close": InventoryGui.instance.Hide(); Frames(0.02f); break;
+                case "stack": OpenContainer()?.StackAll(); Frames(0.02f); break;
+                case "takeall": OpenContainer()?.TakeAll(Player); Frames(0.02f); break;
                 case "craft":
                     // takes the recipe's resources from the inventory, as the crafting menu does
                     var recipe = ObjectDB.instance.m_recipes.Find(r => r.m_item.name == a[1]); var bag = Player.GetInventory();
@@ -111,8 +113,8 @@ public static class World
                     for (int i = 0; i < stocks.Count; i++) bag.RemoveItem(stocks[i], recipe.m_resources[i].amount);
                     Run("give " + a[1]); break;
                 case "drop":
-                    var prefab = ObjectDB.instance.GetItemPrefab(a[1]);
-                    var dropped = ItemDrop.DropItem(prefab.GetComponent<ItemDrop>().m_itemData.Clone(), a.Length > 2 ? int.Parse(a[2]) : 1, Player.transform.position + Player.transform.forward, Quaternion.identity);
+                    var thrown = Stack(a);
+                    var dropped = ItemDrop.DropItem(thrown, thrown.m_stack, Player.transform.position + Player.transform.forward, Quaternion.identity);
                     Say("Dropped " + Name(a[1], dropped.gameObject)); break;
                 case "aim": Player.SetHoverObject(Find(a[1]) ?? Nearest(a[1])); Say("Aiming at " + (Player.GetHoverObject() ? a[1] : "nothing")); break;
                 case "hurt": Find(a[1]).GetComponent<Character>().ApplyDamage(new HitData { m_damage = new HitData.DamageTypes { m_damage = float.Parse(a[2]) }, m_hitType = HitData.HitType.EnemyHit }, false, false); Frames(0.02f); break;
