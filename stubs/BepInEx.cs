@@ -1,7 +1,9 @@
 // Stand-in of BepInEx (the plug-in loader): only the members that src/ calls.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
+using System.Linq;
 
 namespace BepInEx
 {
@@ -137,13 +139,25 @@ namespace BepInEx.Configuration
     {
         public string ConfigFilePath; public bool SaveOnConfigSet;
         private readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
-        public ConfigFile(string path, bool saveOnInit) { ConfigFilePath = path; }
+        private readonly Dictionary<(string, string), string> saved = new Dictionary<(string, string), string>();
+        /// <summary>Reads the values that an existing file sets: "[Section]" lines, then "Key = Value" lines.</summary>
+        public ConfigFile(string path, bool saveOnInit)
+        {
+            ConfigFilePath = path; string section = "";
+            if (File.Exists(path))
+                foreach (var line in File.ReadAllLines(path).Select(l => l.Trim()))
+                    if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
+                    else if (line.IndexOf('=') is int eq && eq > 0 && !line.StartsWith("#")) saved[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
+        }
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => Bind(section, key, defaultValue, new ConfigDescription(description));
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description = null)
         {
             foreach (var e in entries) if (e.Section == section && e.Key == key) return (ConfigEntry<T>)e;
             var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description };
             entry.Value = defaultValue;
+            // a saved value of a type without a text form keeps the default
+            if (saved.TryGetValue((section, key), out var text))
+                try { entry.Value = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text); } catch (Exception) { }
             entries.Add(entry);
             return entry;
         }

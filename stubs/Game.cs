@@ -206,7 +206,8 @@ public class Character : MonoBehaviour, Hoverable
     public float m_swimDepth = 1;
     private float Depth => ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel - transform.position.y : -1;
     /// <summary>Deep enough water floats the body: it swims at its swim depth below the surface.</summary>
-    public bool IsSwimming() => m_canSwim && Depth >= m_swimDepth - 0.05f; public bool InWater() => Depth > 0; public bool InLiquid() => InWater(); public bool IsOnGround() => !m_airborne && transform.position.y <= Physics.GroundY + 0.05f; public bool IsFlying() => m_flying;
+    private bool m_swimming;
+    public bool IsSwimming() => m_swimming; public bool InWater() => Depth > 0; public bool InLiquid() => InWater(); public bool IsOnGround() => !m_airborne && transform.position.y <= Physics.GroundY + 0.05f; public bool IsFlying() => m_flying;
     public bool IsTeleporting() => false; public bool IsKnockedBack() => false; public bool IsStaggering() => false;
     public virtual bool InAttack() => false;
     public bool IsAttached() => m_attached;
@@ -236,7 +237,9 @@ public class Character : MonoBehaviour, Hoverable
     private void FixedUpdate()
     {
         float dt = Time.fixedDeltaTime;
-        if (!m_body || m_body.isKinematic || IsAttached() || Z == null || !Z.IsOwner() || IsDead()) return;
+        if (Z == null || !Z.IsOwner() || IsDead()) return;
+        UpdateWater(dt);
+        if (!m_body || m_body.isKinematic || IsAttached()) return;
         UpdateMotion(dt);
         var v = m_body.linearVelocity;
         if (IsSwimming()) { v.y = 0; transform.position = new Vector3(transform.position.x, Mathf.Max(Physics.GroundY, ZoneSystem.instance.m_waterLevel - m_swimDepth), transform.position.z); }
@@ -247,7 +250,9 @@ public class Character : MonoBehaviour, Hoverable
     }
     public float GetSlideAngle() => 45f;
     public void UpdateMotion(float dt) { if (IsSwimming()) UpdateSwimming(dt); else UpdateWalking(dt); }
-    public void UpdateWater(float dt) { }
+    /// <summary>A body that can swim swims in water of its swim depth or deeper.</summary>
+    public void UpdateWater(float dt) { m_swimming = m_canSwim && Depth >= m_swimDepth - 0.05f; }
+    public virtual void UseStamina(float stamina) { }
     /// <summary>Eases the level velocity toward the move direction at swim speed.</summary>
     public void UpdateSwimming(float dt)
     {
@@ -283,7 +288,18 @@ public class Humanoid : Character
     public bool EquipBestWeapon(Character target, StaticTarget staticTarget, Character hurtFriend, Character friend) => m_currentWeapon != null;
     public float GetTimeSinceLastAttack() => Time.time - m_lastAttack;
     public override bool InAttack() => false;
-    public bool StartAttack(Character target, bool secondaryAttack) { m_lastAttack = Time.time; return m_currentWeapon != null; }
+    public bool StartAttack(Character target, bool secondaryAttack)
+    {
+        m_lastAttack = Time.time; var weapon = m_currentWeapon;
+        if (weapon == null || !(secondaryAttack ? weapon.HaveSecondaryAttack() : weapon.HavePrimaryAttack())) return false;
+        return (secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack).Start(this, weapon);
+    }
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (!m_inventory.ContainsItem(item)) return false;
+        if (m_currentWeapon != null) m_currentWeapon.m_equipped = false;
+        m_currentWeapon = item; item.m_equipped = true; return true;
+    }
     /// <summary>Takes a world item into the inventory when it allows pickup and fits; the item then leaves the world.</summary>
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
     {
@@ -302,6 +318,12 @@ public class Player : Humanoid
     private Vector3 m_detachOffset; private GameObject m_hovering; private RaycastHit[] m_raycastHoverHits = new RaycastHit[64];
     private ZSyncAnimation m_zanim; private string m_attachAnimation = ""; private IDoodadController m_doodadController; private Transform m_attachPoint;
     private Skills m_skills; private PieceTable m_buildPieces; public float m_maxCarryWeight = 300;
+    public float m_maxStamina = 100, m_staminaRegen = 5, m_staminaRegenDelay = 1, m_autoPickupRange = 2;
+    private float m_stamina = 100, m_staminaRegenTimer, m_attackDrawTime; private bool m_attack, m_attackHold; private Vector3 m_lookDir; private Character m_hoveringCreature;
+    public float GetStamina() => m_stamina; public float GetMaxStamina() => m_maxStamina;
+    public override void UseStamina(float stamina) { if (stamina <= 0) return; m_stamina = Mathf.Max(0, m_stamina - stamina); m_staminaRegenTimer = m_staminaRegenDelay; }
+    public Vector3 GetLookDir() => m_lookDir;
+    public void SetLookDir(Vector3 dir, float transitionTime = 0) { m_lookDir = dir.normalized; }
     public override void Awake() { base.Awake(); if (!players.Contains(this)) players.Add(this); m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>(); m_zanim = GetComponent<ZSyncAnimation>(); m_nview?.GetZDO()?.Set(ZDOVars.s_playerID, PlayerID); }
     public override void OnDestroy() { base.OnDestroy(); players.Remove(this); }
     public static List<Player> GetAllPlayers() => players;
@@ -340,21 +362,78 @@ public class Player : Humanoid
             SetDoodadControlls(ref movedir, ref look, ref run, ref autoRun, blockHold);
             // Jumping or attacking leaves the saddle.
             if (jump | attack | attackHold | secondaryAttack) StopDoodadControl();
-            return;
         }
-        m_moveDir = movedir; m_run = run;
+        m_moveDir = movedir; m_run = run; m_attack = attack; m_attackHold = attackHold;
     }
-    private void UpdateHover() { FindHoverObject(out m_hovering, out _); }
-    private void FindHoverObject(out GameObject hover, out Character hoverCreature) { hover = m_hovering; hoverCreature = hover ? hover.GetComponentInParent<Character>() : null; }
-    private void AutoPickup(float dt) { Vector3 p = transform.position + Vector3.up; }
-    private void Update() { if (this != m_localPlayer || !TakeInput()) return; if (ZInput.GetButtonDown("Use") && m_hovering) Interact(m_hovering, false, false); UpdateAttach(); UpdateDoodadControls(Time.deltaTime); }
+    /// <summary>Nothing is hovered while the player controls a saddle, places a piece or is dead.</summary>
+    private void UpdateHover()
+    {
+        if (m_doodadController != null || InPlaceMode() || IsDead()) { m_hovering = null; m_hoveringCreature = null; return; }
+        FindHoverObject(out m_hovering, out m_hoveringCreature);
+    }
+    /// <summary>The nearest hit of the camera's ray, past the player itself, that lies under something interactable or hoverable.</summary>
+    private void FindHoverObject(out GameObject hover, out Character hoverCreature)
+    {
+        hover = null; hoverCreature = null;
+        var eye = GameCamera.instance ? GameCamera.instance.transform : null; if (!eye) return;
+        int count = Physics.RaycastNonAlloc(eye.position, eye.forward, m_raycastHoverHits, 50f, -1, QueryTriggerInteraction.Collide);
+        for (int i = 0; i < count; i++)
+        {
+            var hit = m_raycastHoverHits[i].collider;
+            if (!hit || hit.transform.IsChildOf(transform)) continue;
+            var target = hit.GetComponentInParent<Interactable>() as Component ?? hit.GetComponentInParent<Hoverable>() as Component;
+            if (!target) continue;
+            hover = target.gameObject; hoverCreature = hit.GetComponentInParent<Character>(); return;
+        }
+    }
+    /// <summary>The creature that the camera's ray meets first, when its body lies within reach of the player; the player and the body it sits on are passed over.</summary>
+    internal Character AimedCreature(float reach)
+    {
+        var eye = GameCamera.instance ? GameCamera.instance.transform : null; if (!eye) return null;
+        foreach (var hit in Physics.RaycastAll(eye.position, eye.forward, 50f))
+        {
+            var body = hit.collider.GetComponentInParent<Character>();
+            if (!body || body == this || (m_attachPoint && m_attachPoint.IsChildOf(body.transform))) continue;
+            return Vector3.Distance(hit.collider.ClosestPoint(transform.position), transform.position) <= reach ? body : null;
+        }
+        return null;
+    }
+    /// <summary>Picks up each item that allows it within range of a point one metre above the player.</summary>
+    private void AutoPickup(float dt)
+    {
+        Vector3 origin = transform.position + Vector3.up;
+        foreach (var item in ItemDrop.s_instances.ToArray())
+            if (item && item.m_autoPickup && Vector3.Distance(item.transform.position, origin) < m_autoPickupRange) Pickup(item.gameObject, true, true);
+    }
+    private void Update()
+    {
+        if (this != m_localPlayer || !TakeInput()) return;
+        float dt = Time.deltaTime;
+        if ((m_staminaRegenTimer -= dt) <= 0) m_stamina = Mathf.Min(m_maxStamina, m_stamina + m_staminaRegen * dt);
+        UpdateHover();
+        if (ZInput.GetButtonDown("Use") && m_hovering) Interact(m_hovering, false, false);
+        // a drawing weapon draws while Attack is held and shoots on release; any other starts its primary attack
+        var weapon = GetCurrentWeapon();
+        if (weapon != null && weapon.m_shared.m_attack.m_bowDraw) UpdateAttackBowDraw(weapon, dt);
+        else if (m_attack) StartAttack(null, false);
+        m_attack = false;
+        AutoPickup(dt);
+        UpdateAttach(); UpdateDoodadControls(dt);
+    }
     private void UpdateAttach() { if (!m_attached) return; if (!m_attachPoint) { AttachStop(); return; } transform.position = m_attachPoint.position; transform.rotation = m_attachPoint.rotation; }
-    private void UpdateAttackBowDraw(ItemDrop.ItemData weapon, float dt) { }
+    /// <summary>Nothing is drawn while attached; held, the draw costs the weapon's drain per second; released after a draw, it shoots.</summary>
+    private void UpdateAttackBowDraw(ItemDrop.ItemData weapon, float dt)
+    {
+        if (IsAttached()) { m_attackDrawTime = 0; return; }
+        if (!m_attackHold) { if (m_attackDrawTime > 0) StartAttack(null, false); m_attackDrawTime = 0; return; }
+        m_attackDrawTime += dt;
+        UseStamina(weapon.GetDrawStaminaDrain() * dt);
+    }
     /// <summary>A controller that is gone (its creature died) ends the control.</summary>
     private void UpdateDoodadControls(float dt) { if (m_doodadController != null && !m_doodadController.IsValid()) StopDoodadControl(); }
     private void UpdateEyeRotation() { }
 }
-/// <summary>Turns the held keys into the local player's controls each physics step: W/S/A/D move, Shift runs, the Jump button jumps.</summary>
+/// <summary>Turns the held keys into the local player's controls each physics step: W/S/A/D move, Shift runs, the Jump button jumps, the Attack button attacks.</summary>
 public class PlayerController : MonoBehaviour
 {
     private bool TakeInput(bool look = false) => true;
@@ -362,7 +441,7 @@ public class PlayerController : MonoBehaviour
     private void FixedUpdate()
     {
         var p = GetComponent<Player>(); if (p != Player.m_localPlayer || !TakeInput()) return;
-        p.SetControls(new Vector3(Axis(KeyCode.D, KeyCode.A), 0, Axis(KeyCode.W, KeyCode.S)), false, false, false, false, false, false, ZInput.GetButtonDown("Jump"), false, Input.GetKey(KeyCode.LeftShift), false, false);
+        p.SetControls(new Vector3(Axis(KeyCode.D, KeyCode.A), 0, Axis(KeyCode.W, KeyCode.S)), ZInput.GetButtonDown("Attack"), ZInput.GetButton("Attack"), false, false, false, false, ZInput.GetButtonDown("Jump"), false, Input.GetKey(KeyCode.LeftShift), false, false);
     }
 }
 
@@ -619,7 +698,7 @@ public class Container : MonoBehaviour, Interactable, Hoverable
 public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
-    public ItemData m_itemData = new ItemData();
+    public ItemData m_itemData = new ItemData(); public bool m_autoPickup = true;
     protected ZNetView m_nview;
     /// <summary>The item is of its own prefab, not of the template that a clone copied it from.</summary>
     public virtual void Awake() { m_nview = GetComponent<ZNetView>(); m_itemData.m_dropPrefab = ObjectDB.instance?.GetItemPrefab(Utils.GetPrefabName(gameObject)) ?? m_itemData.m_dropPrefab; s_instances.Add(this); Load(); }
@@ -650,7 +729,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         {
             public string m_name = "", m_description = ""; public ItemType m_itemType = ItemType.Material; public int m_maxStackSize = 1, m_maxQuality = 1;
             public float m_weight = 1; public Sprite[] m_icons = new Sprite[0]; public Skills.SkillType m_skillType; public Attack m_attack = new Attack(), m_secondaryAttack = new Attack();
-            public PieceTable m_buildPieces; public AiTarget m_aiTargetType; public float m_aiAttackRange = 2, m_aiAttackRangeMin, m_aiAttackInterval = 2, m_aiAttackMaxAngle = 15; public float m_food;
+            public PieceTable m_buildPieces; public AiTarget m_aiTargetType; public HitData.DamageTypes m_damages; public float m_aiAttackRange = 2, m_aiAttackRangeMin, m_aiAttackInterval = 2, m_aiAttackMaxAngle = 15; public float m_food;
         }
         public SharedData m_shared = new SharedData();
         public int m_stack = 1, m_quality = 1, m_variant, m_worldLevel; public float m_durability = 100; public long m_crafterID; public string m_crafterName = "";
@@ -660,7 +739,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public float GetWeight(int stackOverride = -1) => m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
         public bool HavePrimaryAttack() => m_shared.m_attack != null && !string.IsNullOrEmpty(m_shared.m_attack.m_attackAnimation);
         public bool HaveSecondaryAttack() => m_shared.m_secondaryAttack != null && !string.IsNullOrEmpty(m_shared.m_secondaryAttack.m_attackAnimation);
-        public float GetDrawStaminaDrain() => 0;
+        public float GetDrawStaminaDrain() => m_shared.m_attack.m_drawStaminaDrain;
         public void Save(ZPackage p)
         {
             p.Write(m_dropPrefab ? m_dropPrefab.name : ""); p.Write(m_stack); p.Write(m_durability); p.Write(m_gridPos); p.Write(m_equipped); p.Write(m_quality); p.Write(m_variant);
@@ -743,20 +822,29 @@ public class Attack
 {
     public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
     public AttackType m_attackType; public bool m_bowDraw; public string m_attackAnimation = ""; public int m_attackChainLevels; public int m_attackRandomAnimations; public float m_attackStamina = 10;
+    public float m_attackRange = 2, m_drawStaminaDrain;
     private Humanoid m_character;
     private float GetAttackStamina() => m_attackStamina;
+    /// <summary>Spends the attack's stamina and hits the creature that the attacking player aims at within reach.</summary>
+    public bool Start(Humanoid character, ItemDrop.ItemData weapon)
+    {
+        m_character = character;
+        character.UseStamina(GetAttackStamina());
+        var victim = (character as Player)?.AimedCreature(m_attackRange);
+        if (victim) victim.ApplyDamage(new HitData { m_damage = weapon.m_shared.m_damages, m_hitType = HitData.HitType.PlayerHit, m_point = victim.GetCenterPoint() }, true, true);
+        return true;
+    }
 }
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance; private Vector3 m_currentBaseOffset; private bool m_freeFly;
     private void Awake() { instance = this; }
-    /// <summary>The camera looks out from the local player's eyes, toward what the player aims at, else the way the player faces.</summary>
+    /// <summary>The camera looks out from the local player's eyes the way the player looks, else the way the player faces.</summary>
     private void LateUpdate()
     {
         var p = Player.m_localPlayer; if (!p) return;
-        transform.position = GetOffsetedEyePos(); var aim = p.GetHoverObject();
-        var body = aim ? aim.GetComponentInParent<Character>() : null;
-        transform.rotation = aim ? Quaternion.LookRotation((body ? body.GetCenterPoint() : aim.transform.position) - transform.position) : p.transform.rotation;
+        transform.position = GetOffsetedEyePos();
+        transform.rotation = p.GetLookDir().sqrMagnitude > 0 ? Quaternion.LookRotation(p.GetLookDir()) : p.transform.rotation;
     }
     private Vector3 GetOffsetedEyePos() => Player.m_localPlayer ? Player.m_localPlayer.transform.position + Vector3.up * 1.6f : Vector3.zero;
     private void UpdateCameraShake(float dt) { }
@@ -769,7 +857,15 @@ public class InventoryGui : MonoBehaviour
     public void Show(Container container) { m_currentContainer = container; if (container) container.SetInUse(true); }
     public void Hide() { if (m_currentContainer) m_currentContainer.SetInUse(false); m_currentContainer = null; }
 }
-public class Hud : MonoBehaviour { public static Hud instance; private GameObject m_mountPanel; private void Awake() { instance = this; } private void UpdateMount(Player player, float dt) { } }
+public class Hud : MonoBehaviour
+{
+    public static Hud instance; private GameObject m_mountPanel;
+    private void Awake() { instance = this; m_mountPanel = new GameObject("MountPanel"); m_mountPanel.transform.SetParent(transform, false); m_mountPanel.SetActive(false); }
+    private void Update() { UpdateMount(Player.m_localPlayer, Time.deltaTime); }
+    /// <summary>The mount panel shows while the player rides a saddle.</summary>
+    private void UpdateMount(Player player, float dt) { m_mountPanel.SetActive(player && player.GetDoodadController() is Sadle); }
+    public bool MountPanelShown() => m_mountPanel.activeSelf;
+}
 public class EnemyHud : MonoBehaviour
 {
     public static EnemyHud instance;

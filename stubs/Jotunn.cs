@@ -23,10 +23,12 @@ namespace Jotunn.Managers
                 catch (Exception e) { log.LogError(e); }
         }
         public GameObject GetPrefab(string name) => ZNetScene.instance ? ZNetScene.instance.GetPrefab(name) : null;
+        private readonly GameObject holder = new GameObject("_PrefabHolder") { IsTemplate = true };
         public GameObject CreateClonedPrefab(string name, GameObject source)
         {
             if (!source) return null;
-            var copy = UnityEngine.Object.Instantiate(source); copy.name = name; copy.IsTemplate = true; return copy;
+            // made under a template holder, so the copy does not wake as a live object
+            var copy = UnityEngine.Object.Instantiate(source, holder.transform); copy.transform.SetParent(null, false); copy.name = name; copy.IsTemplate = true; return copy;
         }
         public GameObject CreateEmptyPrefab(string name, bool addMesh = true)
         {

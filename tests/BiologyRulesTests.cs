@@ -67,7 +67,7 @@ public class BiologyRulesTests
         foreach (var boar in herd) TestWorld.Data(boar).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Male);
         TestWorld.Data(herd[0]).Set(BiologyRuntime.SexKey, (int)BiologicalSex.Female);
         for (int i = 0; i < 5; i++) World.Run("drop RawMeat");
-        World.Frames(30);
+        World.Frames(40);
         Assert.Equal("", TestWorld.Data(herd[0]).GetString(Reproduction.Pregnancy));
         Assert.True(TestWorld.Data(herd[0]).GetLong(ZDOVars.s_tameLastFeeding) > 0);
     }

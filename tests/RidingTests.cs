@@ -5,6 +5,16 @@ using Xunit;
 [Collection("world")]
 public class RidingTests
 {
+    /// <summary>A tame Greydwarf two metres from the player, fitted with the back carrier and ridden.</summary>
+    private static UnityEngine.GameObject Ridden(float x)
+    {
+        TestWorld.Start();
+        World.Run($"move {x} 0");
+        var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(x + 2, 0, 0), true);
+        foreach (var line in new[] { "give Dordetor_BackCarrier", "aim " + World.NameOf(mount), "use Dordetor_BackCarrier", "wait 2", "interact shift", "wait 1" }) World.Run(line);
+        return mount;
+    }
+
     [Fact]
     public void ATamedFittedMountPrintsItsResolvedRidingProfile()
     {
@@ -54,12 +64,13 @@ public class RidingTests
         World.Run("press Use ctrl");
         Assert.False(World.Player.IsAttached());
         Assert.Equal(drain, saddle.m_runStaminaDrain);
-        World.Run("interact shift"); World.Run("wait 1");
+        World.Run("wait 0.1"); World.Run("interact shift"); World.Run("wait 1");
         Assert.True(World.Player.IsAttached());
         body.ApplyDamage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 1000 } }, false, false);
+        // the gear lies by the rider until the player's automatic pickup takes it
+        Assert.Contains(UnityEngine.Object.FindObjectsOfType<ItemDrop>(), i => i.name == "Dordetor_BackCarrier(Clone)" && UnityEngine.Vector3.Distance(i.transform.position, World.Player.transform.position) < 3);
         World.Frames(1);
         Assert.False(World.Player.IsAttached());
-        Assert.Contains(UnityEngine.Object.FindObjectsOfType<ItemDrop>(), i => i.name == "Dordetor_BackCarrier(Clone)" && UnityEngine.Vector3.Distance(i.transform.position, World.Player.transform.position) < 3);
     }
 
     [Fact]
@@ -73,6 +84,8 @@ public class RidingTests
         {
             string dropped = TestWorld.Output("drop " + id).Trim().Substring("Dropped ".Length);
             Assert.Contains("Hover: " + label + "\n", TestWorld.Output("aim " + dropped, "show"));
+            // gone again, so the next one dropped on the same spot is the one aimed at
+            World.Find(dropped).GetComponent<ZNetView>().Destroy();
         }
         World.Run("move 1600 0");
         var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(1602, 0, 0), true);
@@ -89,12 +102,10 @@ public class RidingTests
     [Fact]
     public void ARiddenMountSwimsAtItsSwimTargetAndSpendsStaminaInDeepWater()
     {
-        TestWorld.Start();
-        World.Run("move 2200 0");
-        var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(2202, 0, 0), true);
+        var mount = Ridden(2200);
         try
         {
-            foreach (var line in new[] { "give Dordetor_BackCarrier", "aim " + World.NameOf(mount), "use Dordetor_BackCarrier", "wait 2", "interact shift", "wait 1", "water 2", "hold W 3" }) World.Run(line);
+            World.Run("water 2"); World.Run("hold W 3");
             var body = mount.GetComponent<Character>(); var saddle = mount.GetComponent<Tameable>().m_saddle;
             Assert.True(body.IsSwimming());
             var target = float.Parse(System.Text.RegularExpressions.Regex.Match(TestWorld.Output("kt_mobility"), @"Swim target ([\d.]+) m/s").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
@@ -107,10 +118,7 @@ public class RidingTests
     [Fact]
     public void TheRiderAimsAndTheMountAttacksOnTheShortcutOnceInItsInterval()
     {
-        TestWorld.Start();
-        World.Run("move 2300 0");
-        var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(2302, 0, 0), true);
-        foreach (var line in new[] { "give Dordetor_BackCarrier", "aim " + World.NameOf(mount), "use Dordetor_BackCarrier", "wait 2", "interact shift", "wait 1" }) World.Run(line);
+        var mount = Ridden(2300);
         var boar = World.Spawn("Boar", new UnityEngine.Vector3(2302, 0, 2.5f));
         World.Run("aim " + World.NameOf(boar)); World.Run("wait 0.1");
         var beast = mount.GetComponent<Humanoid>(); var saddle = mount.GetComponent<Tameable>().m_saddle;
@@ -124,5 +132,48 @@ public class RidingTests
             Assert.InRange(beast.GetTimeSinceLastAttack(), 0.5f, 0.6f);
         }
         finally { World.Run("press Use ctrl"); }
+    }
+
+    [Fact]
+    public void TheRiderStrikesWithTheSwordAndDrawsTheBowForAQuarterMoreStaminaButNotWithTheHammer()
+    {
+        var mount = Ridden(3900);
+        var boar = World.Spawn("Boar", new UnityEngine.Vector3(3902, 0, 2.5f)).GetComponent<Character>();
+        World.Run("aim " + World.NameOf(boar.gameObject)); World.Run("equip SwordBronze");
+        float stamina = World.Player.GetStamina(), health = boar.GetHealth();
+        try
+        {
+            World.Run("press Attack");
+            Assert.True(World.Player.IsAttached());
+            Assert.Equal(stamina - 8 * 1.25f, World.Player.GetStamina(), 1);
+            Assert.True(boar.GetHealth() < health);
+            World.Run("equip Hammer");
+            (stamina, health) = (World.Player.GetStamina(), boar.GetHealth());
+            World.Run("press Attack");
+            Assert.True(World.Player.IsAttached());
+            Assert.Equal((stamina, health), (World.Player.GetStamina(), boar.GetHealth()));
+            World.Run("equip Bow");
+            World.Run("hold Attack 1");
+            Assert.InRange(stamina - World.Player.GetStamina(), 4 * 1.25f - .05f, 4 * 1.25f + .15f);
+        }
+        finally { World.Run("equip SwordBronze"); World.Run("press Use ctrl"); }
+    }
+
+    [Fact]
+    public void TheRiderOpensAChestBesideTheMountPicksUpItemsByTheMountAndATeleportEndsTheRideFirst()
+    {
+        var mount = Ridden(4000);
+        var chest = World.Spawn("piece_chest_wood", new UnityEngine.Vector3(4003.5f, 0, -1));
+        Assert.Contains("Open: $piece_chest_wood", TestWorld.Output("aim " + World.NameOf(chest), "press Use", "show", "close"));
+        Assert.True(World.Player.IsAttached());
+        var wood = World.Find(TestWorld.Output("drop Wood").Trim().Substring("Dropped ".Length));
+        wood.transform.position = mount.transform.position + new UnityEngine.Vector3(1.5f, 0, 0);
+        Assert.True(UnityEngine.Vector3.Distance(wood.transform.position, World.Player.transform.position + UnityEngine.Vector3.up) > World.Player.m_autoPickupRange);
+        World.Frames(0.1f);
+        Assert.False(wood);
+        World.Run("teleport 4100 0");
+        Assert.False(World.Player.IsAttached());
+        Assert.Null(MountRuntime.Riding(World.Player));
+        Assert.Equal(new UnityEngine.Vector3(4100, 0, 0), World.Player.transform.position);
     }
 }

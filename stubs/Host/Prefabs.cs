@@ -18,6 +18,12 @@ internal static class Prefabs
         cube.transform.SetParent(Child(saddle, "attach"), false);
         Item("ChickenEgg", ItemDrop.ItemData.ItemType.Material, 20).AddComponent<EggGrow>();
         var hammer = Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1);
+        // the player's weapons: a sword that swings and a bow that draws
+        var sword = Item("SwordBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1); var blade = sword.GetComponent<ItemDrop>().m_itemData.m_shared;
+        blade.m_skillType = Skills.SkillType.Swords; blade.m_damages.m_slash = 4; blade.m_attack.m_attackAnimation = "swing_longsword"; blade.m_attack.m_attackStamina = 8; blade.m_attack.m_attackRange = 2.5f;
+        var bow = Item("Bow", ItemDrop.ItemData.ItemType.Bow, 1); var arc = bow.GetComponent<ItemDrop>().m_itemData.m_shared;
+        arc.m_skillType = Skills.SkillType.Bows; arc.m_damages.m_pierce = 4; arc.m_attack.m_attackType = Attack.AttackType.Projectile; arc.m_attack.m_bowDraw = true;
+        arc.m_attack.m_attackAnimation = "bow_fire"; arc.m_attack.m_attackStamina = 0; arc.m_attack.m_drawStaminaDrain = 4; arc.m_attack.m_attackRange = 40;
         var table = Add(new GameObject("_HammerPieceTable")).AddComponent<PieceTable>();
         hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
         var chest = Piece("piece_chest_wood", "$piece_chest_wood", table);
@@ -34,11 +40,12 @@ internal static class Prefabs
         var animator = Child(greydwarf, "Visual").gameObject.AddComponent<Animator>();
         animator.runtimeAnimatorController = new RuntimeAnimatorController(); animator.parameters = new[] { new AnimatorControllerParameter { name = "attack", type = AnimatorControllerParameterType.Trigger } };
         var deer = Add(new GameObject("Deer")); deer.layer = LayerMask.NameToLayer("character");
-        deer.AddComponent<ZNetView>(); deer.AddComponent<Character>(); deer.AddComponent<ZSyncAnimation>(); deer.AddComponent<CapsuleCollider>();
+        // the Deer cannot swim
+        deer.AddComponent<ZNetView>(); deer.AddComponent<Character>().m_canSwim = false; deer.AddComponent<ZSyncAnimation>(); deer.AddComponent<CapsuleCollider>(); deer.AddComponent<Rigidbody>();
         deer.AddComponent<AnimalAI>(); Body(deer, "Spine1", 2);
 
         var player = Add(new GameObject("Player")); player.layer = LayerMask.NameToLayer("character");
-        player.AddComponent<ZNetView>(); player.AddComponent<Player>(); player.AddComponent<CapsuleCollider>(); player.AddComponent<PlayerController>();
+        player.AddComponent<ZNetView>(); player.AddComponent<ZSyncAnimation>(); player.AddComponent<Player>().m_defaultItems = new[] { hammer, sword, bow }; player.AddComponent<CapsuleCollider>(); player.AddComponent<PlayerController>();
     }
 
     private static GameObject Add(GameObject prefab)
@@ -55,8 +62,8 @@ internal static class Prefabs
 
     private static GameObject Item(string name, ItemDrop.ItemData.ItemType type, int stack)
     {
-        var prefab = Add(new GameObject(name));
-        prefab.AddComponent<ZNetView>();
+        var prefab = Add(new GameObject(name)); prefab.layer = LayerMask.NameToLayer("item");
+        prefab.AddComponent<ZNetView>(); prefab.AddComponent<SphereCollider>().radius = 0.3f;
         var shared = prefab.AddComponent<ItemDrop>().m_itemData.m_shared;
         shared.m_name = "$item_" + name.ToLower(); shared.m_itemType = type; shared.m_maxStackSize = stack;
         // the game's icon art is not here: a blank placeholder

@@ -16,6 +16,8 @@ public static class World
     public static Player Player;
     private static readonly Dictionary<string, GameObject> named = new Dictionary<string, GameObject>();
     private static readonly Dictionary<string, int> counts = new Dictionary<string, int>();
+    /// <summary>What the player keeps looking at, as a user keeps the crosshair on it.</summary>
+    private static GameObject aimed;
 
     /// <summary>Starts once per process: the world, the loader, then the game's prefabs event.</summary>
     public static void Start(string root = null)
@@ -78,6 +80,7 @@ public static class World
     {
         for (float t = 0; t < seconds; t += 0.02f)
         {
+            if (aimed) Player.SetLookDir((aimed.GetComponentInChildren<Collider>() is Collider c && c.enabled ? c.bounds.center : aimed.transform.position) - GameCamera.instance.transform.position);
             ZNet.instance.TimeSeconds += 0.02;
             HostLoop.Frame(0.02f);
         }
@@ -93,7 +96,7 @@ public static class World
             switch (a[0])
             {
                 case "spawn":
-                    var at = Player.transform.position + new Vector3(a.Length > 3 ? float.Parse(a[a.Length - 2]) : 2, 0, a.Length > 3 ? float.Parse(a[a.Length - 1]) : 0);
+                    var at = Player.transform.position + new Vector3(a.Length > 3 ? float.Parse(a[a.Length - 2]) : 2, 0, a.Length > 3 ? float.Parse(a[a.Length - 1]) : 0); at.y = Physics.GroundY;
                     var g = Spawn(a[1], at, a.Contains("tamed"));
                     Say(NameOf(g) + " at " + at); break;
                 case "give":
@@ -114,17 +117,27 @@ public static class World
                     Run("give " + a[1]); break;
                 case "drop":
                     var thrown = Stack(a);
-                    var dropped = ItemDrop.DropItem(thrown, thrown.m_stack, Player.transform.position + Player.transform.forward, Quaternion.identity);
+                    // thrown 2 m ahead, out of the player's reach for automatic pickup
+                    var spot = Player.transform.position + Player.transform.forward * 2; spot.y = Physics.GroundY;
+                    var dropped = ItemDrop.DropItem(thrown, thrown.m_stack, spot, Quaternion.identity);
                     Say("Dropped " + Name(a[1], dropped.gameObject)); break;
-                case "aim": Player.SetHoverObject(Find(a[1]) ?? Nearest(a[1])); Say("Aiming at " + (Player.GetHoverObject() ? a[1] : "nothing")); break;
+                case "aim":
+                    aimed = Find(a[1]) ?? Nearest(a[1]); Frames(0.06f);
+                    var hover = Player.GetHoverObject();
+                    Say("Aiming at " + (aimed ? a[1] : "nothing") + (aimed && hover && hover.transform.IsChildOf(aimed.transform) ? "" : ", hovering " + (hover ? NameOf(hover) ?? hover.name : "nothing"))); break;
+                case "equip":
+                    var weapon = Player.GetInventory().GetAllItems().Find(i => i.m_dropPrefab && i.m_dropPrefab.name == a[1]);
+                    Say(weapon != null && Player.EquipItem(weapon) ? "Equipped " + a[1] : "No " + a[1]); break;
+                case "teleport": Say("Teleport: " + Player.TeleportTo(new Vector3(float.Parse(a[1]), 0, float.Parse(a[2])), Player.transform.rotation, true)); Frames(0.02f); break;
                 case "hurt": Find(a[1]).GetComponent<Character>().ApplyDamage(new HitData { m_damage = new HitData.DamageTypes { m_damage = float.Parse(a[2]) }, m_hitType = HitData.HitType.EnemyHit }, false, false); Frames(0.02f); break;
                 case "interact":
                     Input.Held.UnionWith(Modifiers(a));
                     Say("Interact: " + Player.Interact(Player.GetHoverObject(), false, a.Contains("alt")));
                     Input.Held.Clear(); break;
                 case "hold":
-                    var down = (KeyCode)Enum.Parse(typeof(KeyCode), a[1], true);
-                    Input.Held.Add(down); Frames(float.Parse(a[2])); Input.Held.Remove(down); break;
+                    // a key, or else a named game button such as Attack
+                    if (Enum.TryParse(a[1], true, out KeyCode down)) Input.Held.Add(down); else Input.ButtonsHeld.Add(a[1]);
+                    Frames(float.Parse(a[2])); Input.Held.Remove(down); Input.ButtonsHeld.Remove(a[1]); break;
                 case "use":
                     var held = Player.GetInventory().GetAllItems().Find(i => i.m_dropPrefab && i.m_dropPrefab.name == a[1]);
                     Say("Use: " + (held != null && (Hovered<Interactable>()?.UseItem(Player, held) ?? false))); break;
@@ -180,6 +193,7 @@ public static class World
     {
         Say("Player at " + Player.transform.position + (Player.IsAttached() ? " riding" : ""));
         Say("Carrying: " + Listing(Player.GetInventory()));
+        Say($"Stamina: {Player.GetStamina():0.##} / {Player.GetMaxStamina():0}, holding {Player.GetCurrentWeapon()?.m_dropPrefab?.name ?? "nothing"}; mount panel {(Hud.instance.MountPanelShown() ? "shown" : "hidden")}");
         Say("Hover: " + (Hovered<Hoverable>()?.GetHoverText() ?? "(nothing)"));
         if (OpenContainer() is Container open)
             Say("Open: " + open.m_name + ": " + Listing(open.GetInventory()));
