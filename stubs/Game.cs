@@ -319,7 +319,7 @@ public class Player : Humanoid
     private ZSyncAnimation m_zanim; private string m_attachAnimation = ""; private IDoodadController m_doodadController; private Transform m_attachPoint;
     private Skills m_skills; private PieceTable m_buildPieces; public float m_maxCarryWeight = 300;
     public float m_maxStamina = 100, m_staminaRegen = 5, m_staminaRegenDelay = 1, m_autoPickupRange = 2;
-    private float m_stamina = 100, m_staminaRegenTimer, m_attackDrawTime; private bool m_attack, m_attackHold; private Vector3 m_lookDir; private Character m_hoveringCreature;
+    private float m_stamina = 100, m_staminaRegenTimer, m_attackDrawTime; private bool m_attack, m_attackHold; private Vector3 m_lookDir;
     public float GetStamina() => m_stamina; public float GetMaxStamina() => m_maxStamina;
     public override void UseStamina(float stamina) { if (stamina <= 0) return; m_stamina = Mathf.Max(0, m_stamina - stamina); m_staminaRegenTimer = m_staminaRegenDelay; }
     public Vector3 GetLookDir() => m_lookDir;
@@ -368,8 +368,8 @@ public class Player : Humanoid
     /// <summary>Nothing is hovered while the player controls a saddle, places a piece or is dead.</summary>
     private void UpdateHover()
     {
-        if (m_doodadController != null || InPlaceMode() || IsDead()) { m_hovering = null; m_hoveringCreature = null; return; }
-        FindHoverObject(out m_hovering, out m_hoveringCreature);
+        if (m_doodadController != null || InPlaceMode() || IsDead()) { m_hovering = null; return; }
+        FindHoverObject(out m_hovering, out _);
     }
     /// <summary>The nearest hit of the camera's ray, past the player itself, that lies under something interactable or hoverable.</summary>
     private void FindHoverObject(out GameObject hover, out Character hoverCreature)
