@@ -291,8 +291,8 @@ public class Humanoid : Character
     public bool StartAttack(Character target, bool secondaryAttack)
     {
         m_lastAttack = Time.time; var weapon = m_currentWeapon;
-        if (weapon == null || !(secondaryAttack ? weapon.HaveSecondaryAttack() : weapon.HavePrimaryAttack())) return false;
-        return (secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack).Start(this, weapon);
+        var attack = weapon == null ? null : secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
+        return attack != null && !string.IsNullOrEmpty(attack.m_attackAnimation) && attack.Start(this, weapon);
     }
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
@@ -864,7 +864,6 @@ public class Hud : MonoBehaviour
     private void Update() { UpdateMount(Player.m_localPlayer, Time.deltaTime); }
     /// <summary>The mount panel shows while the player rides a saddle.</summary>
     private void UpdateMount(Player player, float dt) { m_mountPanel.SetActive(player && player.GetDoodadController() is Sadle); }
-    public bool MountPanelShown() => m_mountPanel.activeSelf;
 }
 public class EnemyHud : MonoBehaviour
 {

@@ -8,15 +8,12 @@ public class PickupTests
 {
     private static int Carried(string prefab) => World.Player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
-    /// <summary>Drops one item before the player and returns its host name.</summary>
-    private static string Drop(string item) => TestWorld.Output("drop " + item).Trim().Split(' ')[1];
-
     [Fact]
     public void AnItemIsPickedUpUnlessItsEggIsHatchingAndDroppedTackIsFittedAgain()
     {
         TestWorld.Start();
         World.Run("move 3700 0");
-        string hatching = Drop("Dordetor_NeckEgg"), plain = Drop("Dordetor_NeckEgg");
+        string hatching = TestWorld.Drop("Dordetor_NeckEgg"), plain = TestWorld.Drop("Dordetor_NeckEgg");
         TestWorld.Data(World.Find(hatching)).Set(Reproduction.Pending, 2);
         int eggs = Carried("Dordetor_NeckEgg");
         Assert.Contains("Interact: False", TestWorld.Output("aim " + hatching, "interact"));

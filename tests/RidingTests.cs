@@ -82,7 +82,7 @@ public class RidingTests
         Assert.All(tack, id => Assert.NotEmpty(ObjectDB.instance.GetItemPrefab(id).GetComponent<ItemDrop>().m_itemData.m_shared.m_icons));
         foreach (var (id, label) in tack.Zip(new[] { "Makeshift Saddle", "Riding Saddle", "Back Carrier", "Saddlebags" }))
         {
-            string dropped = TestWorld.Output("drop " + id).Trim().Substring("Dropped ".Length);
+            string dropped = TestWorld.Drop(id);
             Assert.Contains("Hover: " + label + "\n", TestWorld.Output("aim " + dropped, "show"));
             // gone again, so the next one dropped on the same spot is the one aimed at
             World.Find(dropped).GetComponent<ZNetView>().Destroy();
@@ -166,7 +166,7 @@ public class RidingTests
         var chest = World.Spawn("piece_chest_wood", new UnityEngine.Vector3(4003.5f, 0, -1));
         Assert.Contains("Open: $piece_chest_wood", TestWorld.Output("aim " + World.NameOf(chest), "press Use", "show", "close"));
         Assert.True(World.Player.IsAttached());
-        var wood = World.Find(TestWorld.Output("drop Wood").Trim().Substring("Dropped ".Length));
+        var wood = World.Find(TestWorld.Drop("Wood"));
         wood.transform.position = mount.transform.position + new UnityEngine.Vector3(1.5f, 0, 0);
         Assert.True(UnityEngine.Vector3.Distance(wood.transform.position, World.Player.transform.position + UnityEngine.Vector3.up) > World.Player.m_autoPickupRange);
         World.Frames(0.1f);

@@ -27,6 +27,9 @@ internal static class TestWorld
         return text.ToString();
     }
 
+    /// <summary>Drops one item before the player and returns its host name.</summary>
+    internal static string Drop(string item) => Output("drop " + item).Trim().Substring("Dropped ".Length);
+
     internal static ZDO Data(UnityEngine.GameObject g) => g.GetComponent<ZNetView>().GetZDO();
 
     /// <summary>Writes Mounts.yaml on disk with one handling row for the species, runs the check, then puts the file back and reloads it.</summary>

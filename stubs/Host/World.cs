@@ -176,6 +176,8 @@ public static class World
     /// <summary>The container the inventory screen shows, if any.</summary>
     private static Container OpenContainer() => typeof(InventoryGui).GetField("m_currentContainer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(InventoryGui.instance) is Container c && c ? c : null;
 
+    private static GameObject MountPanel() => (GameObject)typeof(Hud).GetField("m_mountPanel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Hud.instance);
+
     private static string Listing(Inventory stock) => string.Join(", ", stock.GetAllItems().Select(i => i.m_dropPrefab?.name + " x" + i.m_stack
         + (i.m_shared.m_icons?.FirstOrDefault() is Sprite icon && !string.IsNullOrEmpty(icon.name) ? " (icon " + icon.name + ")" : "")));
 
@@ -193,7 +195,7 @@ public static class World
     {
         Say("Player at " + Player.transform.position + (Player.IsAttached() ? " riding" : ""));
         Say("Carrying: " + Listing(Player.GetInventory()));
-        Say($"Stamina: {Player.GetStamina():0.##} / {Player.GetMaxStamina():0}, holding {Player.GetCurrentWeapon()?.m_dropPrefab?.name ?? "nothing"}; mount panel {(Hud.instance.MountPanelShown() ? "shown" : "hidden")}");
+        Say($"Stamina: {Player.GetStamina():0.##} / {Player.GetMaxStamina():0}, holding {Player.GetCurrentWeapon()?.m_dropPrefab?.name ?? "nothing"}; mount panel {(MountPanel().activeSelf ? "shown" : "hidden")}");
         Say("Hover: " + (Hovered<Hoverable>()?.GetHoverText() ?? "(nothing)"));
         if (OpenContainer() is Container open)
             Say("Open: " + open.m_name + ": " + Listing(open.GetInventory()));
