@@ -94,7 +94,7 @@ internal sealed class FeedingTrough : MonoBehaviour
                 }
                 total++;
                 string status = "empty";
-                byte[] data = zdo.GetByteArray(ZDOVars.s_items);
+                byte[] data = MigrationPreview.StoredItems(zdo);
                 // Null or empty item data reports "empty"; data that is present but fails to parse
                 // is counted as unreadable.
                 if (data != null && data.Length > 0)

@@ -47,6 +47,15 @@ namespace RenbeNor
         /// </summary>
         static string Digest(byte[] bytes) { using (SHA256 h = SHA256.Create()) return BitConverter.ToString(h.ComputeHash(bytes)).Replace("-", ""); }
         /// <summary>
+        /// A container keeps its inventory on the record as base64 text. Text that is not base64
+        /// comes back as its UTF-8 bytes, so it is still hashed and reported as unreadable.
+        /// </summary>
+        internal static byte[] StoredItems(ZDO zdo)
+        {
+            string text = zdo.GetString(ZDOVars.s_items);
+            try { return Convert.FromBase64String(text); } catch (FormatException) { return Encoding.UTF8.GetBytes(text); }
+        }
+        /// <summary>
         /// Reads a legacy rule YAML and turns every definition and field into report rows without
         /// changing anything. Duplicate keys make deserialization throw, which Profile catches and
         /// reports as unsupported YAML.
@@ -515,7 +524,7 @@ namespace RenbeNor
                     if (dropped.m_customData.TryGetValue("zf_pack_cargo_v1", out string rawPack)) { ++packs; Flag("legacy packed cargo", zdo.m_uid); if (!UnpackCargo(rawPack, out List<(int, ItemDrop.ItemData)> packed)) { ++unresolvedPacks; Flag("unread cargo", zdo.m_uid); Row(text, "unread legacy cargo", zdo.m_uid, Digest(Encoding.UTF8.GetBytes(rawPack))); } else { Row(text, "legacy cargo", zdo.m_uid, packed.Count, Digest(Encoding.UTF8.GetBytes(rawPack))); foreach ((int, ItemDrop.ItemData) stack in packed) Row(text, "cargo stack", zdo.m_uid, PrefabName(stack.Item1), stack.Item2.m_stack, stack.Item2.m_quality, stack.Item2.m_durability, stack.Item2.m_customData.Count, Fingerprint(stack.Item2)); } }
                 }
                 catch (Exception) { Row(text, "unread dropped stack", zdo.m_uid, prefab, Digest(raw0)); }
-                byte[] raw = zdo.GetByteArray(ZDOVars.s_items);
+                byte[] raw = StoredItems(zdo);
                 if (raw != null && raw.Length != 0)
                 {
                     // Each non-empty inventory is hashed before decoding, so even an unreadable

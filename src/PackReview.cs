@@ -217,7 +217,8 @@ namespace RenbeNor {
             var trialDocument = SpeciesDocument.Parse(File.ReadAllText(Path.Combine(Folder, "Combined.trial.yaml")));
             foreach (var pair in trialDocument) {
                 Record(pair.Key, "trial diet", () => {
-                    Check(pair.Key);
+                    GameObject target = ZNetScene.instance.GetPrefab(pair.Key);
+                    Check(pair.Key, target && target.GetComponent<AnimalAI>());
                     VerifyDiet(pair.Value, diets);
                     eligible.Add(pair.Key);
                 });

@@ -47,8 +47,8 @@ readonly struct RiderProfile
     {
         if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("com.dordetor.legendaryskills", out var info))
             return;
-        provider = info.Instance?.GetType().GetMethod("TryGetRidingEffectsV1")?
-            .CreateDelegate(typeof(Func<Player, (int, float, float, float, float, float, string)>)) as Func<Player, (int, float, float, float, float, float, string)>;
+        var method = info.Instance?.GetType().GetMethod("TryGetRidingEffectsV1");
+        provider = method is null ? null : Delegate.CreateDelegate(typeof(Func<Player, (int, float, float, float, float, float, string)>), method, false) as Func<Player, (int, float, float, float, float, float, string)>;
         legacy = provider is null;
         if (legacy)
             Plugin.Log.LogWarning("Player Riding bridge unavailable. Using legacy ground speeds.");
@@ -106,7 +106,7 @@ readonly struct GroundCurve
         float progress = Progress = 0.45f * bond + 0.55f * creature;
         (float gallopLimit, float endJogRatio, float gallopBond, float gallopCreature, float gallopScale) reach = Family switch
         {
-            "Quick" => (gallopLimit: 0.72f, endJogRatio: 0.96f, gallopBond: 0.72f, gallopCreature: 0.80f, gallopScale: 0.70f),
+            "Quick" => (gallopLimit: 0.70f, endJogRatio: 0.96f, gallopBond: 0.72f, gallopCreature: 0.80f, gallopScale: 0.72f),
             "Runner" => (0.73f, 0.97f, 0.76f, 0.84f, 0.76f),
             "Heavy" => (0.79f, 0.97f, 0.87f, 0.91f, 0.87f),
             _ => (0.76f, 0.96f, 0.80f, 0.86f, 0.80f)

@@ -167,8 +167,6 @@ internal static class SpeciesRegistry
             || other.Rules.PassiveAnimal != p.Value.Rules.PassiveAnimal
             || other.Rules.Policy != p.Value.Rules.Policy) || (next.Count != profiles.Count && !late)))
             throw new FormatException("Species or policy mode changed. Reload the world to apply this structural edit.");
-        if (!late) latePrefabs = new(problems.Where(p => p.Value == "prefab missing")
-            .Select(p => p.Key.GetStableHashCode()));
         // Non-vanilla breeding entries may not appear, disappear or change mode after startup, and
         // existing ones may not change adult or offspring; vanilla-to-vanilla entries can change
         // freely.
@@ -179,6 +177,8 @@ internal static class SpeciesRegistry
                 && (!Biology.TryGetValue(p.Key, out BiologyProfile other) || other.Mode != p.Value.Mode))))
             throw new FormatException("Reload the world to change reproductive lifecycle ownership.");
         // Commit point: every check has passed, so all state is replaced together.
+        if (!late) latePrefabs = new(problems.Where(p => p.Value == "prefab missing")
+            .Select(p => p.Key.GetStableHashCode()));
         Biology = biology;
         Signature = signature; profiles = next; diagnostics = problems;
         FullyResolved = problems.Count == 0;

@@ -664,13 +664,13 @@ public class Container : MonoBehaviour, Interactable, Hoverable
     public bool Interact(Humanoid character, bool hold, bool alt) { if (hold || !(character is Player p)) return false; RPC_RequestOpen(ZNet.GetUID(), p.GetPlayerID()); return true; }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public string GetHoverText() => m_name; public string GetHoverName() => m_name;
-    /// <summary>The inventory is kept on the record as raw bytes.</summary>
-    private void Save() { var z = m_nview ? m_nview.GetZDO() : null; if (z == null || loading) return; var p = new ZPackage(); m_inventory.Save(p); z.Set(ZDOVars.s_items, p.GetArray()); }
+    /// <summary>The inventory is kept on the record as base64 text.</summary>
+    private void Save() { var z = m_nview ? m_nview.GetZDO() : null; if (z == null || loading) return; var p = new ZPackage(); m_inventory.Save(p); z.Set(ZDOVars.s_items, p.GetBase64()); }
     private bool loading;
     private bool Load()
     {
         var z = m_nview ? m_nview.GetZDO() : null; if (z == null) return false;
-        byte[] data = z.GetByteArray(ZDOVars.s_items); if (data == null || data.Length == 0) return true;
+        string data = z.GetString(ZDOVars.s_items); if (data.Length == 0) return true;
         loading = true; try { m_inventory.Load(new ZPackage(data)); } finally { loading = false; }
         return true;
     }

@@ -32,6 +32,7 @@ public class ReviewTests
     {
         TestWorld.Start();
         Assert.Contains("Skeleton\ttrial diet", File.ReadAllText(Pack("ReferenceChecks.tsv")));
+        Assert.Contains("Deer\ttrial diet\treference OK", File.ReadAllText(Pack("ReferenceChecks.tsv")));
         Assert.Contains("Pack review:", TestWorld.Output("kt_review"));
         Assert.Contains("Deer\tAnimalAI\tno\tenable", File.ReadAllText(Path.Combine(Plugin.DirectoryPath, "SpeciesCatalog.tsv")));
         Assert.Contains("Deer\tknown\treference OK", File.ReadAllText(Path.Combine(Plugin.DirectoryPath, "PassiveAnimals.tsv")));

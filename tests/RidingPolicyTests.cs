@@ -98,6 +98,17 @@ public class RidingPolicyTests
         Assert.Equal(4.5f, RideStats.Resolve(doc, "Stranger", "Vertical").Jog.Value);
     }
 
+    [Fact]
+    public void AQuickMountsRunSpeedRisesWithRiderAndCreatureProgress()
+    {
+        var stats = RideStats.Resolve(new MountDocument(), "Wolf", "Horizontal");
+        var green = new GroundCurve("Wolf", stats, new RidingPolicy(), RiderProfile.Neutral, 0);
+        var seasoned = new GroundCurve("Wolf", stats, new RidingPolicy(), new RiderProfile(1, 1, 1, 1, 1, 1, "Master"), 1);
+        Assert.Equal("Quick", green.Family);
+        Assert.True(green.RunStart < green.RunEnd);
+        Assert.True(green.Run < seasoned.Run);
+    }
+
     [Theory]
     [InlineData(1, 2f, 3f, 1.5f, 2f)]
     [InlineData(0, 2f, 3f, 1.5f, 3f)]

@@ -176,4 +176,27 @@ public class RidingTests
         Assert.Null(MountRuntime.Riding(World.Player));
         Assert.Equal(new UnityEngine.Vector3(4100, 0, 0), World.Player.transform.position);
     }
+
+    [Fact]
+    public void ASkillsPlugInWhoseRidingMethodIsNotStaticLeavesLegacySpeeds()
+    {
+        TestWorld.Start();
+        var skills = new UnityEngine.GameObject("Skills").AddComponent<InstanceSkills>();
+        BepInEx.Bootstrap.Chainloader.PluginInfos["com.dordetor.legendaryskills"] = new BepInEx.PluginInfo { Instance = skills };
+        try
+        {
+            RiderProfile.Bind();
+            Assert.Equal("Legacy KLS", RiderProfile.Read(World.Player).Label);
+        }
+        finally
+        {
+            BepInEx.Bootstrap.Chainloader.PluginInfos.Remove("com.dordetor.legendaryskills");
+            typeof(RiderProfile).GetField("legacy", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+        }
+    }
+
+    public class InstanceSkills : BepInEx.BaseUnityPlugin
+    {
+        public (int, float, float, float, float, float, string) TryGetRidingEffectsV1(Player p) => (1, 0, 1, 1, 1, 1, "Skills");
+    }
 }

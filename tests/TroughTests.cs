@@ -16,6 +16,10 @@ public class TroughTests
         Assert.Contains("enabled=True", shown);
         Assert.Equal(2, trough.GetComponent<Container>().GetInventory().GetAllItems()[0].m_stack);
         Assert.InRange(Vector3.Distance(neck.transform.position, trough.transform.position), 0, 2.1f);
+        var cartur = ZDOMan.instance.CreateNewZDO(trough.transform.position, "piece_cartur_trough".GetStableHashCode());
+        cartur.Set(ZDOVars.s_items, TestWorld.Data(trough).GetString(ZDOVars.s_items));
+        try { Assert.Contains("FishRaw x2", TestWorld.Output("kt_troughs")); }
+        finally { ZDOMan.instance.DestroyZDO(cartur); }
     }
 
     [Fact]
