@@ -7,6 +7,14 @@ public class MountSettingsTests
 {
     private static string File(string name) => Path.Combine(Plugin.DirectoryPath, name);
 
+    /// <summary>A tame Greydwarf two metres ahead of the player, who stands at x.</summary>
+    private static UnityEngine.GameObject Mount(float x)
+    {
+        TestWorld.Start();
+        World.Run($"move {x} 0");
+        return World.Spawn("Greydwarf", new UnityEngine.Vector3(x + 2, 0, 0), true);
+    }
+
     [Fact]
     public void TheHostWritesAndLoadsMountsYamlAndRefusesABadOneKeepingTheDocument()
     {
@@ -27,9 +35,7 @@ public class MountSettingsTests
     [Fact]
     public void ThePlacementEditorChangesTheSpeciesSeatExportsItAndSavesItToTheHostFile()
     {
-        TestWorld.Start();
-        World.Run("move 1700 0");
-        var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(1702, 0, 0), true);
+        var mount = Mount(1700);
         foreach (var line in new[] { "aim " + World.NameOf(mount), "kt_mount", "click Species", "click Rider seat", "type 3 -0.55", "click Export", "click Save" }) World.Run(line);
         Assert.Contains("- -0.55", System.IO.File.ReadAllText(File("Placement-Greydwarf.yaml")));
         Assert.Contains("- -0.55", System.IO.File.ReadAllText(File("Mounts.yaml")));
@@ -39,9 +45,7 @@ public class MountSettingsTests
     [Fact]
     public void AClientsSpeciesEditGoesToTheServerWhichSavesItAndAnswers()
     {
-        TestWorld.Start();
-        World.Run("move 2400 0");
-        var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(2402, 0, 0), true);
+        var mount = Mount(2400);
         string said;
         try { said = TestWorld.Output("aim " + World.NameOf(mount), "client", "kt_mount", "click Species", "click Rider seat", "type 3 -0.45", "click Save"); }
         finally { World.Run("client off"); }
@@ -53,9 +57,7 @@ public class MountSettingsTests
     [Fact]
     public void AnEditOnDiskRefusesTheSaveUntilKtReloadPutsItInForce()
     {
-        TestWorld.Start();
-        World.Run("move 3100 0");
-        var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(3102, 0, 0), true);
+        var mount = Mount(3100);
         TestWorld.WithHandling("Greydwarf", new RideStats { Jog = 3.2f }, () =>
         {
             Assert.Contains("Mounts.yaml changed on disk. Run kt_reload first.",

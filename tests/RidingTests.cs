@@ -191,6 +191,7 @@ public class RidingTests
         finally
         {
             BepInEx.Bootstrap.Chainloader.PluginInfos.Remove("com.dordetor.legendaryskills");
+            UnityEngine.Object.Destroy(skills.gameObject);
             typeof(RiderProfile).GetField("legacy", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
         }
     }
