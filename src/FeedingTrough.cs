@@ -535,16 +535,16 @@ internal sealed class FeedingTrough : MonoBehaviour
             // and interval 5 gives 4.
             memory.Until = Time.time + Mathf.Min(8f, ai.m_consumeSearchInterval * 0.8f);
         }
-        FeedingTrough trough2 = memory.Target;
+        FeedingTrough target = memory.Target;
         // The target is dropped if it is gone, open, stale or out of range.
-        if (!trough2 || !trough2.Closed || Time.time > memory.Until || (trough2.transform.position - at).sqrMagnitude > limit * limit)
+        if (!target || !target.Closed || Time.time > memory.Until || (target.transform.position - at).sqrMagnitude > limit * limit)
         {
             memory.Target = null;
             return false;
         }
         Character body = ai.GetComponent<Character>();
         float opening = Reach(ai, body);
-        if ((at - trough2.transform.position).sqrMagnitude > opening * opening)
+        if ((at - target.transform.position).sqrMagnitude > opening * opening)
         {
             // Outside reach, the creature walks to the stored approach point and the tick is
             // claimed.
@@ -552,31 +552,31 @@ internal sealed class FeedingTrough : MonoBehaviour
             return true;
         }
         // In range but blocked by walls is treated as unreachable.
-        if (!trough2.InReach(body, opening))
+        if (!target.InReach(body, opening))
         {
             memory.Target = null;
             return false;
         }
         // Only the trough's owner can change its inventory, so a non-owner asks, at most once
         // every two seconds.
-        if (!trough2.view.IsOwner())
+        if (!target.view.IsOwner())
         {
-            if (Time.time >= trough2.nextRequest)
+            if (Time.time >= target.nextRequest)
             {
-                trough2.nextRequest = Time.time + 2f;
-                trough2.view.InvokeRPC(Request, animal.m_uid);
+                target.nextRequest = Time.time + 2f;
+                target.view.InvokeRPC(Request, animal.m_uid);
             }
             return true;
         }
         // Clearing the target first means one item per successful visit, whatever happens next.
         memory.Target = null;
-        ItemDrop.ItemData offer = trough2.Meal(ai);
+        ItemDrop.ItemData offer = target.Meal(ai);
         ItemDrop prefab = offer != null ? offer.m_dropPrefab.GetComponent<ItemDrop>() : null;
         if (!prefab)
         {
             return false;
         }
-        Inventory stock = trough2.chest.GetInventory();
+        Inventory stock = target.chest.GetInventory();
         ItemDrop.ItemData returned = offer.Clone();
         returned.m_stack = 1;
         // The feeding time before consumption is the marker the refund check compares against.
@@ -600,7 +600,7 @@ internal sealed class FeedingTrough : MonoBehaviour
             if (!stock.AddItem(returned))
             {
                 // If the trough has no room, the refund is dropped just above it.
-                ItemDrop.DropItem(returned, 1, trough2.transform.position + Vector3.up, Quaternion.identity);
+                ItemDrop.DropItem(returned, 1, target.transform.position + Vector3.up, Quaternion.identity);
             }
             return false;
         }

@@ -458,8 +458,8 @@ namespace RenbeNor
                 // 0.
                 if (!isTamed && attempt >= 0f) Flag("taming progress", zdo.m_uid);
                 if (pregnant != 0L) Flag("pregnancy", zdo.m_uid);
-                long growth0 = zdo.GetLong(ZDOVars.s_growStart, 0L), hold = zdo.GetLong(LegacyGuard.PregnancyStart, -1L);
-                if (growth0 != 0L) Flag("growth", zdo.m_uid);
+                long growStart = zdo.GetLong(ZDOVars.s_growStart, 0L), hold = zdo.GetLong(LegacyGuard.PregnancyStart, -1L);
+                if (growStart != 0L) Flag("growth", zdo.m_uid);
                 bool signed = zdo.GetBool(LegacyGuard.PregnancySigned, false), owed = LegacyGuard.Pending(hold, signed);
                 if (owed) Flag("legacy pregnancy", zdo.m_uid);
                 int legacySex = zdo.GetInt(LegacyGuard.Sex, 0);
@@ -475,10 +475,10 @@ namespace RenbeNor
                 // The object row is written when any of the conditions flagged above applies or
                 // the creature is tamed; stored strings such as saddle items, placement, bags and
                 // lineage appear only as hashes.
-                if (isTamed || attempt >= 0f || pregnant != 0L || growth0 != 0L || owed || bag.Length != 0 || bag2.Length != 0 || legacySex != 0 || saddlePrefab.Length != 0 || item.Length != 0 || placement.Length != 0 || Legacy(prefab) || prefab.StartsWith("unresolved#", StringComparison.Ordinal)) Row(text,
+                if (isTamed || attempt >= 0f || pregnant != 0L || growStart != 0L || owed || bag.Length != 0 || bag2.Length != 0 || legacySex != 0 || saddlePrefab.Length != 0 || item.Length != 0 || placement.Length != 0 || Legacy(prefab) || prefab.StartsWith("unresolved#", StringComparison.Ordinal)) Row(text,
                     "object", zdo.m_uid, prefab, "level", zdo.GetInt(ZDOVars.s_level, 1),
                     "health", zdo.GetFloat(ZDOVars.s_health, -1), "tamed", isTamed, "name", zdo.GetString(ZDOVars.s_tamedName, ""),
-                    "remaining", attempt, "pregnant", pregnant, "growth", growth0,
+                    "remaining", attempt, "pregnant", pregnant, "growth", growStart,
                     "KC owner", zdo.GetLong("DordetorCompanions.Owner", 0L), "KC borrower", zdo.GetLong("DordetorCompanions.Borrower", 0L),
                     "saddled", zdo.GetBool(ZDOVars.s_haveSaddleHash, false), "legacy sex", legacySex,
                     "legacy pregnancy start", hold, "legacy saddle", saddlePrefab, "saddle digest", Mark(item), "placement digest", Mark(placement), "legacy signed", signed,
@@ -505,11 +505,11 @@ namespace RenbeNor
                     foreach ((int, ItemDrop.ItemData) stack in items) Row(text, "cargo stack", zdo.m_uid, bagField.Key, PrefabName(stack.Item1), stack.Item2.m_stack, stack.Item2.m_quality, stack.Item2.m_durability, stack.Item2.m_customData.Count, Fingerprint(stack.Item2));
                 }
                 // Only objects whose prefab has a legacy name get their item data read; for others
-                // raw0 stays null and the block is skipped.
-                byte[] raw0 = Legacy(prefab) ? zdo.GetByteArray(ZDOVars.s_itemData, null) : null;
-                if (raw0 != null) try
+                // itemData stays null and the block is skipped.
+                byte[] itemData = Legacy(prefab) ? zdo.GetByteArray(ZDOVars.s_itemData, null) : null;
+                if (itemData != null) try
                 {
-                    var package = new ZPackage(raw0);
+                    var package = new ZPackage(itemData);
                     // Here the item version is a single byte, and the same 108–110 range as
                     // InventoryItems applies; a wrong version or trailing bytes throw into the
                     // catch below.
@@ -523,7 +523,7 @@ namespace RenbeNor
                     // and flagged as unread.
                     if (dropped.m_customData.TryGetValue("zf_pack_cargo_v1", out string rawPack)) { ++packs; Flag("legacy packed cargo", zdo.m_uid); if (!UnpackCargo(rawPack, out List<(int, ItemDrop.ItemData)> packed)) { ++unresolvedPacks; Flag("unread cargo", zdo.m_uid); Row(text, "unread legacy cargo", zdo.m_uid, Digest(Encoding.UTF8.GetBytes(rawPack))); } else { Row(text, "legacy cargo", zdo.m_uid, packed.Count, Digest(Encoding.UTF8.GetBytes(rawPack))); foreach ((int, ItemDrop.ItemData) stack in packed) Row(text, "cargo stack", zdo.m_uid, PrefabName(stack.Item1), stack.Item2.m_stack, stack.Item2.m_quality, stack.Item2.m_durability, stack.Item2.m_customData.Count, Fingerprint(stack.Item2)); } }
                 }
-                catch (Exception) { Row(text, "unread dropped stack", zdo.m_uid, prefab, Digest(raw0)); }
+                catch (Exception) { Row(text, "unread dropped stack", zdo.m_uid, prefab, Digest(itemData)); }
                 byte[] raw = StoredItems(zdo);
                 if (raw != null && raw.Length != 0)
                 {

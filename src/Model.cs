@@ -128,30 +128,30 @@ namespace RenbeNor
             // Registers one shared diet for each species in the list. Dictionary.Add throws if a
             // species already appears in an earlier group, so a species can belong to only one
             // diet.
-            void eq(string key, int seconds, string foods, string species)
+            void Register(string key, int seconds, string foods, string species)
             {
                 var diet = new Diet(key, seconds, foods);
                 foreach (string animal in Csv(species)) map.Add(animal, diet);
             }
 
             // Durations range from 900 seconds for Neck up to 2700 for the Ash and North groups.
-            eq("Foragers", 1200, "NeckTailGrilled,CookedMeat,CookedDeerMeat", "Greyling,Greydwarf,Greydwarf_Elite,Greydwarf_Shaman,GreydwarfMage_TW,ECP_GreydwarfSlinger,Greydwarf_Frozen,Greydwarf_Shaman_Frozen");
-            eq("River", 900, "FishRaw,Raspberry", "Neck");
-            eq("Grazers", 1200, "Carrot,Raspberry,Blueberries,Mushroom", "Deer,Hare");
-            eq("FishEaters", 1500, "FishRaw", "Seal");
-            eq("Turtles", 1500, "Carrot,Mushroom,Raspberry", "SA_BlueTurtle,SA_GreenTurtle,SA_RedTurtle,SA_YellowTurtle,SA_LeatherbackSeaTurtle");
-            eq("Predators", 1800, "RawMeat,DeerMeat,NeckTail,FishRaw", "Bjorn,Unbjorn,Bat,Bat_Swamp,Volture");
-            eq("WildEnemies", 1800, "CookedDeerMeat,CookedWolfMeat,Sausages", "Ulv,Fenring,Fenring_Cultist,FenringMage_TW,Hatchling,Deathsquito");
-            eq("Hunters", 2100, "CookedMeat,CookedDeerMeat,Sausages", "Troll,TrollFrost,Abomination,RottingElk_TW,Barka,Elaking,ElakingMole");
-            eq("Marsh", 1800, "NeckTailGrilled,Sausages", "Draugr,Draugr_Elite,Blob,BlobElite,BlobTar,BlobLava,BlobFrost,BlobMork,BlobMorkMini,Leech");
-            eq("Dead", 1800, "NeckTailGrilled,CookedMeat,Sausages", "Skeleton,Skeleton_Poison,SkeletonMage_TW,Ghost,Wraith,ECP_SkeletonAxeman,ECP_SkeletonBonebreaker,ECP_SkeletonBowman,ECP_SkeletonCrossbowman,ECP_SkeletonCutthroat,ECP_SkeletonHalberdier,ECP_SkeletonSpearman,ECP_SkeletonSwordsman");
-            eq("Plains", 2100, "CookedMeat,CookedDeerMeat,Sausages", "Goblin,GoblinBrute,GoblinShaman,GoblinMage_TW,GoblinDeepNorth");
-            eq("Stone", 2100, "CopperOre,IronOre,SilverOre", "StoneGolem,ObsidianGolem_TW");
-            eq("Fire", 1500, "Coal,ElderBark", "Surtling");
-            eq("Ocean", 2400, "FishRaw,NeckTail,LoxMeat", "Serpent,BonemawSerpent,Shark_TW,SA_BlueShark,SA_HammerHeadShark,SA_HumboldtSquid,SA_TigerShark");
-            eq("Mist", 2400, "CookedWolfMeat,Sausages,RoyalJelly", "Seeker,SeekerBrute,Gjall,Tick,Crawler_TW");
-            eq("Ash", 2700, "CookedAsksvinMeat,CookedWolfMeat", "Charred_Archer,Charred_Mage,Charred_Melee,Charred_Twitcher,Morgen,Morgen_NonSleeping,FallenValkyrie");
-            eq("North", 2700, "CookedMooseMeat,CookedAsksvinMeat", "JotunWarriorDualWield,JotunWitch");
+            Register("Foragers", 1200, "NeckTailGrilled,CookedMeat,CookedDeerMeat", "Greyling,Greydwarf,Greydwarf_Elite,Greydwarf_Shaman,GreydwarfMage_TW,ECP_GreydwarfSlinger,Greydwarf_Frozen,Greydwarf_Shaman_Frozen");
+            Register("River", 900, "FishRaw,Raspberry", "Neck");
+            Register("Grazers", 1200, "Carrot,Raspberry,Blueberries,Mushroom", "Deer,Hare");
+            Register("FishEaters", 1500, "FishRaw", "Seal");
+            Register("Turtles", 1500, "Carrot,Mushroom,Raspberry", "SA_BlueTurtle,SA_GreenTurtle,SA_RedTurtle,SA_YellowTurtle,SA_LeatherbackSeaTurtle");
+            Register("Predators", 1800, "RawMeat,DeerMeat,NeckTail,FishRaw", "Bjorn,Unbjorn,Bat,Bat_Swamp,Volture");
+            Register("WildEnemies", 1800, "CookedDeerMeat,CookedWolfMeat,Sausages", "Ulv,Fenring,Fenring_Cultist,FenringMage_TW,Hatchling,Deathsquito");
+            Register("Hunters", 2100, "CookedMeat,CookedDeerMeat,Sausages", "Troll,TrollFrost,Abomination,RottingElk_TW,Barka,Elaking,ElakingMole");
+            Register("Marsh", 1800, "NeckTailGrilled,Sausages", "Draugr,Draugr_Elite,Blob,BlobElite,BlobTar,BlobLava,BlobFrost,BlobMork,BlobMorkMini,Leech");
+            Register("Dead", 1800, "NeckTailGrilled,CookedMeat,Sausages", "Skeleton,Skeleton_Poison,SkeletonMage_TW,Ghost,Wraith,ECP_SkeletonAxeman,ECP_SkeletonBonebreaker,ECP_SkeletonBowman,ECP_SkeletonCrossbowman,ECP_SkeletonCutthroat,ECP_SkeletonHalberdier,ECP_SkeletonSpearman,ECP_SkeletonSwordsman");
+            Register("Plains", 2100, "CookedMeat,CookedDeerMeat,Sausages", "Goblin,GoblinBrute,GoblinShaman,GoblinMage_TW,GoblinDeepNorth");
+            Register("Stone", 2100, "CopperOre,IronOre,SilverOre", "StoneGolem,ObsidianGolem_TW");
+            Register("Fire", 1500, "Coal,ElderBark", "Surtling");
+            Register("Ocean", 2400, "FishRaw,NeckTail,LoxMeat", "Serpent,BonemawSerpent,Shark_TW,SA_BlueShark,SA_HammerHeadShark,SA_HumboldtSquid,SA_TigerShark");
+            Register("Mist", 2400, "CookedWolfMeat,Sausages,RoyalJelly", "Seeker,SeekerBrute,Gjall,Tick,Crawler_TW");
+            Register("Ash", 2700, "CookedAsksvinMeat,CookedWolfMeat", "Charred_Archer,Charred_Mage,Charred_Melee,Charred_Twitcher,Morgen,Morgen_NonSleeping,FallenValkyrie");
+            Register("North", 2700, "CookedMooseMeat,CookedAsksvinMeat", "JotunWarriorDualWield,JotunWitch");
             return map;
         }
 
@@ -210,16 +210,16 @@ namespace RenbeNor
             // then in Species.
             foreach (string n in names.OrderBy(n => n, StringComparer.Ordinal))
             {
-                if (doc.Species.ContainsKey(n) || !diets.TryGetValue(Family(n) ?? n, out Diet d2) || !eligible(n)) continue;
-                if (!groups.TryGetValue(d2, out string g))
+                if (doc.Species.ContainsKey(n) || !diets.TryGetValue(Family(n) ?? n, out Diet diet) || !eligible(n)) continue;
+                if (!groups.TryGetValue(diet, out string g))
                 {
                     // Generated names take the form dordetor_Key, and an underscore is appended
                     // until the name is free, so an existing dordetor_Marsh leads to
                     // dordetor_Marsh_. Curated groups are never replaced.
-                    g = "dordetor_" + d2.Key;
+                    g = "dordetor_" + diet.Key;
                     while (doc.Groups.ContainsKey(g)) g += "_";
-                    doc.Groups.Add(g, new RuleGroup { Taming = d2.Rule });
-                    groups.Add(d2, g);
+                    doc.Groups.Add(g, new RuleGroup { Taming = diet.Rule });
+                    groups.Add(diet, g);
                 }
                 // Each added species points only at its generated group.
                 doc.Species.Add(n, new SpeciesEntry { Groups = new[] { g }, PassiveAnimal = PassiveCandidate(n) });
@@ -545,7 +545,7 @@ namespace RenbeNor
                     body = EmbeddedArt.ReadMesh(r, "KT_TroughBody");
                     // Trough.meshes holds the body, then feed kinds 1 to 7 in order. Each sample
                     // is named after its Kind value cast from the index.
-                    for (int i = 1; i < samples.Length; i++) samples[i] = EmbeddedArt.ReadMesh(r, "KT_Feed_" + ((TroughFoodDisplay.Kind)(byte)i));
+                    for (int i = 1; i < samples.Length; i++) samples[i] = EmbeddedArt.ReadMesh(r, "KT_Feed_" + ((TroughFoodDisplay.Kind)i));
                     var iconTexture = EmbeddedArt.Texture("KT_Icon.png", false);
                     icon = Sprite.Create(iconTexture, new Rect(0, 0, iconTexture.width, iconTexture.height), new Vector2(0.5f, 0.5f));
                     icon.name = "KT_FeedingTrough";

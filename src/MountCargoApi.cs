@@ -49,12 +49,12 @@ namespace RenbeNor {
             // Returning here leaves every delegate null, so Allows and the other helpers take
             // their fallbacks.
             if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("com.dordetor.companions", out var info)) return;
-            var kc = info.Instance.GetType().Assembly;
-            var state = kc.GetType("Dordetor.Companions.CompanionState");
+            var companions = info.Instance.GetType().Assembly;
+            var state = companions.GetType("Dordetor.Companions.CompanionState");
             if (state == null) return;
-            var behavior = kc.GetType("Dordetor.Companions.BehaviorPatches");
+            var behavior = companions.GetType("Dordetor.Companions.BehaviorPatches");
             var post = behavior == null ? null : HarmonyLib.AccessTools.DeclaredMethod(behavior, "UpdatePostfix", new[] { typeof(MonsterAI), typeof(float), typeof(bool) });
-            var bridge = kc.GetType("Dordetor.Companions.RenbeNorIntegration");
+            var bridge = companions.GetType("Dordetor.Companions.RenbeNorIntegration");
             RideMobility.Bind(bridge);
             var sourceV1 = bridge?.GetMethod("MountSourceV1", new[] { typeof(ZDO) });
             var handlerV1 = bridge?.GetMethod("MountHandlerV1", new[] { typeof(ZDO), typeof(long) });
@@ -63,7 +63,7 @@ namespace RenbeNor {
             if (sourceV1 != null && handlerV1 != null) {
                 ManagedSource = (Func<ZDO, string>)sourceV1.CreateDelegate(typeof(Func<ZDO, string>));
                 managedHandler = (Func<ZDO, long, bool>)handlerV1.CreateDelegate(typeof(Func<ZDO, long, bool>));
-                var transaction = kc.GetType("Dordetor.Companions.Construct")
+                var transaction = companions.GetType("Dordetor.Companions.Construct")
                     ?.GetMethod("UseItem", new[] { typeof(Humanoid), typeof(ItemDrop.ItemData) });
                 if (transaction != null)
                     h.Patch(transaction, prefix: new HarmonyLib.HarmonyMethod(typeof(MountRuntime), "ConstructGear"));
@@ -77,35 +77,35 @@ namespace RenbeNor {
             if (adapter != null)
                 adapter.Invoke(null, new object[] { (Func<MonsterAI, int>)RideHandling.Control });
             else if (post != null)
-                h.Patch(post, postfix: new HarmonyLib.HarmonyMethod(typeof(MountRuntime), "KcMovement"));
-            var leadership = kc.GetType("Dordetor.Companions.LeadershipAbilities");
+                h.Patch(post, postfix: new HarmonyLib.HarmonyMethod(typeof(MountRuntime), "CompanionMovement"));
+            var leadership = companions.GetType("Dordetor.Companions.LeadershipAbilities");
             var refit = leadership == null ? null : HarmonyLib.AccessTools.DeclaredMethod(leadership, "RefitMount", new[] { typeof(Character) });
             if (refit != null)
                 h.Patch(refit, postfix: new HarmonyLib.HarmonyMethod(typeof(MountRuntime), "SizeChanged"));
             // The panel header patch is installed only when RideBridge.Bind returns false.
-            if (!RideBridge.Bind(bridge)) MountBook.Bind(h, kc);
-            var moodType = kc.GetType("Dordetor.Companions.CompanionMood");
-            var moodI = moodType == null ? null : HarmonyLib.AccessTools.DeclaredMethod(moodType, "Current", new[] { typeof(ZDO) });
+            if (!RideBridge.Bind(bridge)) MountBook.Bind(h, companions);
+            var moodType = companions.GetType("Dordetor.Companions.CompanionMood");
+            var currentMood = moodType == null ? null : HarmonyLib.AccessTools.DeclaredMethod(moodType, "Current", new[] { typeof(ZDO) });
             // A method returning an enum cannot be bound directly to a Func returning int, so an
             // expression tree that calls Current and converts the result to int is compiled
             // instead; the checks keep that conversion exact.
-            if (moodI?.IsStatic == true && moodI.ReturnType.IsEnum &&
-                Enum.GetUnderlyingType(moodI.ReturnType) == typeof(int)) {
-                MountAccess.moodType = moodI.ReturnType;
+            if (currentMood?.IsStatic == true && currentMood.ReturnType.IsEnum &&
+                Enum.GetUnderlyingType(currentMood.ReturnType) == typeof(int)) {
+                MountAccess.moodType = currentMood.ReturnType;
                 var d = System.Linq.Expressions.Expression.Parameter(typeof(ZDO), "data");
                 mood = System.Linq.Expressions.Expression.Lambda<Func<ZDO, int>>(
                     System.Linq.Expressions.Expression.Convert(
-                        System.Linq.Expressions.Expression.Call(moodI, d), typeof(int)), d).Compile();
+                        System.Linq.Expressions.Expression.Call(currentMood, d), typeof(int)), d).Compile();
             }
 
-            var menu = kc.GetType("Dordetor.Companions.CompanionMenu");
+            var menu = companions.GetType("Dordetor.Companions.CompanionMenu");
             var blocker = menu == null ? null :
                 HarmonyLib.AccessTools.DeclaredPropertyGetter(menu, "BlockInput");
             if (blocker?.IsStatic == true && blocker.ReturnType == typeof(bool))
                 bookInput = (Func<bool>)blocker.CreateDelegate(typeof(Func<bool>));
             canControl = BindControl(state);
-            var blocking = HarmonyLib.AccessTools.DeclaredMethod(kc.GetType("Dordetor.Companions.CompanionFading"), "Blocking", new[] { typeof(ZDO) });
-            var interrupt = HarmonyLib.AccessTools.DeclaredMethod(kc.GetType("Dordetor.Companions.CompanionActivity"), "Interrupt", new[] { typeof(ZDO) });
+            var blocking = HarmonyLib.AccessTools.DeclaredMethod(companions.GetType("Dordetor.Companions.CompanionFading"), "Blocking", new[] { typeof(ZDO) });
+            var interrupt = HarmonyLib.AccessTools.DeclaredMethod(companions.GetType("Dordetor.Companions.CompanionActivity"), "Interrupt", new[] { typeof(ZDO) });
             if (blocking != null) fading = (Func<ZDO, bool>)blocking.CreateDelegate(typeof(Func<ZDO, bool>));
             if (interrupt != null) wake = (Action<ZDO>)interrupt.CreateDelegate(typeof(Action<ZDO>));
             // Only these three are reported; with a managed handler bound, Allows works without
@@ -199,11 +199,11 @@ namespace RenbeNor {
         private static string text;
         private static float expires;
 
-        internal static void Bind(HarmonyLib.Harmony h, System.Reflection.Assembly kc)
+        internal static void Bind(HarmonyLib.Harmony h, System.Reflection.Assembly companions)
         {
-            var menu = kc.GetType("Dordetor.Companions.CompanionMenu");
-            var inspection = kc.GetType("Dordetor.Companions.CompanionMenu+Inspection");
-            var page = kc.GetType("Dordetor.Companions.CompanionMenu+CreaturePageStyle");
+            var menu = companions.GetType("Dordetor.Companions.CompanionMenu");
+            var inspection = companions.GetType("Dordetor.Companions.CompanionMenu+Inspection");
+            var page = companions.GetType("Dordetor.Companions.CompanionMenu+CreaturePageStyle");
             if (menu == null || inspection == null || page == null) return;
             var draw = HarmonyLib.AccessTools.DeclaredMethod(menu, "DrawOverviewHeader",
                 new[] { inspection, page });

@@ -243,12 +243,12 @@ namespace RenbeNor {
       for (var i = 0; i < 3; i++) {
         var x = 16 + i * 205;
         GUI.Label(new Rect(x, 293, 150, 23), new GUIContent(scalars[i] + " (m)", "Metres measured in the game world"));
-        var value2 = Scalar(i);
+        var scalar = Scalar(i);
         var typed = GUI.TextField(new Rect(x, 318, 94, 24), scalarText[i], 12);
         // Limits are 0.25–0.8 m for exit radius, 0.3–10 m for minimum height and 0.3–12 m for
         // maximum height. The value is written back on every frame but changes only when valid new
         // text arrived.
-        Numeric(typed, ref scalarText[i], i == 0 ? .25f : .3f, i == 0 ? .8f : i == 1 ? 10 : 12, ref value2); Scalar(i, value2);
+        Numeric(typed, ref scalarText[i], i == 0 ? .25f : .3f, i == 0 ? .8f : i == 1 ? 10 : 12, ref scalar); Scalar(i, scalar);
         if (GUI.Button(new Rect(x + 98, 318, 62, 24), "Reset")) { Scalar(i, i == 0 ? baseline.Clearance : i == 1 ? baseline.MinHeight : baseline.MaxHeight); Fields(); dirty = true; }
       }
       GUI.Label(new Rect(16, 349, 610, 28), invalid ? "Enter numbers within the permitted range." : feedback);

@@ -26,7 +26,7 @@ namespace RenbeNor
         private static readonly AccessTools.FieldRef<Player, Vector3> detach = AccessTools.FieldRefAccess<Player, Vector3>("m_detachOffset");
         /// <summary>
         /// Saddle controllers belonging to managed mounts; membership is what separates them from
-        /// native saddles in the patches below, and an empty map is the fast exit in KcMovement.
+        /// native saddles in the patches below, and an empty map is the fast exit in CompanionMovement.
         /// </summary>
         internal static readonly Dictionary<Sadle, GroundMount> Controllers=new Dictionary<Sadle,GroundMount>();
         internal static readonly Action<Sadle> ResetControls = AccessTools.MethodDelegate<Action<Sadle>>(AccessTools.DeclaredMethod(typeof(Sadle), "ResetControlls"));
@@ -49,7 +49,7 @@ namespace RenbeNor
         /// </summary>
         private static string receipt, outcome;
         /// <summary>
-        /// Maps an AI component back to its mount so KcMovement can tell when a rider is steering.
+        /// Maps an AI component back to its mount so CompanionMovement can tell when a rider is steering.
         /// </summary>
         private static readonly Dictionary<MonsterAI, GroundMount> managedAi = new Dictionary<MonsterAI, GroundMount>();
         /// <summary>
@@ -528,7 +528,7 @@ namespace RenbeNor
         /// False only when the AI belongs to an occupied mount whose controller has a valid user;
         /// with no controllers registered it is true at once.
         /// </summary>
-        internal static bool KcMovement(MonsterAI __0) => Controllers.Count == 0
+        internal static bool CompanionMovement(MonsterAI __0) => Controllers.Count == 0
             || !managedAi.TryGetValue(__0, out var m) || !m.Occupied || !m.Controller
             || !m.Controller.HaveValidUser();
         [HarmonyPatch(typeof(Character), nameof(Character.SetLevel), new[] { typeof(int) })]

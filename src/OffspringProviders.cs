@@ -41,12 +41,12 @@ internal static class OffspringProviders
             prepare=Bind<Action<ZDO,ZDO,string,bool>>(api,"PrepareOffspring");
             if (prepare==null) Plugin.Log.LogWarning("KC offspring adapter unavailable. Custom mating will wait for a compatible KC build.");
         }
-        // A missing plugin leaves sase null, and Bind then returns null for every lookup.
+        // A missing plugin leaves starLevels null, and Bind then returns null for every lookup.
         Chainloader.PluginInfos.TryGetValue("MidnightsFX.StarLevelSystem",out var sls);
-        var sase=sls?.Instance?.GetType().Assembly.GetType("StarLevelSystem.API");
-        setLevel=Bind<Func<Character,int,bool>>(sase,"SetCreatureLevel");
-        getModifiers=Bind<Func<Character,Dictionary<string,int>>>(sase,"GetCreaturesModifiers");
-        addModifier=Bind<Func<Character,string,int,bool,bool>>(sase,"AddModifierToTargetCreature");
+        var starLevels=sls?.Instance?.GetType().Assembly.GetType("StarLevelSystem.API");
+        setLevel=Bind<Func<Character,int,bool>>(starLevels,"SetCreatureLevel");
+        getModifiers=Bind<Func<Character,Dictionary<string,int>>>(starLevels,"GetCreaturesModifiers");
+        addModifier=Bind<Func<Character,string,int,bool,bool>>(starLevels,"AddModifierToTargetCreature");
     }
     /// <summary>
     /// GetMethod finds only public methods, and CreateDelegate with no target suits static methods.

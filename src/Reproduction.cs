@@ -134,7 +134,7 @@ namespace RenbeNor
                 var c = schedule.Dequeue();
                 // A destroyed Unity object tests false; dropping it from nextCheck lets the map
                 // stay in step with the queue.
-                if (!(bool)c) { nextCheck.Remove(c); continue; }
+                if (!c) { nextCheck.Remove(c); continue; }
                 // Distinct animals can become eligible on different ticks. Leave
                 // unready entries queued so none wait behind unrelated animals.
                 if (now < nextCheck[c]) { schedule.Enqueue(c); continue; }

@@ -142,10 +142,10 @@ internal static class RideView
         // Each failed precondition refuses the strike before the weapon is inspected.
         if (!inputPatched || !RideHandling.OwnsRide() || MountAccess.InputBlocked || !MountedControls.TakeInput() || p.IsDead() || p.InPlaceMode()) return false;
         ItemDrop.ItemData.SharedData shared = p.GetCurrentWeapon()?.m_shared;
-        Attack att = shared?.m_attack;
+        Attack attack = shared?.m_attack;
         // Only the current weapon's primary attack is judged; no weapon or no attack means no
         // strike.
-        return att != null && Permitted(shared.m_itemType, att.m_attackType, att.m_bowDraw, shared.m_skillType);
+        return attack != null && Permitted(shared.m_itemType, attack.m_attackType, attack.m_bowDraw, shared.m_skillType);
     }
 
     static void Fill(Rect rect, Color color)

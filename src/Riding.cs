@@ -71,8 +71,8 @@ readonly struct RiderProfile
                 ? new RiderProfile(rev, bond, jog, run, acc, turn, label)
                 : new RiderProfile(-1, 0, 1, 1, 1, 1, "KLS unavailable");
         }
-        float bond2 = Mathf.Clamp01(p.GetSkillFactor(Skills.SkillType.Ride));
-        return new RiderProfile(1 + (int)(bond2 * 10000), bond2, 1, 1, 1, 1, "Vanilla");
+        float skill = Mathf.Clamp01(p.GetSkillFactor(Skills.SkillType.Ride));
+        return new RiderProfile(1 + (int)(skill * 10000), skill, 1, 1, 1, 1, "Vanilla");
     }
 }
 

@@ -157,7 +157,7 @@ internal sealed class RidingResult
         float suit = e[0], itemScale = gear?.Response ?? 0, itemBrake = gear?.Brake ?? 0;
         Curve = new(id, b, policy, rider, suit);
         Protection = new(id, Curve.Family, b, policy, rolls[RidingPolicy.ProtectionAxis]);
-        // El reads Rows, Curve, rider and trial, so these assignments must stay ahead of building
+        // Stat reads Rows, Curve, rider and trial, so these assignments must stay ahead of building
         // Ground.
         bool trial = Curve.Active;
 
@@ -166,15 +166,15 @@ internal sealed class RidingResult
         // Later code reads Rows[0] as Jog and Rows[2] as Turn, so this member order must be kept.
         Ground = new RideStats
         {
-            Jog = El("Jog", " m/s", b.Jog!.Value, add(0) / 2, 0, 1, 12, "Other bonuses", .15f),
-            Sprint = El("Sprint", " m/s", b.Sprint!.Value, add(0), e[5], 1, 22, "Fleet-footed", .15f),
-            Turn = El("Turn", " deg/s", b.Turn!.Value, add(2), e[1] * .08f + e[7], 45, 720,
+            Jog = Stat("Jog", " m/s", b.Jog!.Value, add(0) / 2, 0, 1, 12, "Other bonuses", .15f),
+            Sprint = Stat("Sprint", " m/s", b.Sprint!.Value, add(0), e[5], 1, 22, "Fleet-footed", .15f),
+            Turn = Stat("Turn", " deg/s", b.Turn!.Value, add(2), e[1] * .08f + e[7], 45, 720,
                 "Agility + Nimble", .3f),
-            Acceleration = El("Acceleration", " m/s2", b.Acceleration!.Value, add(1), e[2] * .1f, 1, 60, "Strength", .3f),
-            Brake = El("Braking", " m/s2", b.Brake!.Value, add(3), suit * .06f + itemBrake, 1, 80, braking, .3f),
-            Response = El("Response", " /s", b.Response!.Value, add(2) / 2, itemScale + e[6], 1, 60, ground, .3f),
-            Climb = El("Max slope", " deg", b.Climb!.Value, add(4), e[8], 20, 60, "Sure-footed", .3f, true),
-            Steps = El("Footstep volume", " x", b.Steps!.Value, 0, e[9], 0, 1, "Heavy-Footed", .2f)
+            Acceleration = Stat("Acceleration", " m/s2", b.Acceleration!.Value, add(1), e[2] * .1f, 1, 60, "Strength", .3f),
+            Brake = Stat("Braking", " m/s2", b.Brake!.Value, add(3), suit * .06f + itemBrake, 1, 80, braking, .3f),
+            Response = Stat("Response", " /s", b.Response!.Value, add(2) / 2, itemScale + e[6], 1, 60, ground, .3f),
+            Climb = Stat("Max slope", " deg", b.Climb!.Value, add(4), e[8], 20, 60, "Sure-footed", .3f, true),
+            Steps = Stat("Footstep volume", " x", b.Steps!.Value, 0, e[9], 0, 1, "Heavy-Footed", .2f)
         };
         // Jog may not exceed sprint. In the table, Jog's result column and note are rewritten to
         // match.
@@ -199,11 +199,11 @@ internal sealed class RidingResult
         // Jump caps are rolled only for mounts that can jump; otherwise the profile's values pass
         // through unchanged.
         Motion = new(
-            El("Jump height", " m", p.JumpHeight, leap, 0, 0, 8, "Before Bond and jump modifiers", .3f),
-            El("Swim speed", " m/s", p.SwimSpeed, swim, 0, 0, 12, "Before swim modifiers", .3f),
-            p.JumpHeight > 0 ? El("Forward speed cap", " m/s", p.JumpSpeed, leap / 2, e[10], 0, 20,
+            Stat("Jump height", " m", p.JumpHeight, leap, 0, 0, 8, "Before Bond and jump modifiers", .3f),
+            Stat("Swim speed", " m/s", p.SwimSpeed, swim, 0, 0, 12, "Before swim modifiers", .3f),
+            p.JumpHeight > 0 ? Stat("Forward speed cap", " m/s", p.JumpSpeed, leap / 2, e[10], 0, 20,
                 "Limits forward speed in the air. Jumping adds no forward speed. Long Stride", .3f) : p.JumpSpeed,
-            p.JumpHeight > 0 ? El("Reach cap", " m", p.JumpReach, leap / 2, e[10], 0, 30,
+            p.JumpHeight > 0 ? Stat("Reach cap", " m", p.JumpReach, leap / 2, e[10], 0, 30,
                 "Maximum distance. Long Stride", .3f) : p.JumpReach,
             p.Aquatic);
         // Swimmers get half the water roll as an acceleration boost; for example, swim +0.1 gives
@@ -244,7 +244,7 @@ internal sealed class RidingResult
         // band around start (−min(bound, 25%) to +bound, or ±5 when flat), then within lo..hi, and
         // finally applies the rider scale. A start of zero or less skips the clamps and adds no
         // row.
-        float El(string name, string unit, float start, float innate, float add, float lo, float hi, string source,
+        float Stat(string name, string unit, float start, float innate, float add, float lo, float hi, string source,
             float bound = .3f, bool flat = false)
         {
             float definitionStart = start;
