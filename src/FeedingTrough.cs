@@ -207,7 +207,7 @@ internal sealed class FeedingTrough : MonoBehaviour
             BoxCollider fit = root.AddComponent<BoxCollider>();
             // Box spans 2 × HalfLength by 0.44 by 2 × HalfWidth; the center is raised by half the
             // height so the box rests on the pivot.
-            fit.size = new Vector3(1.6f, 0.44000003f, HalfWidth * 2f);
+            fit.size = new Vector3(HalfLength * 2f, 0.44000003f, HalfWidth * 2f);
             fit.center = Vector3.up * (fit.size.y * 0.5f);
             try
             {

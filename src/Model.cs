@@ -575,7 +575,7 @@ namespace RenbeNor
             root.GetComponent<Piece>().m_icon = icon;
             var visual = new GameObject("KT_TroughBody") { layer = root.layer };
             visual.transform.SetParent(root.transform, false);
-            visual.transform.localScale = Vector3.one * 0.8f;
+            visual.transform.localScale = Vector3.one * FeedingTrough.ScaleFactor;
             visual.AddComponent<MeshFilter>().sharedMesh = body;
             visual.AddComponent<MeshRenderer>().sharedMaterial = material;
         }

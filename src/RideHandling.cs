@@ -73,10 +73,9 @@ public sealed class RideStats
                     Make(5f, 10f, 285f, 16f, 17f, 25f, 47f, .75f);
                 break;
         }
-        MountDocument source = doc;
         // A matching row overrides only the fields it sets, except protection, which is taken from
         // the row as is and stays null when there is no row.
-        if (source.Handling != null && source.Handling.TryGetValue(id, out RideStats row))
+        if (doc.Handling != null && doc.Handling.TryGetValue(id, out RideStats row))
         {
             fallback.Jog = row.Jog ?? fallback.Jog;
             // Sprint never drops below jog: with the Wolf default, a row of Jog 8 and Sprint 6
