@@ -9,11 +9,9 @@ public class CargoTests
 {
     private static GameObject BaggedMount(float x)
     {
-        TestWorld.Start();
-        World.Run($"move {x} 0");
+        var mount = TestWorld.TameGreydwarf(x);
         // bags picked up from a dead mount keep its cargo; fresh ones are given below
         var bag = World.Player.GetInventory(); foreach (var kept in bag.GetAllItems().Where(i => i.m_dropPrefab.name == "Dordetor_Saddlebags").ToList()) bag.RemoveItem(kept);
-        var mount = World.Spawn("Greydwarf", new Vector3(x + 2, 0, 0), true);
         foreach (var line in new[] { "give Dordetor_BackCarrier", "give Dordetor_Saddlebags", "aim " + World.NameOf(mount), "use Dordetor_BackCarrier", "wait 2", "use Dordetor_Saddlebags", "wait 2" }) World.Run(line);
         return mount;
     }

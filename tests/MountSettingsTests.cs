@@ -7,14 +7,6 @@ public class MountSettingsTests
 {
     private static string File(string name) => Path.Combine(Plugin.DirectoryPath, name);
 
-    /// <summary>A tame Greydwarf two metres ahead of the player, who stands at x.</summary>
-    private static UnityEngine.GameObject Mount(float x)
-    {
-        TestWorld.Start();
-        World.Run($"move {x} 0");
-        return World.Spawn("Greydwarf", new UnityEngine.Vector3(x + 2, 0, 0), true);
-    }
-
     [Fact]
     public void TheHostWritesAndLoadsMountsYamlAndRefusesABadOneKeepingTheDocument()
     {
@@ -35,7 +27,7 @@ public class MountSettingsTests
     [Fact]
     public void ThePlacementEditorChangesTheSpeciesSeatExportsItAndSavesItToTheHostFile()
     {
-        var mount = Mount(1700);
+        var mount = TestWorld.TameGreydwarf(1700);
         foreach (var line in new[] { "aim " + World.NameOf(mount), "kt_mount", "click Species", "click Rider seat", "type 3 -0.55", "click Export", "click Save" }) World.Run(line);
         Assert.Contains("- -0.55", System.IO.File.ReadAllText(File("Placement-Greydwarf.yaml")));
         Assert.Contains("- -0.55", System.IO.File.ReadAllText(File("Mounts.yaml")));
@@ -45,7 +37,7 @@ public class MountSettingsTests
     [Fact]
     public void AClientsSpeciesEditGoesToTheServerWhichSavesItAndAnswers()
     {
-        var mount = Mount(2400);
+        var mount = TestWorld.TameGreydwarf(2400);
         string said;
         try { said = TestWorld.Output("aim " + World.NameOf(mount), "client", "kt_mount", "click Species", "click Rider seat", "type 3 -0.45", "click Save"); }
         finally { World.Run("client off"); }
@@ -57,7 +49,7 @@ public class MountSettingsTests
     [Fact]
     public void AnEditOnDiskRefusesTheSaveUntilKtReloadPutsItInForce()
     {
-        var mount = Mount(3100);
+        var mount = TestWorld.TameGreydwarf(3100);
         TestWorld.WithHandling("Greydwarf", new RideStats { Jog = 3.2f }, () =>
         {
             Assert.Contains("Mounts.yaml changed on disk. Run kt_reload first.",

@@ -8,9 +8,7 @@ public class RidingTests
     /// <summary>A tame Greydwarf two metres from the player, fitted with the back carrier and ridden.</summary>
     private static UnityEngine.GameObject Ridden(float x)
     {
-        TestWorld.Start();
-        World.Run($"move {x} 0");
-        var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(x + 2, 0, 0), true);
+        var mount = TestWorld.TameGreydwarf(x);
         foreach (var line in new[] { "give Dordetor_BackCarrier", "aim " + World.NameOf(mount), "use Dordetor_BackCarrier", "wait 2", "interact shift", "wait 1" }) World.Run(line);
         return mount;
     }
@@ -18,9 +16,7 @@ public class RidingTests
     [Fact]
     public void ATamedFittedMountPrintsItsResolvedRidingProfile()
     {
-        TestWorld.Start();
-        World.Run("move 300 0");
-        var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(302, 0, 0), true);
+        var mount = TestWorld.TameGreydwarf(300);
         var shown = TestWorld.Output("give Dordetor_BackCarrier", "aim " + World.NameOf(mount), "use Dordetor_BackCarrier", "wait 2", "kt_mountinfo", "kt_riding", "kt_riding_export");
         Assert.Contains("gear=Dordetor_BackCarrier", shown);
         Assert.Contains("aptitude ", shown);
@@ -35,9 +31,7 @@ public class RidingTests
     [Fact]
     public void ARiderMountsRidesAtTheMountsPaceJumpsAndSprintsOnStaminaIsProtectedDismountsAndTheMountsDeathDropsItsGear()
     {
-        TestWorld.Start();
-        World.Run("move 1400 0");
-        var mount = World.Spawn("Greydwarf", new UnityEngine.Vector3(1402, 0, 0), true);
+        var mount = TestWorld.TameGreydwarf(1400);
         var body = mount.GetComponent<Character>();
         foreach (var line in new[] { "give Dordetor_BackCarrier", "aim " + World.NameOf(mount), "use Dordetor_BackCarrier", "wait 2" }) World.Run(line);
         var saddle = mount.GetComponent<Tameable>().m_saddle;

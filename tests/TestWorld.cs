@@ -30,6 +30,14 @@ internal static class TestWorld
     /// <summary>Drops one item before the player and returns its host name.</summary>
     internal static string Drop(string item) => Output("drop " + item).Trim().Substring("Dropped ".Length);
 
+    /// <summary>Moves the player to x and spawns a tame Greydwarf two metres ahead.</summary>
+    internal static UnityEngine.GameObject TameGreydwarf(float x)
+    {
+        Start();
+        World.Run($"move {x} 0");
+        return World.Spawn("Greydwarf", new UnityEngine.Vector3(x + 2, 0, 0), true);
+    }
+
     internal static ZDO Data(UnityEngine.GameObject g) => g.GetComponent<ZNetView>().GetZDO();
 
     /// <summary>Writes Mounts.yaml on disk with one handling row for the species, runs the check, then puts the file back and reloads it.</summary>
